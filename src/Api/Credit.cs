@@ -1,0 +1,20 @@
+/*
+ * Holds one credit line: a role string and the names under it. Both keys are required when
+ * deserializing.
+ */
+using System.Text.Json.Serialization;
+
+namespace Gardanor.Api;
+
+/// <summary>
+/// A crew or cast line as the API serializes it: a role and the names
+/// credited in it.
+/// </summary>
+public sealed record Credit
+{
+    [JsonPropertyName("role")]
+    public required string Role { get; init; }
+
+    [JsonPropertyName("names")]
+    public required List<string> Names { get; init; }
+}

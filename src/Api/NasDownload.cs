@@ -1,0 +1,38 @@
+/*
+ * Tracks one queued download to a drive: the drive, the title, where it lands, its status and
+ * progress, and its creation time as text.
+ */
+using System.Text.Json.Serialization;
+
+namespace Gardanor.Api;
+
+public sealed record NasDownload
+{
+    [JsonPropertyName("id")]
+    public required string Id { get; init; }
+
+    [JsonPropertyName("driveId")]
+    public required string DriveId { get; init; }
+
+    [JsonPropertyName("driveName")]
+    public required string DriveName { get; init; }
+
+    [JsonPropertyName("title")]
+    public required string Title { get; init; }
+
+    [JsonPropertyName("destination")]
+    public required string Destination { get; init; }
+
+    [JsonPropertyName("status")]
+    public required NasDownloadStatus Status { get; init; }
+
+    /// <summary>
+    /// This is required yet nullable, so the key must be present in the JSON but its value may be
+    /// null.
+    /// </summary>
+    [JsonPropertyName("progress")]
+    public required double? Progress { get; init; }
+
+    [JsonPropertyName("createdAt")]
+    public required string CreatedAt { get; init; }
+}

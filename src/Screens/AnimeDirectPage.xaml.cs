@@ -1,0 +1,17 @@
+/*
+ * Being a positional record, it gets value equality, printing and deconstruction from C# itself.
+ */
+using System.Net.Http;
+using Microsoft.Web.WebView2.Core;
+using Gardanor.Catalog;
+using Gardanor.Db;
+using Gardanor.Extensions;
+using Gardanor.Receiver.Cast;
+using Windows.UI.Core;
+
+namespace Gardanor.Screens;
+
+/// <summary>
+/// ResumeAt defaults to null when omitted.
+/// </summary>
+public sealed record EpisodeRef(int Season, int Episode, int? ResumeAt = null);

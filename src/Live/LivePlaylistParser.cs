@@ -179,9 +179,9 @@ public static partial class LivePlaylistParser
                    && groups.TryGetValue(category, out var group) ? group : null,
                 Number: number,
                 Logo: HttpUrl(Text(stream, "stream_icon")),
-                Url: XtreamStreamUrl(login, id),
+                StreamUrl: XtreamStreamUrl(login, id),
                 GuideId: guideId.Length == 0 ? null : guideId,
-                XtreamStreamId: id
+                XtreamId: id
             ));
         }
         return result;
@@ -326,7 +326,7 @@ public static partial class LivePlaylistParser
                         out var number
                     ) ? number : null,
                     Logo: HttpUrl(attrs.GetValueOrDefault("tvg-logo")),
-                    Url: line,
+                    StreamUrl: line,
                     GuideId: attrs.GetValueOrDefault("tvg-id") is { Length: > 0 } id ? id : null
                 ));
                 // Clearing pending makes one #EXTINF produce at most one entry; URL lines after it

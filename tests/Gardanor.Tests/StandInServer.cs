@@ -6,6 +6,9 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 
+// Graph.Auth is one process-wide session, so tests that sign in must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Gardanor.Tests;
 
 public static class StandInServer

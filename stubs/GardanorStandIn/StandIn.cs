@@ -24,6 +24,10 @@ public static class StandIn
                 ? Error(401, "unauthorized", "Sign in again")
                 : await next(context));
         // Each area's route file adds its Map call here.
+        Auth.Map(app);
+        Account.Map(v1, app);
+        Library.Map(v1);
+        Catalog.Map(v1);
         return app;
     }
 
@@ -54,12 +58,12 @@ public static class StandIn
     /// </summary>
     public static readonly ConcurrentDictionary<string, string> AccessTokens = new();
 
-    /// <summary>The signed-in user's id, or null when the bearer token is missing or unknown.</summary>
+    /// <summary>The signed-in user's id, or null when the bearer token is missing, unknown or expired.</summary>
     public static string UserOf(HttpRequest request)
     {
         var header = request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-        return AccessTokens.TryGetValue(header[7..], out var user) ? user : null;
+        return AccessTokens.TryGetValue(header[7..], out var user) && !Auth.Expired(header[7..]) ? user : null;
     }
 
     /// <summary>Per-user state of one area, made on first use.</summary>

@@ -190,7 +190,8 @@ public static class Library
         var watchLater = state.WatchLater.Select(l => LaterJson(state, l)).ToList();
         // Tonight: the head of the queue, then favourites with something new or next to watch.
         var tonight = state.WatchLater.Take(2).Select(l => TonightOf(state, l))
-            .Concat(favorites.Where(f => f.Reason is "new_episode" or "new_season" or "next" or "continue").Take(2).Select(f => (object)new
+            .Concat(favorites.Where(f => f.Reason is "new_episode" or "new_season" or "next" or "continue")
+                .Where(f => !state.WatchLater.Take(2).Any(l => l.Category == f.Category && l.TmdbId == f.TmdbId)).Take(2).Select(f => (object)new
             {
                 category = f.Category, tmdbId = f.TmdbId, title = f.Title, season = f.Season, episode = f.Episode, episodeName = f.EpisodeName,
                 runtimeMinutes = Catalog.Find(f.Category, f.TmdbId).RuntimeMinutes,

@@ -11,7 +11,8 @@ namespace Gardanor
     {
         public const bool StoreBuild = false;
 
-        static string Value(string name, string fallback) => fallback;
+        /// <summary>The environment variable of that name when set, so a run can point the app elsewhere.</summary>
+        static string Value(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : fallback;
 
         public static readonly Uri ApiUrl = new Uri(Value("GARDANOR_API_URL", "https://api.media.example"));
         public static readonly Uri SupabaseUrl = new Uri(Value("GARDANOR_SUPABASE_URL", "https://project-ref.supabase.example"));

@@ -18,7 +18,7 @@ public enum TvSignInPollStatus
     /// </summary>
     [JsonStringEnumMemberName("pending")] Pending,
     [JsonStringEnumMemberName("approved")] Approved,
-    [JsonStringEnumMemberName("denied")] Denied,
+    [JsonStringEnumMemberName("expired")] Expired,
 }
 
 /// <summary>

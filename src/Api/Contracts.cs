@@ -31,7 +31,7 @@ public sealed record TextMatch
     public required int Length { get; init; }
 }
 
-public sealed record TvSignIn
+public sealed record DeviceAuth
 {
     [JsonPropertyName("deviceCode")]
     public required string DeviceCode { get; init; }

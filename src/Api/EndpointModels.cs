@@ -5,7 +5,6 @@
  * constructed.
  */
 using System.Text.Json.Serialization;
-using Gardanor.Models;
 
 namespace Gardanor.Api;
 

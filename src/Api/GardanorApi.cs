@@ -162,11 +162,11 @@ public sealed class GardanorApi
     }
 
     /// <summary>Begin a device-code sign-in for a TV.</summary>
-    public Task<TvSignIn> StartTvSignIn(CancellationToken cancel = default)
+    public Task<DeviceAuth> StartTvSignIn(CancellationToken cancel = default)
     {
-        // A POST with neither query pairs nor a body. Nothing here retains the returned TvSignIn,
+        // A POST with neither query pairs nor a body. Nothing here retains the returned DeviceAuth,
         // so the caller has to keep it for the PollTvSignIn calls that follow.
-        return _transport.CallAsync<TvSignIn>("POST", "/v1/auth/tv", Query(), null, cancel);
+        return _transport.CallAsync<DeviceAuth>("POST", "/v1/auth/tv", Query(), null, cancel);
     }
 
     /// <summary>Link the user's Gardanor account to the private TV sign-in they just authorized on their phone. The bearer token must be that account's session; after this, the TV's polls return its API key automatically (and the link is remembered, so later restarts just work).</summary>
@@ -541,11 +541,11 @@ public sealed class GardanorApi
         return _transport.CallAsync<LivePlaylistReading>("GET", "/v1/live/playlists/" + Uri.EscapeDataString(id) + "/source", Query(), null, cancel);
     }
 
-    public Task<LocalFile> SetLocalFileMatch(LocalMatchTarget body, string id, CancellationToken cancel = default)
+    public Task<CollectionFile> SetLocalFileMatch(LocalMatchTarget body, string id, CancellationToken cancel = default)
     {
         // Same LocalMatchTarget body as SetCollectionFileMatch, but keyed by a local file id
-        // alone. It answers with the LocalFile instead of a CollectionItem.
-        return _transport.CallAsync<LocalFile>("PUT", "/v1/local-files/" + Uri.EscapeDataString(id) + "/match", Query(), body, cancel);
+        // alone. It answers with the file instead of a CollectionItem.
+        return _transport.CallAsync<CollectionFile>("PUT", "/v1/local-files/" + Uri.EscapeDataString(id) + "/match", Query(), body, cancel);
     }
 
     public Task<LocalFileStream> StreamLocalFile(string id, CancellationToken cancel = default)

@@ -67,6 +67,8 @@ public sealed class Transport
     // deserialize instead of throwing.
     public static readonly JsonSerializerOptions Json = new()
     {
+        // Enums travel as their wire strings ([JsonStringEnumMemberName]), as the server speaks them.
+        Converters = { new JsonStringEnumConverter() },
         TypeInfoResolver = new DefaultJsonTypeInfoResolver
         {
             Modifiers = { static info =>

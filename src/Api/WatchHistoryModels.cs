@@ -16,6 +16,9 @@ public enum WatchLaterItemKind
     /// <summary>The whole title — a movie, or a series overall.</summary>
     [JsonStringEnumMemberName("title")] Title,
 
+    /// <summary>One season of a series.</summary>
+    [JsonStringEnumMemberName("season")] Season,
+
     /// <summary>A single episode of a series.</summary>
     [JsonStringEnumMemberName("episode")] Episode,
 }

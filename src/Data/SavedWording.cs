@@ -81,7 +81,7 @@ public static class SavedWording
         FavoriteItemReason.NewEpisode => "New episode",
         FavoriteItemReason.NewSeason => item.Season is { } s ? $"Season {s} is out" : "New season",
         FavoriteItemReason.Continue => "Continue",
-        FavoriteItemReason.Start => item.Category == ContentCategory.movie ? null : "Start",
+        FavoriteItemReason.Start => item.Category == MediaCategory.Movies ? null : "Start",
         FavoriteItemReason.Finished => "Finished",
         FavoriteItemReason.Watched => "Watched",
         _ => null,
@@ -103,9 +103,9 @@ public static class SavedWording
         return item.Reason switch
         {
             FavoriteItemReason.Continue =>
-                item.Category == ContentCategory.movie ? timeLeft ?? "" : Format.Dots(Code(item), timeLeft),
+                item.Category == MediaCategory.Movies ? timeLeft ?? "" : Format.Dots(Code(item), timeLeft),
             FavoriteItemReason.Start =>
-                item.Category == ContentCategory.movie
+                item.Category == MediaCategory.Movies
                     ? Format.Dots("Not watched yet", Format.Runtime(item.DurationSeconds is { } d ? (int)Math.Round(d / 60d) : null))
                     : Format.Dots(Code(item), item.EpisodeName),
             FavoriteItemReason.Next or FavoriteItemReason.NewEpisode or FavoriteItemReason.NewSeason =>

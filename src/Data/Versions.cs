@@ -39,14 +39,14 @@ public static class Versions
     };
 
     /// <summary>
-    /// Dolby Vision alone is shortened to DV; every other range, DvHdr10 included, keeps its wire
+    /// Dolby Vision alone is shortened to DV; every other range, DV HDR included, keeps its wire
     /// form.
     /// </summary>
     private static string? ShortHdr(StreamSource source) => source.Hdr switch
     {
         null => null,
-        DynamicRange.Dv => "DV",
-        var range => range.Wire(),
+        DynamicRange.DV => "DV",
+        DynamicRange range => range.Wire(),
     };
 
     /// <summary>
@@ -125,7 +125,7 @@ public static class Versions
     {
         var parts = new List<string>();
         parts.Add(source.IsInstant ? "Plays instantly" : Eta(source) is { } eta ? $"Downloads first, {eta}" : "Downloads first");
-        if (source.Hdr is DynamicRange.Dv or DynamicRange.DvHdr10) parts.Add("Dolby Vision");
+        if (source.Hdr is DynamicRange.DV or DynamicRange.DVHDR) parts.Add("Dolby Vision");
         else if (source.Hdr != null) parts.Add(source.Hdr.Value.Wire());
         if (source.Audio is "Atmos" or "TrueHD" or "DTS-HD") parts.Add(source.Audio!);
         if (source.InSizeBand && source.Resolution is { } resolution) parts.Add($"sensible size for {resolution.Wire()}");

@@ -258,11 +258,10 @@ public static class DownloadViews
         var body = new Grid();
         body.Children.Add(poster);
 
-        // The first copy that neither failed nor was cancelled, a finished one included, drives
-        // the progress line and the Accent caption; the title caption appears only when every copy
-        // in the group failed or was cancelled.
-        var total = group.FirstOrDefault(i => i.State is not
-            (DownloadItem.States.Failed or DownloadItem.States.Cancelled));
+        // The first copy that has not failed, a finished one included, drives the progress line
+        // and the Accent caption; the title caption appears only when every copy in the group
+        // failed.
+        var total = group.FirstOrDefault(i => i.State is not DownloadItem.States.Failed);
         if (total != null)
         {
             var progress = CardFrame.ProgressLine(total.Fraction, Tokens.Brush("Accent"), White(0.28));
@@ -275,7 +274,7 @@ public static class DownloadViews
         // when there is no Source; for a show the count is the group's size, so 3 copies read "3
         // episodes".
         TextBlock caption = total == null
-            ? Text(Format.Dots(first.Category == Kind.Movie
+            ? Text(Format.Dots(first.Category == MediaCategory.Movies
                     ? ["Movie", (first.Source == null ? null : Versions.Label(first.Source).Split(" · ")[0])]
                     : [Format.Kind(first.Category), $"{group.Count} {(group.Count == 1 ? "episode" : "episodes")}"]),
                 "Caption")

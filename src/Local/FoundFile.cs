@@ -5,7 +5,7 @@ using Gardanor.Api;
 
 namespace Gardanor.Local;
 
-public sealed record FoundFile(LocalFolder Folder, LocalFile File);
+public sealed record FoundFile(LocalFolder Folder, CollectionFile File);
 
 public sealed record FoundAdded(CollectionItem Item, CollectionFile File);
 

@@ -506,7 +506,7 @@ public sealed partial class PlayController : ObservableObject
 
                 // Polling needs the remote id the service returned; without one the state is
                 // treated as final.
-                while (state.Status is PlaybackStatus.Queued or PlaybackStatus.Downloading && state.RemoteId is { } remoteId)
+                while (state.Status is PlaybackStatus.Queued or PlaybackStatus.Processing && state.RemoteId is { } remoteId)
                 {
                     Prepare(Step.Fetch, state.Progress, source, via);
                     // The generation is checked after each await, so Close during the delay stops
@@ -621,7 +621,7 @@ public sealed partial class PlayController : ObservableObject
         // Same resolve-and-poll loop as StartAsync, but progress goes to the caller's callback and
         // there are no other versions to fall back to.
         var state2 = await Resolve(target, via, source);
-        while (state2.Status is PlaybackStatus.Queued or PlaybackStatus.Downloading && state2.RemoteId is { } remoteId)
+        while (state2.Status is PlaybackStatus.Queued or PlaybackStatus.Processing && state2.RemoteId is { } remoteId)
         {
             progress(state2.Progress);
             // Only the delay observes the token, so cancelling shows up as a canceled Task.Delay

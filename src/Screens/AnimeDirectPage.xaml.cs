@@ -3,10 +3,6 @@
  */
 using System.Net.Http;
 using Microsoft.Web.WebView2.Core;
-using Gardanor.Catalog;
-using Gardanor.Db;
-using Gardanor.Extensions;
-using Gardanor.Receiver.Cast;
 using Windows.UI.Core;
 
 namespace Gardanor.Screens;

@@ -58,7 +58,7 @@ public sealed partial class DetailModel : ObservableObject
     /// <summary>
     /// Any category other than Movie counts as a show.
     /// </summary>
-    public bool IsShow => Ref.Category != MediaCategory.Movie;
+    public bool IsShow => Ref.Category != MediaCategory.Movies;
 
     public string Title => Detail?.Title ?? Ref.Title;
 

@@ -496,7 +496,7 @@ public sealed class HomeView : Grid, IScrollReporter
         var movie = item.Category == MediaCategory.Movies;
         Graph.Current.Player.PlayBest(new PlayTarget(item.Category, item.TmdbId, item.Title,
             movie ? null : item.Season, movie ? null : item.Episode, item.EpisodeName,
-            item.State == ContinueState.Started ? item.PositionSeconds : null,
+            item.State == ContinueItemState.InProgress ? item.PositionSeconds : null,
             item.ImageUrl, false, null), autoplay: true);
     }
 

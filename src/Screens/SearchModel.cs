@@ -451,7 +451,7 @@ public sealed partial class SearchModel : ObservableObject
         catch (System.OperationCanceledException) { return; }
         Preview = item;
         // Only movies trigger the version lookup.
-        if (item.Category == MediaCategory.Movie) LoadBestVersion(item);
+        if (item.Category == MediaCategory.Movies) LoadBestVersion(item);
     }
 
     /// Movies only — the panel's R chip. A failed lookup simply omits the chip;

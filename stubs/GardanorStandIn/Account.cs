@@ -118,10 +118,18 @@ public static partial class Account
         v1.MapDelete("/me", (HttpRequest request) =>
         {
             var user = StandIn.UserOf(request);
-            Store.TryRemove(user, out _);
-            Library.Store.TryRemove(user, out _);
+            // The answer counts what went, per kind of thing kept.
+            var deleted = new Dictionary<string, int>();
+            if (Store.TryRemove(user, out var account)) deleted["debridAccounts"] = account.Accounts.Count;
+            if (Library.Store.TryRemove(user, out var library))
+            {
+                deleted["favorites"] = library.Favorites.Count;
+                deleted["watchLater"] = library.WatchLater.Count;
+                deleted["progress"] = library.Progress.Count;
+            }
             Auth.Forget(user);
-            return StandIn.Reply(new { deleted = true, id = user });
+            deleted["users"] = 1;
+            return StandIn.Reply(new { deleted });
         });
 
         v1.MapGet("/clients/{platform}", (HttpRequest request, string platform) => platform != "windows"

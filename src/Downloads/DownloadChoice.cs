@@ -88,6 +88,8 @@ public static class DownloadChoice
         var files = Graph.Current.Files;
         // Shown once before the loop, not once per item; its Show action opens the downloads view.
         toasts.Show("Saving to " + drive.Name, "Show", Graph.ShowDownloads, duration: 6);
+        // Counts the items already saved, so a folder pick resumes with the ones after them.
+        var sent = 0;
         foreach (var (target, pre) in items) {
             try {
                 var source = pre;
@@ -105,9 +107,10 @@ public static class DownloadChoice
                 // Only the first item goes to the picked folder; the rest follow without
                 // asking again.
                 folder = null;
+                sent++;
             } catch (ApiException ex) when (ex.Reason == "folder_needed") {
-                // The drive needs a folder; the items are saved once one is picked.
-                Pick(drive, category, () => items);
+                // The drive needs a folder; the items not yet saved follow once one is picked.
+                Pick(drive, category, () => items.Skip(sent).ToList());
                 // The loop stops here, and saving resumes only through the folder pick.
                 return;
             } catch (ApiException ex) {

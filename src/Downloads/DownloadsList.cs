@@ -203,6 +203,6 @@ public sealed partial class DownloadsList : ObservableObject
                 Gardanor.Api.PlaybackStatus.Failed => DownloadRows.AddedStatus.Failed,
                 _ => DownloadRows.AddedStatus.Getting,
             },
-            item.RemoteId is not null, item.RemoteProgress,
+            item.RemoteId is not null, item.RemoteProgress * 100,
             Parse(item.CreatedAt), Parse(item.UpdatedAt));
 }

@@ -22,6 +22,9 @@ public sealed record DebridPlan
     /// <summary>ISO 8601, or null when the plan has no end date.</summary>
     [JsonPropertyName("endsAt")]
     public required string EndsAt { get; init; }
+    /// <summary>Where the plan is renewed or a new one picked.</summary>
+    [JsonPropertyName("renewUrl")]
+    public required string RenewUrl { get; init; }
 }
 
 /// <summary>One poll of a service's device flow; anything but linked keeps the caller polling.</summary>

@@ -31,7 +31,7 @@ public static class PosterCard
     /// <summary>A quiet badge in the poster's top-left corner.</summary>
     private static Border Badge(string text) => new()
     {
-        Child = Ui.Mono(text, 11, foreground: Ui.White()),
+        Child = Ui.Mono(text, 11, color: Ui.White()),
         Background = Ui.Black(0.55),
         CornerRadius = new CornerRadius(4),
         Padding = new Thickness(6, 2, 6, 2),

@@ -66,7 +66,7 @@ public abstract class Sheet : Grid
         // that.
         Visibility = Visibility.Visible;
         Render();
-        Motion.Enter(_dialog, lift: 6);
+        Motion.Enter(_dialog, rise: 6);
     }
 
     /// <summary>Close fades the whole sheet out, then hides it (M4, L8).</summary>
@@ -74,7 +74,7 @@ public abstract class Sheet : Grid
     {
         // The fade runs on the whole sheet, backdrop included. Opacity goes back to 1 only after
         // the sheet is collapsed, so the next Show starts fully opaque.
-        Motion.Fade(this, 0, Motion.Fast, onComplete: () =>
+        Motion.Fade(this, 0, Motion.Fast, onDone: () =>
         {
             Visibility = Visibility.Collapsed;
             Opacity = 1;

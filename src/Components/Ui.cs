@@ -68,21 +68,21 @@ public static class Ui
     }
 
     /// <summary>UI-sans text at a chosen weight (300..700).</summary>
-    public static TextBlock Sans(string text, double size, int weight = 400, Brush foreground = null)
+    public static TextBlock Sans(string text, double size, int weight = 400, Brush color = null)
     {
         // The Body style is the base, then SetWeight picks a family by threshold: 650 gives
         // SansSemiBold with SemiBold, while 300 and 450 both fall to plain Sans with Normal, so
         // weights below 500 look alike.
-        TextBlock block = Text(text, "Body", foreground);
+        TextBlock block = Text(text, "Body", color);
         block.FontSize = size;
         SetWeight(block, weight);
         return block;
     }
 
     /// <summary>Mono text, the device voice for timecodes and path lines.</summary>
-    public static TextBlock Mono(string text, double size = 13, bool medium = false, Brush foreground = null)
+    public static TextBlock Mono(string text, double size = 13, bool medium = false, Brush color = null)
     {
-        TextBlock block = Text(text, "MonoText", foreground);
+        TextBlock block = Text(text, "MonoText", color);
         block.FontSize = size;
         if (medium)
         {
@@ -191,7 +191,7 @@ public static class Ui
     }
 
     /// <summary>A Fluent icon: a single glyph character in Segoe Fluent Icons.</summary>
-    public static FontIcon Icon(string glyph, double size = 14, Brush foreground = null)
+    public static FontIcon Icon(string glyph, double size = 14, Brush brush = null)
     {
         FontIcon icon = new FontIcon
         {
@@ -199,9 +199,9 @@ public static class Ui
             FontSize = size,
             FontFamily = new FontFamily("Segoe Fluent Icons,Segoe MDL2 Assets"),
         };
-        if (foreground != null)
+        if (brush != null)
         {
-            icon.Foreground = foreground;
+            icon.Foreground = brush;
         }
         return icon;
     }

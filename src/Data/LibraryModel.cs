@@ -226,7 +226,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
         // Undo waits for the remove to land, adds the row again and sends the ids that
         // were ahead of it (`index` is its place in the order the user was looking at)
         // followed by the new one, so it goes back where it was.
-        toasts.Show("Removed from Watch later", "Undo", () => _ = Restore(), autoHideSeconds: 6);
+        toasts.Show("Removed from Watch later", "Undo", () => _ = Restore(), duration: 6);
 
         async Task Restore()
         {

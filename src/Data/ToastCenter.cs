@@ -23,7 +23,7 @@ public sealed partial class ToastCenter : ObservableObject
 
     private CancellationTokenSource? dismissal;
 
-    public void Show(string message, string? actionLabel = null, Action? action = null, double seconds = 6)
+    public void Show(string message, string? actionLabel = null, Action? action = null, double duration = 6)
     {
         var shown = new Toast(message, actionLabel, action);
         // Set before the old timer is cancelled, so the new toast is already current when the
@@ -38,7 +38,7 @@ public sealed partial class ToastCenter : ObservableObject
         // and it runs on the caller's synchronization context, so Show must be called from a
         // thread that has one, such as the UI thread; the equality check leaves alone anything
         // shown since.
-        _ = Task.Delay(TimeSpan.FromSeconds(seconds), token).ContinueWith(
+        _ = Task.Delay(TimeSpan.FromSeconds(duration), token).ContinueWith(
             _ => { if (Current == shown) { Current = null; } },
             token,
             TaskContinuationOptions.OnlyOnRanToCompletion,

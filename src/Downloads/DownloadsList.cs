@@ -106,7 +106,7 @@ public sealed partial class DownloadsList : ObservableObject
             var job = files.NasDownloads.FirstOrDefault(d => d.Id == row.JobId);
             if (job is not null &&
                 await files.CancelNasDownloadAsync(job) is { } failure)
-                toasts.Show(failure, seconds: 6);
+                toasts.Show(failure, duration: 6);
         }
         else if (row.Active && row.Where is DownloadRows.Where.Computer)
         {

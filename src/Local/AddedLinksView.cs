@@ -225,7 +225,7 @@ public sealed class AddedLinksView : StackPanel
             };
             var sans = Ui.Sans(name, 14, 500);
             sans.TextTrimming = TextTrimming.CharacterEllipsis;
-            var size = Ui.Mono(Versions.Size(file.Size) ?? "", 12, foreground: Tokens.Brush("Fg3"));
+            var size = Ui.Mono(Versions.Size(file.Size) ?? "", 12, color: Tokens.Brush("Fg3"));
             var inner = new Grid { ColumnSpacing = 10 };
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

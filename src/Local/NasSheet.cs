@@ -335,7 +335,7 @@ public sealed class NasSheet : Sheet
         }
         catch (Gardanor.Api.ApiException e)
         {
-            Graph.Toasts.Show(DriveErrors.Text(e, on.Name), title: null, dedupeKey: null, durationSecs: 6);
+            Graph.Toasts.Show(DriveErrors.Text(e, on.Name), duration: 6);
         }
 
         loading = false;
@@ -368,7 +368,7 @@ public sealed class NasSheet : Sheet
         var where = atDrive ? (pick is null ? "Pick a folder with movies or shows" : pick.Category == MediaCategory.Movies ? "Where should movies go?" : "Where should shows go?") : path[1..].Replace("/", " › ");
         head.Children.Add(Column(2,
             Text(atDrive ? on.Name : path.Split('/')[^1], "Heading"),
-            Mono(where, 12, brush: Tokens.Brush("Fg2"))
+            Mono(where, 12, color: Tokens.Brush("Fg2"))
         ));
         Body.Children.Add(head);
 

@@ -152,7 +152,7 @@ public sealed class HomeView : Grid, IScrollReporter
         // and the early return does not fire.
         Relayout(false);
         // Fire-and-forget load; results reach the page only through the model's PropertyChanged.
-        _ = Gardanor.Debugging.Log.Run(model.LoadAsync());
+        Gardanor.Debugging.Log.Run(model.LoadAsync());
         if (Gardanor.Debugging.DevTools.Scroll is { } devOffset)
         {
             // Runs only when a scroll offset is set in DevTools; the delay gives the shelves time
@@ -192,7 +192,7 @@ public sealed class HomeView : Grid, IScrollReporter
                 // Playback positions of downloads are synced only after a successful load, never
                 // while offline.
                 if (model.Shelves != null && !model.ShelvesFailed)
-                    _ = Gardanor.Debugging.Log.Run(Graph.Current.Downloads.SyncPositionsAsync(Graph.Api));
+                    Gardanor.Debugging.Log.Run(Graph.Current.Downloads.SyncPositionsAsync(Graph.Api));
                 break;
             case nameof(HomeModel.ContinueItems):
                 ShowContinuing();
@@ -286,7 +286,7 @@ public sealed class HomeView : Grid, IScrollReporter
         var caption = Ui.Row(4.0,
             item.From == TonightItemFrom.Favorites
                 ? Ui.Icon("\uEB52", 10, Tokens.Brush("Fg3"))
-                : Ui.Bookmark(10, on: true, foreground: Tokens.Brush("Fg3")),
+                : Ui.Bookmark(10, filled: true, foreground: Tokens.Brush("Fg3")),
             Ui.Text(Format.Dots(episode, item.EpisodeName ?? Format.Kind(item.Category),
                 Format.Runtime(item.RuntimeMinutes)), "Caption"));
         // Clicking the card body opens the title page; the image is passed separately for the

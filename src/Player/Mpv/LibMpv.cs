@@ -26,17 +26,14 @@ internal static partial class LibMpv
     public const int FormatInt64 = 4;
     public const int FormatDouble = 5;
 
+    // The same mpv_format values, as an event's Format is read back.
+    public enum PropertyFormat { None = FormatNone, String = FormatString, Flag = FormatFlag, Int64 = FormatInt64, Double = FormatDouble }
+
     // mpv_event_id
-    public const int EventNone = 0;
-    public const int EventShutdown = 1;
-    public const int EventLogMessage = 2;
-    public const int EventEndFile = 7;
-    public const int EventFileLoaded = 8;
-    public const int EventPlaybackRestart = 21;
-    public const int EventPropertyChange = 22;
+    public enum EventId { None = 0, Shutdown = 1, LogMessage = 2, EndFile = 7, FileLoaded = 8, PlaybackRestart = 21, PropertyChange = 22 }
 
     // mpv_end_file_reason
-    public const int EndFileReasonError = 4;
+    public enum EndFileReason { Error = 4 }
 
     // mpv_render_param_type
     public const int RenderParamInvalid = 0;
@@ -68,7 +65,7 @@ internal static partial class LibMpv
 
     /// <summary>
     /// Returns a pointer into memory mpv owns, which is never freed here; on timeout the event's
-    /// EventId is EventNone.
+    /// EventId is EventId.None.
     /// </summary>
     [LibraryImport(Dll, EntryPoint = "mpv_wait_event")]
     public static unsafe partial Event* WaitEvent(IntPtr handle, double timeout);
@@ -93,6 +90,13 @@ internal static partial class LibMpv
 
     [LibraryImport(Dll, EntryPoint = "mpv_render_context_report_swap")]
     public static partial void RenderContextReportSwap(IntPtr context);
+
+    /// <summary>
+    /// Callback runs on one of mpv's threads whenever a new frame or a redraw is due; it must only
+    /// wake the render thread, never render itself.
+    /// </summary>
+    [LibraryImport(Dll, EntryPoint = "mpv_render_context_set_update_callback")]
+    public static unsafe partial void RenderContextSetUpdateCallback(IntPtr context, delegate* unmanaged<nint, void> callback, IntPtr callbackContext);
 
     [LibraryImport(Dll, EntryPoint = "mpv_render_context_free")]
     public static partial void RenderContextFree(IntPtr context);
@@ -158,8 +162,8 @@ internal static partial class LibMpv
         public int Error;
         public ulong ReplyUserdata;
         /// <summary>
-        /// The payload type depends on EventId: EventEndFileData for EventEndFile,
-        /// EventLogMessageData for EventLogMessage, EventProperty for EventPropertyChange.
+        /// The payload type depends on EventId: EventEndFileData for EndFile,
+        /// EventLogMessageData for LogMessage, EventProperty for PropertyChange.
         /// </summary>
         public IntPtr Data;
     }
@@ -168,7 +172,7 @@ internal static partial class LibMpv
     public struct EventEndFileData
     {
         /// <summary>
-        /// When Reason equals EndFileReasonError, Error holds the mpv error code, which ErrorString
+        /// When Reason equals EndFileReason.Error, Error holds the mpv error code, which ErrorString
         /// turns into text.
         /// </summary>
         public int Reason;

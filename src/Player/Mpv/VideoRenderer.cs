@@ -39,6 +39,108 @@ internal sealed class VideoRenderer : IDisposable
     private SwapChainPanel? panel;
 
     /// <summary>
+    /// The device, the swap chain and mpv's render context are made here, and the render thread
+    /// starts at once; it waits until Attach gives the swap chain a size or mpv has a frame.
+    /// </summary>
+    public unsafe VideoRenderer(IntPtr mpv)
+    {
+        this.mpv = mpv;
+        device = CreateDevice();
+        swapChain = CreateSwapChain(device);
+        self = GCHandle.Alloc(this);
+
+        // The init parameter, like the FBO one, points to a slot holding the COM pointer.
+        var devicePointer = stackalloc nint[1];
+        *devicePointer = device.NativePointer;
+        var apiType = Marshal.StringToCoTaskMemUTF8("d3d11");
+        var parameters = stackalloc LibMpv.RenderParam[3];
+        parameters[0] = new LibMpv.RenderParam { Type = LibMpv.RenderParamApiType, Data = apiType };
+        parameters[1] = new LibMpv.RenderParam { Type = LibMpv.RenderParamD3D11InitParams, Data = (nint)devicePointer };
+        parameters[2] = new LibMpv.RenderParam { Type = LibMpv.RenderParamInvalid, Data = nint.Zero };
+        int created;
+        try
+        {
+            created = LibMpv.RenderContextCreate(out context, mpv, parameters);
+        }
+        finally
+        {
+            Marshal.FreeCoTaskMem(apiType);
+        }
+
+        if (created < 0)
+        {
+            self.Free();
+            swapChain.Dispose();
+            device.Dispose();
+            throw new InvalidOperationException("mpv_render_context_create: " + LibMpv.Utf8(LibMpv.ErrorString(created)));
+        }
+
+        LibMpv.RenderContextSetUpdateCallback(context, &OnUpdate, GCHandle.ToIntPtr(self));
+        thread = new Thread(RenderLoop) { IsBackground = true, Name = "mpv render" };
+        thread.Start();
+    }
+
+    /// <summary>
+    /// A composition swap chain, the only kind a SwapChainPanel shows, made by the factory of the
+    /// device's own adapter. It starts at the 16-pixel floor; Resize grows it.
+    /// </summary>
+    private static IDXGISwapChain1 CreateSwapChain(ID3D11Device device)
+    {
+        using var dxgiDevice = device.QueryInterface<IDXGIDevice>();
+        dxgiDevice.GetAdapter(out IDXGIAdapter adapter).CheckError();
+        using (adapter)
+        {
+            using var factory = adapter.GetParent<IDXGIFactory2>();
+            var description = new SwapChainDescription1(16, 16, BufferFormat, false, Usage.RenderTargetOutput, 2,
+                Scaling.Stretch, SwapEffect.FlipSequential, AlphaMode.Ignore, SwapChainFlags.None);
+            return factory.CreateSwapChainForComposition(device, description);
+        }
+    }
+
+    /// <summary>Shows the swap chain in the panel and follows the panel's size and scale.</summary>
+    public void Attach(SwapChainPanel target)
+    {
+        panel = target;
+        SetSwapChain(target, swapChain.NativePointer);
+        target.SizeChanged += OnPanelSizeChanged;
+        target.CompositionScaleChanged += OnCompositionScaleChanged;
+        Resize();
+    }
+
+    /// <summary>Lets go of the panel on the UI thread; the render thread keeps running until Dispose.</summary>
+    public void Detach()
+    {
+        if (panel is not { } target)
+        {
+            return;
+        }
+
+        target.SizeChanged -= OnPanelSizeChanged;
+        target.CompositionScaleChanged -= OnCompositionScaleChanged;
+        SetSwapChain(target, nint.Zero);
+        panel = null;
+    }
+
+    // ISwapChainPanelNative, the panel's COM side (microsoft.ui.xaml.media.dxinterop.h).
+    private static readonly Guid SwapChainPanelNative = new("63aad0b8-7c24-40ff-85a8-640d944cc325");
+
+    /// <summary>ISwapChainPanelNative::SetSwapChain, the first method after IUnknown's three.</summary>
+    private static unsafe void SetSwapChain(SwapChainPanel target, nint chain)
+    {
+        var unknown = ((WinRT.IWinRTObject)target).NativeObject.ThisPtr;
+        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(unknown, in SwapChainPanelNative, out var native));
+        try
+        {
+            var setSwapChain = (delegate* unmanaged[Stdcall]<nint, nint, int>)(*(void***)native)[3];
+            Marshal.ThrowExceptionForHR(setSwapChain(native, chain));
+        }
+        finally
+        {
+            Marshal.Release(native);
+        }
+    }
+
+    /// <summary>
     /// Picks the non-software adapter with the most dedicated video memory; on a tie the earlier
     /// one is kept, because equal memory is skipped. Between 128 MB and 8 GB, the 8 GB adapter
     /// wins.

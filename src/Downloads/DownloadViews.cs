@@ -35,7 +35,7 @@ public static class DownloadViews
     public static string Label(DownloadItem item) => item.State switch
     {
         DownloadItem.States.Queued => "Waiting",
-        DownloadItem.States.Preparing => item.PrepareProgress is { } p ? $"Preparing {(int)p}%" : "Preparing…",
+        DownloadItem.States.Preparing => item.PrepareProgress is { } p ? $"Preparing {(int)(p * 100)}%" : "Preparing…",
         DownloadItem.States.Downloading => $"{(int)(item.Fraction * 100)}%",
         DownloadItem.States.Paused => item.Message ?? $"Paused · {(int)(item.Fraction * 100)}%",
         DownloadItem.States.Failed => "Download failed",
@@ -172,11 +172,11 @@ public static class DownloadViews
     public static FrameworkElement Ring(DownloadItem item, double size)
     {
         // Only Preparing, Downloading and Paused yield a figure; Preparing without
-        // PrepareProgress, Queued and the rest spin indeterminately. PrepareProgress is used as a
-        // percent as it stands, while Fraction is scaled, so 0.37 becomes 37.
+        // PrepareProgress, Queued and the rest spin indeterminately. PrepareProgress and Fraction
+        // are both 0..1 and scaled, so 0.37 becomes 37.
         double? percent = item.State switch
         {
-            DownloadItem.States.Preparing => item.PrepareProgress,
+            DownloadItem.States.Preparing => item.PrepareProgress * 100,
             DownloadItem.States.Downloading or DownloadItem.States.Paused => item.Fraction * 100,
             _ => null,
         };

@@ -163,10 +163,11 @@ public sealed partial class DownloadsList : ObservableObject
             DownloadItem.States.Failed => DownloadRows.ComputerPhase.Failed,
             _ => DownloadRows.ComputerPhase.Done,
         };
-        // Preparing reports its own progress. Otherwise the fraction is scaled to a percent (0.25
-        // becomes 25) only when the total size is known; null marks an unknown percentage.
+        // Preparing reports its own progress, 0..1 like the fraction, scaled to a percent. Otherwise
+        // the fraction is scaled (0.25 becomes 25) only when the total size is known; null marks an
+        // unknown percentage.
         double? progress = phase == DownloadRows.ComputerPhase.Preparing
-            ? item.PrepareProgress
+            ? item.PrepareProgress * 100
             : item.TotalBytes is > 0 ? item.Fraction * 100 : null;
         // A season with no episode formats as episode 0.
         string? episode = item.Season is { } s

@@ -284,15 +284,18 @@ public sealed partial class PlayController : ObservableObject
         // The old player is disposed before a new one exists, so at most one Mpv instance is
         // alive.
         Player?.Dispose();
-        Player = url is null ? null : new MpvPlayer();
+        var player = url is null ? null : new MpvPlayer();
         // Track languages are reported only for non-adult versions that carry a real source id.
-        if (Player is not null && Current is { Target.Adult: null, Phase: Phase.Playing version } && version.SourceId is not ("debug" or ""))
+        if (player is not null && Current is { Target.Adult: null, Phase: Phase.Playing version } && version.SourceId is not ("debug" or ""))
         {
-            ReportTracksOnce(Player, version);
+            ReportTracksOnce(player, version);
         }
 
-        // The subtitle model is rebuilt with each player because it is created around that player.
-        Subtitles = Player is null ? null : new SubtitlesModel(Player, api, account.SubtitleLanguage);
+        // The subtitle model is rebuilt with each player because it is created around that player,
+        // and set before Player: the overlay builds its video when Player changes and reads
+        // Subtitles then.
+        Subtitles = player is null ? null : new SubtitlesModel(player, api, account.SubtitleLanguage);
+        Player = player;
         playerUrl = url;
     }
 
@@ -336,13 +339,13 @@ public sealed partial class PlayController : ObservableObject
     }
 
     /// <summary>Start the chosen version, or else the best ranked one.</summary>
-    public void Play(PlayTarget target, IReadOnlyList<StreamSource> ranked, StreamSource? chosen = null, Action? onPicked = null, bool local = true)
+    public void Play(PlayTarget target, IReadOnlyList<StreamSource> ranked, StreamSource? select = null, Action? onPick = null, bool directPlay = true)
     {
         // Local first: an episode already sitting on this device plays with no sign-in, and no library either.
-        if (chosen is null && local && PlayLocal(target, () => Play(target, ranked, onPicked: onPicked, local: false)))
+        if (select is null && directPlay && PlayLocal(target, () => Play(target, ranked, onPick: onPick, directPlay: false)))
         {
             // PlayLocal returns true once it has taken over, even if it fails later; its fallback
-            // re-enters Play with local false so the cloud path runs next.
+            // re-enters Play with directPlay false so the cloud path runs next.
             return;
         }
 
@@ -354,7 +357,7 @@ public sealed partial class PlayController : ObservableObject
             setup.Open(new SetupModel.Step.Choose(), target.Title, () =>
             {
                 if (ranked.Count == 0) { PlayBest(target); }
-                else { Play(target, ranked, chosen, onPicked); }
+                else { Play(target, ranked, select, onPick); }
             });
             return;
         }
@@ -368,7 +371,7 @@ public sealed partial class PlayController : ObservableObject
         }
 
         // With no explicit choice, the top ranked version plays.
-        var source = chosen ?? ranked.FirstOrDefault();
+        var source = select ?? ranked.FirstOrDefault();
         if (source is null)
         {
             toasts.Show("No versions found for this title yet");
@@ -377,9 +380,9 @@ public sealed partial class PlayController : ObservableObject
 
         // A hand-picked version that is not already the title's pick is saved without being
         // awaited, while playback starts.
-        if (chosen is not null && !chosen.IsPick)
+        if (select is not null && !select.IsPick)
         {
-            RememberPickAsync(target, chosen, onPicked);
+            RememberPickAsync(target, select, onPick);
         }
 
         // The new generation is captured before StartAsync so that its awaits can detect a later
@@ -403,11 +406,11 @@ public sealed partial class PlayController : ObservableObject
     }
 
     /// <summary>Rebuild the ranked sources and start the best one. Autoplay uses this.</summary>
-    public async void PlayBest(PlayTarget target, bool local = true)
+    public async void PlayBest(PlayTarget target, bool directPlay = true)
     {
-        // Local copies win here too; the fallback re-enters with local false so that the same copy
-        // is not tried again.
-        if (local && PlayLocal(target, () => PlayBest(target, local: false)))
+        // Local copies win here too; the fallback re-enters with directPlay false so that the same
+        // copy is not tried again.
+        if (directPlay && PlayLocal(target, () => PlayBest(target, directPlay: false)))
         {
             return;
         }
@@ -535,7 +538,7 @@ public sealed partial class PlayController : ObservableObject
                     Current = Current with
                     {
                         Filename = state.Filename,
-                        Phase = new Phase.Playing(url, Versions.SpecLine(source), source.Id, source.FileIndex),
+                        Phase = new Phase.Playing(url, Versions.SpecLine(source), source.InfoHash ?? "", source.FileIndex),
                     };
                     return;
                 }

@@ -120,22 +120,22 @@ public sealed partial class SourcesLoader(Api.GardanorApi api) : ObservableObjec
         // With no target yet there is nothing to re-source, so this does nothing.
         if (Target is { } target)
         {
-            Load(target, keepList: true);
+            Load(target, force: true);
         }
     }
 
     /// <summary>
     /// Sources <paramref name="next"/> afresh; the current list stays only when
-    /// <paramref name="keepList"/> is set and the target is unchanged.
+    /// <paramref name="force"/> is set and the target is unchanged.
     /// </summary>
-    public async void Load(SourceTarget next, bool keepList = false)
+    public async void Load(SourceTarget next, bool force = false)
     {
         // Bumped before any await, so from here on every callback and result of an older call sees
         // a different number and drops out.
         int mine = ++generation;
-        // Passing keepList for a different title still clears the list, so one title's sources
+        // Passing force for a different title still clears the list, so one title's sources
         // never show under another.
-        if (!keepList || Target != next)
+        if (!force || Target != next)
         {
             List = null;
         }

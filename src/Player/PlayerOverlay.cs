@@ -225,20 +225,20 @@ public sealed class PrepareView : Grid
                     p.Found is { } n ? $"Found {n} versions" : "Looking for versions", null, null));
 
                 // The detail is null until a version is chosen. An instant version reads "Cached"
-                // with the version. Otherwise a progress of 42.7 becomes "42%", and a missing
+                // with the version. Otherwise a progress of 0.427 becomes "42%", and a missing
                 // progress passes null to Format.Dots.
                 var fetch = p.Version is { } v
                     ? (p.Instant
                         ? Format.Dots("Cached", v)
-                        : Format.Dots(p.Progress is { } pct ? $"{(int)pct}%" : null, v))
+                        : Format.Dots(p.Progress is { } pct ? $"{(int)(pct * 100)}%" : null, v))
                     : null;
                 // The title reads "Getting it from …" while still searching or when the version is
                 // cached, and "… is downloading it" otherwise. A bar appears only for a
-                // non-instant download with a known progress: 42.7 is passed as 0.427.
+                // non-instant download with a known progress, passed on as its 0..1 fraction.
                 steps.Children.Add(StepRow(State(PlayController.Step.Fetch, p.Step),
                     p.Instant || p.Step == PlayController.Step.Search
                         ? $"Getting it from {service}" : $"{service} is downloading it",
-                    fetch, p.Instant ? null : p.Progress / 100));
+                    fetch, p.Instant ? null : p.Progress));
                 steps.Children.Add(StepRow(State(PlayController.Step.Start, p.Step),
                     "Starting playback", null, null));
 

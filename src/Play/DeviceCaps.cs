@@ -31,9 +31,9 @@ public static class DeviceCaps {
                         }
                     ++i;
                 }
-        } catch (SharpGen.Runtime.SharpGenException) { }
+        } catch (Exception e) when (e is SharpGen.Runtime.SharpGenException or DllNotFoundException) { }
 
-        // Reached when no output matched or a DXGI call threw.
+        // Reached when no output matched or a DXGI call threw, or there is no DXGI to call.
         return [];
     }
 }

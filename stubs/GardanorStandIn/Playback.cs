@@ -7,7 +7,7 @@
  * answers a Real-Debrid or AllDebrid link with device requests for the client's Relay, two rounds,
  * until every one has an answer; then, like the other services at once, it gives a stream URL
  * under /streams that serves a small generated file with Range support. A version that is not
- * cached is "downloading" first and ready on the second poll. Subtitles work alike: a feed naming
+ * cached is "processing" first and ready on the second poll. Subtitles work alike: a feed naming
  * the subtitle add-on under /addons/subs, and a rank that puts the asked languages and the file's
  * own release first.
  *
@@ -178,7 +178,7 @@ public static class Playback
             {
                 var remoteId = (string)body["remoteId"] ?? $"{service}-{hash[..12]}";
                 var polls = Downloads.AddOrUpdate(remoteId, 0, (_, n) => n + 1);
-                if (polls < 2) return Results.Json(State(service, "downloading", remoteId, polls * 0.5, null, filename, null), Full);
+                if (polls < 2) return Results.Json(State(service, "processing", remoteId, polls * 0.5, null, filename, null), Full);
             }
             var stream = $"{Base(request)}/streams/{hash}/{Uri.EscapeDataString(filename)}";
             return Results.Json(State(service, "ready", $"{service}-{hash[..12]}", 1, stream, filename, null), Full);

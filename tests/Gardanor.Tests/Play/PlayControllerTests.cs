@@ -1,0 +1,113 @@
+// PlayController against the stand-in: a version resolved to its stream with the resume point,
+// the service errors that reopen setup, the next episode after a season's last, saved progress.
+// mpv can't start here, so a session is read as soon as it turns to Playing.
+using Gardanor.Api;
+using Gardanor.Data;
+using Gardanor.Local;
+using Gardanor.Play;
+using Gardanor.Screens;
+
+namespace Gardanor.Tests.Play;
+
+public class PlayControllerTests
+{
+    private static readonly PlayTarget Movie = new(MediaCategory.Movies, 1001, "The Lantern Keeper", ResumeAt: 1234);
+
+    /// <summary>A fresh user with TorBox linked and a source add-on set, and a controller for them.</summary>
+    private static async Task<(PlayController Controller, AccountModel Account, SetupModel Setup)> SignedInAsync()
+    {
+        await TestUser.SignInAsync();
+        var account = new AccountModel(Graph.Api);
+        await account.LinkAsync(DebridService.Torbox, "a-working-key-of-thirty-characters");
+        await account.SetSourceAsync((await Graph.Api.GetRecommendedSource()).Url);
+        var setup = new SetupModel(Graph.Api, account);
+        return (new PlayController(Graph.Api, account, Graph.Toasts, setup, new LocalFiles(Graph.Api, account, Graph.Toasts)), account, setup);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var waited = 0; !done() && waited < 15_000; waited += 50) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task Play_resolves_the_best_version_to_its_stream_and_keeps_the_resume_point()
+    {
+        var (controller, _, _) = await SignedInAsync();
+        var ranked = (await SourceLookup.LoadAsync(Movie.SourceTarget, Graph.Api)).Sources;
+
+        controller.Play(Movie, ranked, directPlay: false);
+
+        await Until(() => controller.Current?.Phase is PlayController.Phase.Playing);
+        var playing = (PlayController.Phase.Playing)controller.Current!.Phase;
+        Assert.StartsWith(StandInServer.Url.ToString(), playing.Url);
+        Assert.Equal(ranked[0].InfoHash, playing.SourceId);
+        Assert.Equal(1234, controller.Current.Target.ResumeAt);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_service_link_that_no_longer_works_sends_the_user_to_setup(bool relink)
+    {
+        var (controller, account, setup) = await SignedInAsync();
+        if (relink)
+        {
+            // TorBox's paid time ran out: the backend asks for the service to be reconnected.
+            var linked = GardanorStandIn.Account.Store[Graph.Auth.UserId].Accounts;
+            linked["torbox"] = linked["torbox"] with { Ends = DateTimeOffset.UtcNow.AddDays(-1) };
+        }
+        else
+        {
+            // Unlinked elsewhere: this device still believes it is linked.
+            await Graph.Api.UnlinkDebridAccount(DebridService.Torbox);
+        }
+        var ranked = (await SourceLookup.LoadAsync(Movie.SourceTarget, Graph.Api)).Sources;
+
+        controller.Play(Movie, ranked, directPlay: false);
+
+        await Until(() => setup.IsOpen);
+        Assert.Null(controller.Current);
+        if (relink)
+        {
+            Assert.Equal(new SetupModel.Step.Reconnect(DebridService.Torbox), setup.Current);
+            Assert.Contains(DebridService.Torbox, account.RelinkNeeded);
+        }
+        else
+        {
+            Assert.IsType<SetupModel.Step.Choose>(setup.Current);
+        }
+    }
+
+    [Fact]
+    public async Task The_next_episode_after_a_season_last_is_the_next_season_first()
+    {
+        var (controller, _, _) = await SignedInAsync();
+        controller.Current = new PlayController.Session(new PlayTarget(MediaCategory.Shows, 2002, "Cold Ledger", 1, 2), DebridService.Torbox,
+            new PlayController.Phase.Preparing(PlayController.Step.Search, null, null, false, null));
+
+        controller.PrepareNext();
+
+        await Until(() => controller.Next is { Ranked.Count: > 0 });
+        Assert.Equal((2, 1), (controller.Next!.Target.Season, controller.Next.Target.Episode));
+    }
+
+    [Fact]
+    public async Task Progress_is_saved_in_whole_seconds()
+    {
+        var (controller, _, _) = await SignedInAsync();
+        controller.Current = new PlayController.Session(Movie, DebridService.Torbox,
+            new PlayController.Phase.Preparing(PlayController.Step.Search, null, null, false, null));
+
+        controller.SaveProgress(125.7, 3600);
+
+        // The save is not awaited by the controller, so the stand-in is asked until it has it.
+        var saved = new List<WatchProgress>();
+        for (var tries = 0; saved.Count == 0 && tries < 100; tries++)
+        {
+            await Task.Delay(50);
+            saved = await Graph.Api.ListProgress(MediaCategory.Movies, 1001);
+        }
+        Assert.Equal(125, Assert.Single(saved).PositionSeconds);
+    }
+}

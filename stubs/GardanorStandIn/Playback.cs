@@ -55,7 +55,7 @@ public static class Playback
     /// </summary>
     public static Func<string, IReadOnlyDictionary<string, bool>> Linked = _ => new Dictionary<string, bool>();
 
-    public static void Map(WebApplication app, RouteGroupBuilder v1)
+    public static void Map(RouteGroupBuilder v1, WebApplication app)
     {
         v1.MapGet("/sources/feeds", (HttpRequest request) =>
         {

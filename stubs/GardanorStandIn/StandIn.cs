@@ -24,7 +24,7 @@ public static class StandIn
                 ? Error(401, "unauthorized", "Sign in again")
                 : await next(context));
         // Each area's route file adds its Map call here.
-        Playback.Map(app, v1);
+        Playback.Map(v1, app);
         return app;
     }
 

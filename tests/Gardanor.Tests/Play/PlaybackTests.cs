@@ -43,7 +43,7 @@ public class PlaybackTests
     {
         await TestUser.SignInAsync();
         await Graph.Api.LinkDebridAccount(new LinkDebridAccountBody { Token = "a-working-key-of-thirty-characters" }, DebridService.Realdebrid);
-        var source = (await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 603), Graph.Api)).Sources.First(s => s.IsInstant);
+        var source = (await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 1001), Graph.Api)).Sources.First(s => s.IsInstant);
         // The services' hosts can't be reached from here: the device's calls end at the stand-in,
         // which refuses to tunnel them, and each is answered with status 0 as the Relay does offline.
         HttpClient.DefaultProxy = new WebProxy(StandInServer.Url) { BypassProxyOnLocal = true };

@@ -179,7 +179,7 @@ public sealed class AddedMatch : StackPanel
                 Format.Dots(Format.Kind(hit.Category), Format.Year(hit.ReleaseDate)),
                 () =>
                 {
-                    if (hit.Category == MediaCategory.Movie) _ = SaveAsync(hit, null);
+                    if (hit.Category == MediaCategory.Movies) _ = SaveAsync(hit, null);
                     else Episode(hit);
                 }));
         }

@@ -26,8 +26,10 @@ public static class AiConsent
         // folder holding unrecognised files.
         if (account.Me == null || account.AiMatching != null || !files.Folders.Any(LocalFiles.HasUnrecognized))
             return null;
-        var no = Ui.Button("No thanks", "TextButton", () => Choose(false));
-        var yes = Ui.Button("Use AI", "PrimaryButton", () => Choose(true));
+        // Declared before either is made: Choose reads both, and each button's handler names it.
+        Button no = null!, yes = null!;
+        no = Ui.Button("No thanks", "TextButton", () => Choose(false));
+        yes = Ui.Button("Use AI", "PrimaryButton", () => Choose(true));
 
         // Both buttons are disabled during the save so a second choice cannot be sent. Only an
         // ApiException re-enables them.

@@ -225,7 +225,7 @@ public static class OtherVideos
     /// <summary>
     /// The text without its combining marks and lowercased, so names compare past accents and case.
     /// </summary>
-    private static string Fold(string text)
+    internal static string Fold(string text)
     {
         // FormD splits an accented letter into its base and a NonSpacingMark, which is then
         // dropped, so "É" folds to "e".

@@ -444,7 +444,7 @@ public static class Local
             if (!magnet.StartsWith("magnet:?", StringComparison.Ordinal) || !hash.Success) return StandIn.Error(400, "bad_request", "That isn't a magnet link");
             var dn = Regex.Match(magnet, "[?&]dn=([^&]*)");
             var name = Text(body, "title") ?? (dn.Success ? Uri.UnescapeDataString(dn.Groups[1].Value.Replace('+', ' ')) : hash.Groups[1].Value[..8]);
-            var stem = System.IO.Path.GetFileNameWithoutExtension(name);
+            var stem = Regex.Replace(name, @"\.(mkv|mp4|m4v|avi|mov|webm)$", "", RegexOptions.IgnoreCase);
             var ai = await AiAllowedAsync(request);
             var item = new Item
             {

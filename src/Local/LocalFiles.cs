@@ -109,9 +109,10 @@ public sealed partial class LocalFiles : ObservableObject
         Matching = "new";
         try
         {
-            var folder = await api.AddLocalFolder(new AddLocalFolderBody { Name = Path.GetFileName(Path.TrimEndingDirectorySeparator(path)), DeviceId = LocalSettings.DeviceId });
+            var files = await Task.Run(() => VideosIn(path));
+            var folder = await api.AddLocalFolder(new AddLocalFolderBody { DeviceId = LocalSettings.DeviceId, Name = Path.GetFileName(Path.TrimEndingDirectorySeparator(path)), Files = files });
             LocalSettings.SetFolderPath(folder.Id, path);
-            Folders = [.. Folders, await ScanAsync(folder)];
+            Folders = [.. Folders, folder];
         }
         catch (Exception failure) when (failure is ApiException or IOException or UnauthorizedAccessException)
         {
@@ -197,10 +198,10 @@ public sealed partial class LocalFiles : ObservableObject
     }
 
     /// <summary>Every video under the folder, by its path from the folder with '/' between names.</summary>
-    private static List<RemoteFile> VideosIn(string root) =>
+    private static List<ScannedFile> VideosIn(string root) =>
         [.. Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
             .Where(file => VideoTypes.Contains(Path.GetExtension(file)))
-            .Select(file => new RemoteFile { Path = Path.GetRelativePath(root, file).Replace(Path.DirectorySeparatorChar, '/'), Size = new FileInfo(file).Length })];
+            .Select(file => new ScannedFile { Path = Path.GetRelativePath(root, file).Replace(Path.DirectorySeparatorChar, '/'), Size = new FileInfo(file).Length })];
 
     /// <summary>Signs in to a drive. An ApiException (a code needed, a wrong code or login) reaches the sheet.</summary>
     public async Task<NasDrive> ConnectDriveAsync(NasBrand brand, string address, string username, string password, string? code)
@@ -383,10 +384,11 @@ public sealed partial class LocalFiles : ObservableObject
         }, found.Item.Id), state => state.DeviceRequests);
 
     /// <summary>A drive file's stream link and the headers the player sends with it.</summary>
-    public async Task<(string Url, IReadOnlyDictionary<string, string>? Headers)> DriveStreamUrlAsync(LocalFile file)
+    public async Task<(string Url, IReadOnlyDictionary<string, string>? Headers)> DriveStreamUrlAsync(CollectionFile file)
     {
+        // The link carries what the drive needs, so no headers go with it.
         var stream = await api.StreamLocalFile(file.Id);
-        return (stream.Url, stream.Headers);
+        return (stream.Url, null);
     }
 
     // ========== Look-ups ==========

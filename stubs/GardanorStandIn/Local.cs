@@ -47,6 +47,8 @@ public static class Local
     {
         public string Id { get; set; }
         public string Name { get; set; }
+        /// <summary>A drive folder's path on the drive; a computer folder's name, all the backend is told of it.</summary>
+        public string Path { get; set; }
         public string DeviceId { get; set; }
         public NasPlace Nas { get; set; }
         public List<File> Files { get; set; } = [];
@@ -230,6 +232,11 @@ public static class Local
     static string StreamUrl(HttpRequest request, string path) =>
         $"{request.Scheme}://{request.Host}/local-streams/{path}";
 
+    /// <summary>The files a client found in a folder on its disk.</summary>
+    static List<(string Path, long Size)> Found(JsonObject body) =>
+        (body["files"] as JsonArray ?? []).OfType<JsonObject>()
+            .Select(f => (Path: Text(f, "path"), Size: f["size"]?.GetValue<long>() ?? 0)).Where(f => f.Path != null).ToList();
+
     static string Text(JsonObject body, string key) => body[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
     /// <summary>The streams handed out, served to anyone holding the link (a player sends no token).</summary>
@@ -256,7 +263,8 @@ public static class Local
         {
             var body = await StandIn.BodyAsync(request);
             if (Text(body, "name") is not { Length: > 0 } name) return StandIn.Error(400, "bad_request", "A folder needs a name");
-            var folder = new Folder { Id = NewId(), Name = name, DeviceId = Text(body, "deviceId") };
+            var folder = new Folder { Id = NewId(), Name = name, Path = name, DeviceId = Text(body, "deviceId") };
+            folder.Files = Scan(Found(body), [], await AiAllowedAsync(request));
             var state = Users.For(StandIn.UserOf(request));
             lock (state.Gate) state.Folders.Add(folder);
             return Reply(folder, 201);
@@ -269,9 +277,7 @@ public static class Local
         });
         v1.MapPut("/local-folders/{id}/files", async (HttpRequest request, string id) =>
         {
-            var body = await StandIn.BodyAsync(request);
-            var found = (body["files"] as JsonArray ?? []).OfType<JsonObject>()
-                .Select(f => (Path: Text(f, "path"), Size: f["size"]?.GetValue<long>() ?? 0)).Where(f => f.Path != null).ToList();
+            var found = Found(await StandIn.BodyAsync(request));
             var ai = await AiAllowedAsync(request);
             var state = Users.For(StandIn.UserOf(request));
             lock (state.Gate)
@@ -301,7 +307,7 @@ public static class Local
                 var folder = state.Folders.FirstOrDefault(f => f.Files.Any(x => x.Id == id));
                 if (folder?.Nas == null) return StandIn.Error(404, "not_found", "No such file on a drive");
                 var file = folder.Files.First(x => x.Id == id);
-                return Reply(new { url = StreamUrl(request, $"drive/{id}/{Uri.EscapeDataString(file.Path.Split('/')[^1])}"), headers = new Dictionary<string, string>() });
+                return Reply(new { url = StreamUrl(request, $"drive/{id}/{Uri.EscapeDataString(file.Path.Split('/')[^1])}") });
             }
         });
 
@@ -390,7 +396,7 @@ public static class Local
                 if (string.IsNullOrEmpty(path)) return StandIn.Error(400, "bad_request", "Pick a folder inside the drive");
                 // A folder made in the picker is made on the drive now.
                 AddDir(drive, path);
-                var folder = new Folder { Id = NewId(), Name = path.Split('/')[^1], Nas = new(id, path) };
+                var folder = new Folder { Id = NewId(), Name = path.Split('/')[^1], Path = path, Nas = new(id, path) };
                 folder.Files = Scan(FilesUnder(drive, path), [], ai);
                 state.Folders.Add(folder);
                 return Reply(folder, 201);

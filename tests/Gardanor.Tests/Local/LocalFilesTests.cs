@@ -140,12 +140,12 @@ public class LocalFilesTests
     {
         static LocalMatch Match(MediaCategory category, int id, string title, int? season = null, int? episode = null) =>
             new() { Category = category, TmdbId = id, Season = season, Episode = episode, Title = title, PosterUrl = "", By = LocalMatchBy.Name };
-        static LocalFile File(string path, LocalMatch? match) => new() { Id = path, Path = path, Size = 1, Match = match };
+        static CollectionFile File(string path, LocalMatch? match) => new() { Id = path, FileId = 0, Path = path, Size = 1, Match = match! };
         var show = Match(MediaCategory.Shows, 1, "Show", 1, 1);
         LocalFolder[] folders =
         [
-            new() { Id = "a", Name = "A", Files = [File("Show/e1.mkv", show), File("Show/e1.proper.mkv", show), File("Film.mkv", Match(MediaCategory.Movies, 2, "Film")), File("x.mkv", null)] },
-            new() { Id = "b", Name = "B", Files = [File("Show/e2.mkv", Match(MediaCategory.Shows, 1, "Show", 1, 2)), File("y.mkv", null)] },
+            new() { Id = "a", Name = "A", Path = "A", Files = [File("Show/e1.mkv", show), File("Show/e1.proper.mkv", show), File("Film.mkv", Match(MediaCategory.Movies, 2, "Film")), File("x.mkv", null)] },
+            new() { Id = "b", Name = "B", Path = "B", Files = [File("Show/e2.mkv", Match(MediaCategory.Shows, 1, "Show", 1, 2)), File("y.mkv", null)] },
         ];
 
         var (titles, unrecognized) = LocalFiles.Summarize(folders[0].Files!.Select(f => (f.Path, (LocalMatch?)f.Match)));

@@ -29,6 +29,7 @@ public static class StandIn
         Library.Map(v1);
         Catalog.Map(v1);
         Playback.Map(v1, app);
+        Local.Map(v1); Local.Map(app);
         return app;
     }
 

@@ -422,7 +422,9 @@ namespace Gardanor.Downloads
                 while (true)
                 {
                     // Set on every pass, which also clears a "Waiting for network" message once a
-                    // new attempt starts.
+                    // new attempt starts. A pause or delete while the link was resolved has already
+                    // set the state, so the run stops here instead of marking it Downloading.
+                    cancel.ThrowIfCancellationRequested();
                     Set(id, DownloadItem.States.Downloading);
                     try
                     {
@@ -686,8 +688,12 @@ namespace Gardanor.Downloads
         private static extern uint SetThreadExecutionState(uint flags);
 
         /// <summary>
-        /// Turned on when a transfer starts and off when Pump finds nothing queued.
+        /// Turned on when a transfer starts and off when Pump finds nothing queued. kernel32 is
+        /// only there on Windows; elsewhere (the tests) the queue runs without it.
         /// </summary>
-        private static void KeepAwake(bool on) => SetThreadExecutionState(on ? 0x80000000 | 0x00000001u : 0x80000000); // continuous, plus system required while on
+        private static void KeepAwake(bool on)
+        {
+            if (OperatingSystem.IsWindows()) SetThreadExecutionState(on ? 0x80000000 | 0x00000001u : 0x80000000); // continuous, plus system required while on
+        }
     }
 }

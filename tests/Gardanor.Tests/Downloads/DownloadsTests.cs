@@ -1,0 +1,153 @@
+// Downloads to this computer and saves to a drive, through Downloads and DownloadChoice as the title
+// page drives them, against the stand-in and a temporary download folder: a film that completes and
+// one resumed from its partial file, a season's aired episodes, a pause kept across a restart with
+// the index read back for offline use, a drive save through folder_needed, positions synced in order.
+using System.Reflection;
+using Gardanor.Api;
+using Gardanor.Data;
+using Gardanor.Downloads;
+using Gardanor.Play;
+using Store = Gardanor.Downloads.Downloads;
+
+namespace Gardanor.Tests.Downloads;
+
+public class DownloadsTests
+{
+    /// <summary>A fresh user signed in as the window does it, with TorBox linked and a source add-on,
+    /// downloading into a temporary folder.</summary>
+    static async Task<Graph.User> SignedInAsync()
+    {
+        await TestUser.SignInAsync();
+        LocalSettings.DownloadFolder = Directory.CreateTempSubdirectory("gardanor-downloads-").FullName;
+        var user = Graph.SignedIn = new Graph.User();
+        await user.Account.LinkAsync(DebridService.Torbox, "a-working-key-of-thirty-characters");
+        await user.Account.SetSourceAsync((await Graph.Api.GetRecommendedSource()).Url);
+        await user.Files.RefreshAsync();
+        return user;
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var waited = 0; !done() && waited < 30_000; waited += 50) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    static async Task<(PlayTarget Target, MediaDetail Detail)> FilmAsync(int tmdbId)
+    {
+        var detail = await Graph.Api.GetTitle(MediaCategory.Movies, tmdbId);
+        return (new PlayTarget(MediaCategory.Movies, tmdbId, detail.Title), detail);
+    }
+
+    [Fact]
+    public async Task AFilmDownloadsIntoItsLibraryFolderAndAPartialFileIsResumedFromItsLength()
+    {
+        var downloads = (await SignedInAsync()).Downloads;
+        var (film, detail) = await FilmAsync(1001);
+
+        // The title page's Download button: no version chosen, so the best one is looked up.
+        downloads.Download(film, null, detail);
+
+        await Until(() => downloads.Item(film)?.State == DownloadItem.States.Done);
+        var done = downloads.Playable(film)!;
+        Assert.StartsWith(Path.Combine(Store.Folder, "Movies", detail.Title + " ("), done.Path);
+        var whole = await File.ReadAllBytesAsync(done.Path!);
+        Assert.Equal(whole.Length, done.TotalBytes);
+
+        downloads.Delete(done.Id);
+        Assert.Null(downloads.Item(film));
+        Assert.False(File.Exists(done.Path));
+
+        // Half of the file already on disk, as zeros: only the rest is asked for and appended.
+        Directory.CreateDirectory(Path.GetDirectoryName(done.Path)!);
+        var half = new byte[whole.Length / 2];
+        await File.WriteAllBytesAsync(done.Path + ".part", half);
+        downloads.Download(film, null, detail);
+
+        await Until(() => downloads.Item(film)?.State == DownloadItem.States.Done);
+        Assert.Equal(half.Concat(whole[half.Length..]).ToArray(), await File.ReadAllBytesAsync(done.Path!));
+        Assert.False(File.Exists(done.Path + ".part"));
+    }
+
+    [Fact]
+    public async Task ASeasonQueuesOnlyItsAiredEpisodesAndEachOnce()
+    {
+        var downloads = (await SignedInAsync()).Downloads;
+        var detail = await Graph.Api.GetTitle(MediaCategory.Shows, 2001);
+        // Season 2's fourth episode airs next week.
+        var season = await Graph.Api.GetSeason(MediaCategory.Shows, 2001, 2);
+
+        downloads.DownloadSeason(season, detail);
+        downloads.DownloadSeason(season, detail);
+
+        var queued = downloads.OfTitle(MediaCategory.Shows, 2001);
+        Assert.Equal([1, 2, 3], queued.Select(i => i.Episode));
+        Assert.Same(season, downloads.Snapshot(MediaCategory.Shows, 2001)!.Seasons["2"]);
+        await Until(() => downloads.OfTitle(MediaCategory.Shows, 2001).All(i => i.State == DownloadItem.States.Done));
+        Assert.All(downloads.Items, i => Assert.Contains(Path.Combine("Shows", "Harbor Street (2021)", "Season 02", "Harbor Street - S02E0"), i.Path));
+    }
+
+    [Fact]
+    public async Task AfterARestartTheIndexIsReadBackAPauseIsKeptAndAFinishedFilmPlaysOffline()
+    {
+        var user = await SignedInAsync();
+        var (finished, detail) = await FilmAsync(1002);
+        var (paused, pausedDetail) = await FilmAsync(1003);
+        user.Downloads.Download(finished, null, detail);
+        await Until(() => user.Downloads.Item(finished)?.State == DownloadItem.States.Done);
+        // Paused while its link is still being resolved.
+        user.Downloads.Download(paused, null, pausedDetail);
+        user.Downloads.Pause(user.Downloads.Item(paused)!.Id);
+        await Task.Delay(1000);
+        Assert.Equal(DownloadItem.States.Paused, user.Downloads.Item(paused)!.State);
+
+        var restarted = new Store(Graph.Auth.UserId, user.Player, Graph.Toasts);
+
+        Assert.Equal(user.Downloads.Playable(finished)!.Path, restarted.Playable(finished)?.Path);
+        Assert.Equal(detail.Title, restarted.Snapshot(MediaCategory.Movies, 1002)?.Detail.Title);
+        Assert.Equal(DownloadItem.States.Paused, restarted.Item(paused)!.State);
+        restarted.Resume(restarted.Item(paused)!.Id);
+        await Until(() => restarted.Playable(paused) is not null);
+    }
+
+    [Fact]
+    public async Task SavingToADriveWithNoFolderAsksForOneAndSendsEachEpisodeOnce()
+    {
+        var user = await SignedInAsync();
+        var drive = await user.Files.ConnectDriveAsync(NasBrand.Synology, "shelf.local", "ana", "a-password",
+            GardanorStandIn.Local.CodeFor("shelf.local", "ana"));
+        var picks = 0;
+        Graph.PickDriveFolder = (_, _, picked) => { picks++; picked("/Shows"); };
+        var season = await Graph.Api.GetSeason(MediaCategory.Shows, 2002, 1);
+        IReadOnlyList<(PlayTarget, StreamSource)> episodes = [.. season.Episodes.Select(e =>
+            (new PlayTarget(MediaCategory.Shows, 2002, "Cold Ledger", 1, e.EpisodeNumber, e.Name), (StreamSource)null!))];
+
+        // The menu's "Save to shelf" needs WinUI; this is what it runs. The backend answers
+        // folder_needed, a folder is picked, and the episodes not yet saved are sent there.
+        await (Task)typeof(DownloadChoice).GetMethod("SaveAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [drive, null, MediaCategory.Shows, episodes])!;
+
+        await Until(() => user.Files.NasDownloads.Count == 2 && picks > 0);
+        await Task.Delay(1000);
+        var saved = await Graph.Api.ListNasDownloads();
+        Assert.Equal(season.Episodes.Count, saved.Count);
+        Assert.All(saved, d => Assert.StartsWith("/Shows/", d.Destination));
+        // The downloads panel shows them as the drive's rows.
+        Assert.Equal([drive.Name, drive.Name], user.DownloadsList.Rows.Select(r => r.Place));
+    }
+
+    [Fact]
+    public async Task PositionsKeptWithoutAConnectionAreSyncedOldestFirst()
+    {
+        var downloads = (await SignedInAsync()).Downloads;
+        downloads.DownloadSeason(await Graph.Api.GetSeason(MediaCategory.Shows, 2002, 1), await Graph.Api.GetTitle(MediaCategory.Shows, 2002));
+        await Until(() => downloads.Items.All(i => i.State == DownloadItem.States.Done));
+        var (first, second) = (downloads.Items[0].Target, downloads.Items[1].Target);
+
+        downloads.RecordPosition(second, 300.6, 2400, synced: false);
+        downloads.RecordPosition(first, 1200.2, null, synced: false);
+        await downloads.SyncPositionsAsync(Graph.Api);
+
+        Assert.Equal([(1, 1200), (2, 300)], GardanorStandIn.Library.Store[Graph.Auth.UserId].Progress.Select(p => (p.Episode, p.PositionSeconds)));
+        Assert.DoesNotContain(downloads.Items, i => i.PositionUnsynced);
+    }
+}

@@ -2,6 +2,7 @@
 // page drives them, against the stand-in and a temporary download folder: a film that completes and
 // one resumed from its partial file, a season's aired episodes, a pause kept across a restart with
 // the index read back for offline use, a drive save through folder_needed, positions synced in order.
+using System.Collections.Concurrent;
 using System.Reflection;
 using Gardanor.Api;
 using Gardanor.Data;
@@ -13,6 +14,37 @@ namespace Gardanor.Tests.Downloads;
 
 public class DownloadsTests
 {
+    /// <summary>
+    /// Runs a test's body the way the app runs Downloads: on one thread whose SynchronizationContext
+    /// every await and the queue's continuation come back to, as on the UI thread. Work posted after
+    /// the body has finished (the user's leftover transfers, toast timers) is dropped.
+    /// </summary>
+    static Task OnUiThread(Func<Task> body)
+    {
+        var finished = new TaskCompletionSource();
+        new Thread(() =>
+        {
+            var ui = new UiContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
+            var test = body();
+            test.ContinueWith(_ => ui.Queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (work, state) in ui.Queue.GetConsumingEnumerable()) work(state);
+            if (test.Exception is { } failure) finished.SetException(failure.InnerExceptions);
+            else finished.SetResult();
+        }) { IsBackground = true }.Start();
+        return finished.Task;
+    }
+
+    sealed class UiContext : SynchronizationContext
+    {
+        public readonly BlockingCollection<(SendOrPostCallback, object?)> Queue = [];
+
+        public override void Post(SendOrPostCallback work, object? state)
+        {
+            try { Queue.Add((work, state)); }
+            catch (InvalidOperationException) { }
+        }
+    }
     /// <summary>A fresh user signed in as the window does it, with TorBox linked and a source add-on,
     /// downloading into a temporary folder.</summary>
     static async Task<Graph.User> SignedInAsync()
@@ -39,7 +71,7 @@ public class DownloadsTests
     }
 
     [Fact]
-    public async Task AFilmDownloadsIntoItsLibraryFolderAndAPartialFileIsResumedFromItsLength()
+    public Task AFilmDownloadsIntoItsLibraryFolderAndAPartialFileIsResumedFromItsLength() => OnUiThread(async () =>
     {
         var downloads = (await SignedInAsync()).Downloads;
         var (film, detail) = await FilmAsync(1001);
@@ -66,10 +98,10 @@ public class DownloadsTests
         await Until(() => downloads.Item(film)?.State == DownloadItem.States.Done);
         Assert.Equal(half.Concat(whole[half.Length..]).ToArray(), await File.ReadAllBytesAsync(done.Path!));
         Assert.False(File.Exists(done.Path + ".part"));
-    }
+    });
 
     [Fact]
-    public async Task ASeasonQueuesOnlyItsAiredEpisodesAndEachOnce()
+    public Task ASeasonQueuesOnlyItsAiredEpisodesAndEachOnce() => OnUiThread(async () =>
     {
         var downloads = (await SignedInAsync()).Downloads;
         var detail = await Graph.Api.GetTitle(MediaCategory.Shows, 2001);
@@ -84,20 +116,21 @@ public class DownloadsTests
         Assert.Same(season, downloads.Snapshot(MediaCategory.Shows, 2001)!.Seasons["2"]);
         await Until(() => downloads.OfTitle(MediaCategory.Shows, 2001).All(i => i.State == DownloadItem.States.Done));
         Assert.All(downloads.Items, i => Assert.Contains(Path.Combine("Shows", "Harbor Street (2021)", "Season 02", "Harbor Street - S02E0"), i.Path));
-    }
+    });
 
     [Fact]
-    public async Task AfterARestartTheIndexIsReadBackAPauseIsKeptAndAFinishedFilmPlaysOffline()
+    public Task AfterARestartTheIndexIsReadBackAPauseIsKeptAndAFinishedFilmPlaysOffline() => OnUiThread(async () =>
     {
         var user = await SignedInAsync();
         var (finished, detail) = await FilmAsync(1002);
-        var (paused, pausedDetail) = await FilmAsync(1003);
-        user.Downloads.Download(finished, null, detail);
-        await Until(() => user.Downloads.Item(finished)?.State == DownloadItem.States.Done);
-        // Paused while its link is still being resolved.
+        var (paused, pausedDetail) = await FilmAsync(1004);
+        // Paused while its version is looked up, before the link (ready at once) is resolved; the
+        // run carries on until it has named the file, then stops.
         user.Downloads.Download(paused, null, pausedDetail);
         user.Downloads.Pause(user.Downloads.Item(paused)!.Id);
-        await Task.Delay(1000);
+        await Until(() => user.Downloads.Item(paused)!.Path is not null);
+        user.Downloads.Download(finished, null, detail);
+        await Until(() => user.Downloads.Item(finished)?.State == DownloadItem.States.Done);
         Assert.Equal(DownloadItem.States.Paused, user.Downloads.Item(paused)!.State);
 
         var restarted = new Store(Graph.Auth.UserId, user.Player, Graph.Toasts);
@@ -107,10 +140,10 @@ public class DownloadsTests
         Assert.Equal(DownloadItem.States.Paused, restarted.Item(paused)!.State);
         restarted.Resume(restarted.Item(paused)!.Id);
         await Until(() => restarted.Playable(paused) is not null);
-    }
+    });
 
     [Fact]
-    public async Task SavingToADriveWithNoFolderAsksForOneAndSendsEachEpisodeOnce()
+    public Task SavingToADriveWithNoFolderAsksForOneAndSendsEachEpisodeOnce() => OnUiThread(async () =>
     {
         var user = await SignedInAsync();
         var drive = await user.Files.ConnectDriveAsync(NasBrand.Synology, "shelf.local", "ana", "a-password",
@@ -133,10 +166,10 @@ public class DownloadsTests
         Assert.All(saved, d => Assert.StartsWith("/Shows/", d.Destination));
         // The downloads panel shows them as the drive's rows.
         Assert.Equal([drive.Name, drive.Name], user.DownloadsList.Rows.Select(r => r.Place));
-    }
+    });
 
     [Fact]
-    public async Task PositionsKeptWithoutAConnectionAreSyncedOldestFirst()
+    public Task PositionsKeptWithoutAConnectionAreSyncedOldestFirst() => OnUiThread(async () =>
     {
         var downloads = (await SignedInAsync()).Downloads;
         downloads.DownloadSeason(await Graph.Api.GetSeason(MediaCategory.Shows, 2002, 1), await Graph.Api.GetTitle(MediaCategory.Shows, 2002));
@@ -149,5 +182,5 @@ public class DownloadsTests
 
         Assert.Equal([(1, 1200), (2, 300)], GardanorStandIn.Library.Store[Graph.Auth.UserId].Progress.Select(p => (p.Episode, p.PositionSeconds)));
         Assert.DoesNotContain(downloads.Items, i => i.PositionUnsynced);
-    }
+    });
 }

@@ -31,6 +31,12 @@ public sealed class AdultSheet : Sheet
 
     private string? recommended;
     private bool busy;
+    /// <summary>
+    /// The box's handlers are attached once, because Render runs many times and would otherwise
+    /// stack them; they reach the current Show button through this field.
+    /// </summary>
+    private bool wired;
+    private Button? show;
 
     public AdultSheet(AdultModel model, System.Action opened, System.Action turnedOff) : base(480, 680)
     {
@@ -90,6 +96,14 @@ public sealed class AdultSheet : Sheet
 
     protected override void Render()
     {
+        if (!wired)
+        {
+            wired = true;
+            // These handlers switch the button as the box is ticked or cleared, without a full
+            // redraw.
+            confirm.Checked += (_, _) => { if (show is not null) show.IsEnabled = !busy; };
+            confirm.Unchecked += (_, _) => { if (show is not null) show.IsEnabled = false; };
+        }
         (confirm.Parent as Panel)?.Children.Remove(confirm);
         (source.Parent as Panel)?.Children.Remove(source);
         Body.Children.Clear();
@@ -101,12 +115,8 @@ public sealed class AdultSheet : Sheet
             Body.Children.Add(Wrapped("Adds an 18+ tab with adult films. What you save and watch there is kept on your account, apart from everything else, until you turn it off."));
             Body.Children.Add(confirm);
             // On success the sheet closes before the opened callback runs.
-            var show = Ui.Button("Show 18+", "PrimaryButton", () => Run(() => model.UpdateAsync(true, null, false), () => { Close(); opened(); }));
+            show = Ui.Button("Show 18+", "PrimaryButton", () => Run(() => model.UpdateAsync(true, null, false), () => { Close(); opened(); }));
             show.IsEnabled = !busy && confirm.IsChecked == true;
-            // These handlers switch the button as the box is ticked or cleared, without a full
-            // redraw.
-            confirm.Checked += (_, _) => show.IsEnabled = !busy;
-            confirm.Unchecked += (_, _) => show.IsEnabled = false;
             var buttons = Ui.Row(8, Ui.Button("Not now", "SecondaryButton", Close), show);
             buttons.HorizontalAlignment = HorizontalAlignment.Right;
             Body.Children.Add(buttons);

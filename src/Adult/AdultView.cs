@@ -216,7 +216,7 @@ public sealed class AdultView : Grid, IScrollReporter
             ImageUrl = detail.ImageUrl ?? "",
         };
         ShowActions();
-        var page = Ui.Column(16, Back(),
+        var column = Ui.Column(16, Back(),
             new RemoteImage(detail.ImageUrl, 12) { Height = 360, MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left },
             Ui.Text(detail.Title, "Heading"),
             Ui.Text(Meta(shown), "Meta"),
@@ -227,20 +227,20 @@ public sealed class AdultView : Grid, IScrollReporter
             text.TextWrapping = TextWrapping.Wrap;
             text.MaxWidth = 640;
             text.HorizontalAlignment = HorizontalAlignment.Left;
-            page.Children.Add(text);
+            column.Children.Add(text);
         }
         var studio = Sheet.Link(detail.Studio.Name, () => Show("studio/" + detail.Studio.Id));
         studio.HorizontalAlignment = HorizontalAlignment.Left;
-        page.Children.Add(Ui.Column(4, Ui.Text("Studio", "SectionTitle"), studio));
+        column.Children.Add(Ui.Column(4, Ui.Text("Studio", "SectionTitle"), studio));
         if (detail.Cast.Count > 0)
         {
-            page.Children.Add(Ui.Column(12, Ui.Text("Cast", "SectionTitle"), Wrap(detail.Cast.Select(PerformerCard))));
+            column.Children.Add(Ui.Column(12, Ui.Text("Cast", "SectionTitle"), Wrap(detail.Cast.Select(PerformerCard))));
         }
         if (detail.Tags.Count > 0)
         {
-            page.Children.Add(Ui.Text(string.Join(" · ", detail.Tags), "Caption"));
+            column.Children.Add(Ui.Text(string.Join(" · ", detail.Tags), "Caption"));
         }
-        body.Children.Add(Padded(page));
+        body.Children.Add(Padded(column));
     }
 
     private async Task PerformerAsync(string id, int mine)

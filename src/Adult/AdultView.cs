@@ -161,7 +161,7 @@ public sealed class AdultView : Grid, IScrollReporter
         body.Children.Add(later);
         var home = await Graph.Api.GetAdultHome();
         if (mine != generation) return;
-        body.Children.Add(Padded(Ui.Column(12, Ui.Text("Latest scenes", "SectionTitle"), Wrap(home.Latest.Select(s => SceneCard(s))))));
+        body.Children.Add(Padded(Ui.Column(12, Ui.Text("Latest scenes", "SectionTitle"), Wrap(home.Scenes.Select(s => SceneCard(s))))));
         var performers = new Shelf("Performers");
         performers.SetItems(home.Performers.Select(PerformerCard));
         body.Children.Add(performers);

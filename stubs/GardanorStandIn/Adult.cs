@@ -156,7 +156,7 @@ public static class Adult
 
         v1.MapGet("/adult/home", (HttpRequest request) => StandIn.Reply(new
         {
-            latest = Scenes.OrderByDescending(s => s.Date, StringComparer.Ordinal).Select(s => Summary(s)).ToList(),
+            scenes = Scenes.OrderByDescending(s => s.Date, StringComparer.Ordinal).Select(s => Summary(s)).ToList(),
             performers = Performers.Select(p => PerformerJson(p)).ToList(),
             studios = Studios.Select(s => StudioJson(s)).ToList(),
         }));

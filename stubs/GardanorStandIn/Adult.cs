@@ -68,7 +68,7 @@ public static class Adult
 
     private static readonly ConcurrentDictionary<string, AdultState> States = new();
 
-    public static void Map(WebApplication app, RouteGroupBuilder v1)
+    public static void Map(RouteGroupBuilder v1, WebApplication app)
     {
         v1.MapGet("/adult/settings", (HttpRequest request) => Settings(States.For(StandIn.UserOf(request))));
         v1.MapPatch("/adult/settings", async (HttpRequest request) =>

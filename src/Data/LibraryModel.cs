@@ -134,7 +134,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
             () => adding ? api.AddFavorite(new AddFavoriteBody { Category = category, TmdbId = tmdbId })
                          : api.RemoveFavorite(category, tmdbId));
         toasts.Show(adding ? "Added to Favorites" : "Removed from Favorites", "Undo",
-            () => ToggleFavorite(category, tmdbId), autoHideSeconds: 6);
+            () => ToggleFavorite(category, tmdbId), duration: 6);
     }
 
     public void ToggleWatchLater(LaterTarget target, string? name = null)
@@ -157,7 +157,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
                 Episode = target.Episode,
             }));
             toasts.Show(name is null ? $"Saved to Watch later · {Ordinal(place)} in line" : $"{name} saved to Watch later",
-                "Undo", () => ToggleWatchLater(target), autoHideSeconds: 6);
+                "Undo", () => ToggleWatchLater(target), duration: 6);
             return;
         }
 

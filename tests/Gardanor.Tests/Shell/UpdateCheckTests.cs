@@ -8,7 +8,7 @@ public class UpdateCheckTests
 {
     /// <summary>The release the stand-in's GET /v1/clients/windows answers from now on.</summary>
     static void Offer(string latest, string min) =>
-        GardanorStandIn.Account.Releases["windows"] = new(latest, min);
+        (GardanorStandIn.Account.LatestVersion, GardanorStandIn.Account.MinVersion) = (latest, min);
 
     [Theory]
     [InlineData("1.0.0", "0.9.0", null, false)]

@@ -1,8 +1,8 @@
 /*
  * Stands in for the backend's Your files routes: folders on a computer (/v1/local-folders,
  * /v1/local-files), network drives (/v1/nas, /v1/nas-downloads) and links added to a streaming
- * service (/v1/collection). File names are matched against a few known titles, by name, or also by
- * "AI" when the user's preferences allow it. A drive signs in with an authenticator code, has
+ * service (/v1/collection). File names are matched against the catalogue's titles, by name, or also
+ * by "AI" when the user's preferences allow it. A drive signs in with an authenticator code, has
  * folders to browse and saves downloads that progress with time; a magnet becomes an item whose
  * files can be matched, played and removed. Stream links point at this stand-in's own host, which
  * serves them under /local-streams.
@@ -19,17 +19,6 @@ namespace GardanorStandIn;
 
 public static class Local
 {
-    /// <summary>A title file names can be matched to.</summary>
-    sealed record Title(string Category, int TmdbId, string Name, int Year);
-
-    static readonly Title[] Known =
-    [
-        new("movies", 27205, "Inception", 2010),
-        new("movies", 603, "The Matrix", 1999),
-        new("shows", 1396, "Breaking Bad", 2008),
-        new("animes", 1429, "Attack on Titan", 2013),
-    ];
-
     public sealed record Match(string Category, int TmdbId, int? Season, int? Episode, string Title, string PosterUrl, string By);
 
     public sealed class File
@@ -142,9 +131,9 @@ public static class Local
         var name = Words(System.IO.Path.GetFileNameWithoutExtension(leaf));
         var whole = " " + Words(path) + " ";
         var mark = EpisodeMark.Match(leaf);
-        foreach (var title in Known)
+        foreach (var title in Catalog.Titles)
         {
-            var words = Words(title.Name);
+            var words = Words(title.Title);
             var show = title.Category != "movies";
             var rest = name.StartsWith(words + " ", StringComparison.Ordinal) ? name[words.Length..] : null;
             var byName = rest != null && (show ? mark.Success : Regex.IsMatch(rest, @"^ (19|20)\d\d\b"));
@@ -155,7 +144,7 @@ public static class Local
                 season = int.Parse(mark.Groups[1].Success ? mark.Groups[1].Value : mark.Groups[3].Value);
                 episode = int.Parse(mark.Groups[2].Success ? mark.Groups[2].Value : mark.Groups[4].Value);
             }
-            return new(title.Category, title.TmdbId, season, episode, title.Name, "", byName ? "name" : "ai");
+            return new(title.Category, title.Id, season, episode, title.Title, "", byName ? "name" : "ai");
         }
         return null;
     }
@@ -192,12 +181,12 @@ public static class Local
     {
         (string, long)[] videos =
         [
-            ("/Media/Movies/Inception (2010)/Inception (2010) 1080p.mkv", 2_400_000_000),
-            ("/Media/Movies/Inception (2010)/Extras/Behind the Scenes.mkv", 180_000_000),
-            ("/Media/Movies/The.Matrix.1999.720p.mkv", 1_100_000_000),
+            ("/Media/Movies/The Lantern Keeper (2024)/The Lantern Keeper (2024) 1080p.mkv", 2_400_000_000),
+            ("/Media/Movies/The Lantern Keeper (2024)/Extras/Behind the Scenes.mkv", 180_000_000),
+            ("/Media/Movies/Iron.Orchard.2019.720p.mkv", 1_100_000_000),
             ("/Media/Movies/holiday clip.mp4", 40_000_000),
-            ("/Media/Shows/Breaking Bad/Season 1/Breaking.Bad.S01E01.mkv", 700_000_000),
-            ("/Media/Shows/Breaking Bad/Season 1/Breaking.Bad.S01E02.mkv", 700_000_000),
+            ("/Media/Shows/Harbor Street/Season 1/Harbor.Street.S01E01.mkv", 700_000_000),
+            ("/Media/Shows/Harbor Street/Season 1/Harbor.Street.S01E02.mkv", 700_000_000),
         ];
         foreach (var (path, size) in videos) Store(drive, path, size);
         AddDir(drive, "/Downloads");
@@ -239,9 +228,9 @@ public static class Local
 
     static string Text(JsonObject body, string key) => body[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
-    /// <summary>The streams handed out, served to anyone holding the link (a player sends no token).</summary>
-    public static void Map(WebApplication app)
+    public static void Map(RouteGroupBuilder v1, WebApplication app)
     {
+        // The streams handed out, served to anyone holding the link (a player sends no token).
         app.MapGet("/local-streams/{**rest}", (string rest) =>
         {
             // The same bytes for the same link, enough for a player to open and seek in.
@@ -249,10 +238,7 @@ public static class Local
             new Random(rest.GetHashCode(StringComparison.Ordinal)).NextBytes(bytes);
             return Results.File(bytes, "video/x-matroska", enableRangeProcessing: true);
         });
-    }
 
-    public static void Map(RouteGroupBuilder v1)
-    {
         // ---- Folders on a computer ----
         v1.MapGet("/local-folders", (HttpRequest request, string deviceId) =>
         {
@@ -514,9 +500,8 @@ public static class Local
                 if (state.Items.FirstOrDefault(i => i.Id == id) is not { } item
                     || item.Files.FirstOrDefault(f => f.FileId.ToString(CultureInfo.InvariantCulture) == fileId || f.Id == fileId) is not { } file)
                     return StandIn.Error(404, "not_found", "No such file");
-                if (Known.FirstOrDefault(t => t.Category == category && t.TmdbId == tmdbId) is not { } title)
-                    return StandIn.Error(400, "bad_request", "No such title");
-                file.Match = new(category, tmdbId, body["season"]?.GetValue<int?>(), body["episode"]?.GetValue<int?>(), title.Name, "", "user");
+                if (Catalog.Find(category, tmdbId) is not { } title) return StandIn.Error(400, "bad_request", "No such title");
+                file.Match = new(category, tmdbId, body["season"]?.GetValue<int?>(), body["episode"]?.GetValue<int?>(), title.Title, "", "user");
                 item.UpdatedAt = Now;
                 return Reply(item);
             }

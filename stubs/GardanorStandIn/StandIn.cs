@@ -28,6 +28,7 @@ public static class StandIn
         Account.Map(v1, app);
         Library.Map(v1);
         Catalog.Map(v1);
+        Local.Map(v1, app);
         return app;
     }
 

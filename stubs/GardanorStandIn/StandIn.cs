@@ -29,6 +29,7 @@ public static class StandIn
         Library.Map(v1);
         Catalog.Map(v1);
         Local.Map(v1, app);
+        Playback.Map(v1, app);
         return app;
     }
 

@@ -246,6 +246,55 @@ public sealed partial class SearchFilterRow : Grid
     }
 
     /// <summary>
+    /// Rebuilds the open flyout's content for openKey: the picker under a small heading, then the
+    /// done button, always the panel's last child, whose text the Browsed handler rewrites.
+    /// </summary>
+    private void RefreshFlyout()
+    {
+        if (openFlyout is null || openKey is null)
+        {
+            return;
+        }
+        // Single-choice pickers stay open after a pick, so the done button can show the new count.
+        FrameworkElement picker = openKey switch
+        {
+            "type" => Options(Enum.GetValues<BrowseType>().Select(t =>
+                (SearchFilters.TypeLabel(t), F.Type == t, (Action)(() => Set(F.WithType(t)))))),
+            "year" => YearPicker(),
+            "genre" => Picks(Enum.GetValues<Genre>().Select(g =>
+                (SearchFilters.GenreLabel(g), F.Genres.Contains(g), (Action)(() => Set(F with
+                {
+                    Genres = F.Genres.Contains(g) ? F.Genres.Where(x => x != g).ToList() : [.. F.Genres, g],
+                }))))),
+            "rating" => Options(new[] { ((string Label, bool Active, Action Select))("Any rating", F.MinRating is null, () => Set(F with { MinRating = null })) }
+                .Concat(SearchFilters.Ratings.Select(r =>
+                    ($"★ {r}+", F.MinRating == r, (Action)(() => Set(F with { MinRating = r })))))),
+            "length" => Options(new[] { ((string Label, bool Active, Action Select))("Any length", F.Length is null, () => Set(F with { Length = null })) }
+                .Concat(Enum.GetValues<BrowseLength>().Select(l =>
+                    (SearchFilters.LengthLabel(l), F.Length == l, (Action)(() => Set(F with { Length = l })))))),
+            "more" => More(),
+            _ => Options(Enum.GetValues<BrowseSort>().Select(s =>
+                (SearchFilters.SortLabel(s), F.Sort == s, (Action)(() => Set(F with { Sort = s }))))),
+        };
+        var done = Ui.Button(DoneLabel(), "PrimaryButton", () => openFlyout?.Hide());
+        done.HorizontalAlignment = HorizontalAlignment.Stretch;
+        openFlyout.Content = Ui.Column(12, picker, done);
+    }
+
+    /// <summary>The original language as pills, then the hide-watched switch.</summary>
+    private StackPanel More()
+    {
+        var languages = Picks(new[] { ((string Label, bool Active, Action Select))("Any", F.Language is null, () => Set(F with { Language = null })) }
+            .Concat(SearchFilters.Languages.Select(code =>
+                (Gardanor.Data.VersionLanguages.Name(code), F.Language == code, (Action)(() => Set(F with { Language = code }))))));
+        var hide = new ToggleSwitch { Header = "Hide what you have watched", IsOn = F.HideWatched };
+        hide.Toggled += (_, _) => { if (hide.IsOn != F.HideWatched) Set(F with { HideWatched = hide.IsOn }); };
+        return Ui.Column(12,
+            Ui.Column(6, Ui.Text("Original language", "Caption", Tokens.Brush("Fg3")), languages),
+            hide);
+    }
+
+    /// <summary>
     /// Builds a vertical single-choice list. The active row gets a right-aligned check and a
     /// Surface2 background. Stretch alignment makes each row span the flyout, so the check sits at
     /// the right edge.

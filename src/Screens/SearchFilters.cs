@@ -152,7 +152,7 @@ public sealed record SearchFilters
     }
 
     /// <summary>Decades from 1970 on.</summary>
-    public static List<(string Name, int Start, int End)> Decades(int? now = null)
+    public static List<(string Label, int from, int to)> Decades(int? now = null)
     {
         var currentYear = now ?? ThisYear;
         var decades = new List<(string, int, int)>();

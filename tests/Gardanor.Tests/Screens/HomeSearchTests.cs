@@ -1,0 +1,124 @@
+// Home's shelves and Continue watching, and the search palette's model, against the stand-in.
+using Gardanor.Api;
+using Gardanor.Data;
+using Gardanor.Screens;
+
+namespace Gardanor.Tests.Screens;
+
+public class HomeSearchTests
+{
+    /// <summary>Waits for an async-void flow of a model to land, or fails after five seconds.</summary>
+    internal static async Task Until(Func<Task<bool>> done)
+    {
+        for (var waited = 0; waited < 5000; waited += 25)
+        {
+            if (await done()) return;
+            await Task.Delay(25);
+        }
+        Assert.Fail("timed out");
+    }
+
+    internal static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
+
+    [Theory]
+    [InlineData(HomeFilter.All, null)]
+    [InlineData(HomeFilter.Movies, MediaCategory.Movies)]
+    [InlineData(HomeFilter.Shows, MediaCategory.Shows)]
+    [InlineData(HomeFilter.Animes, MediaCategory.Animes)]
+    public async Task ShelvesFollowTheFilter(HomeFilter filter, MediaCategory? only)
+    {
+        await TestUser.SignInAsync();
+        var model = new HomeModel(Graph.Api) { Filter = filter };
+        await model.LoadAsync();
+
+        Assert.False(model.ShelvesFailed);
+        var items = model.Shelves.Popular.Concat(model.Shelves.NewReleases).ToList();
+        Assert.NotEmpty(model.Shelves.Popular);
+        if (only is { } category) Assert.All(items, item => Assert.Equal(category, item.Category));
+        else Assert.True(items.Select(item => item.Category).Distinct().Count() > 1);
+    }
+
+    [Fact]
+    public async Task RemovingAContinueItemHidesItAndUndoBringsItBack()
+    {
+        await TestUser.SignInAsync();
+        var movie = (await Graph.Api.GetHomeShelves(HomeFilter.Movies)).Popular[0];
+        await Graph.Api.SaveProgress(new SaveProgressBody { Category = movie.Category, TmdbId = movie.Id, PositionSeconds = 600, DurationSeconds = 6000 });
+        var model = new HomeModel(Graph.Api);
+        await model.LoadContinuingAsync();
+        var item = Assert.Single(model.ContinueItems, i => i.TmdbId == movie.Id);
+        var failed = false;
+
+        var undo = model.Remove(item, () => failed = true);
+        Assert.DoesNotContain(model.ContinueItems, i => i.TmdbId == movie.Id);
+        await Until(async () => !(await Graph.Api.GetContinueWatching()).Any(i => i.TmdbId == movie.Id));
+
+        undo();
+        Assert.Contains(model.ContinueItems, i => i.TmdbId == movie.Id);
+        await Until(async () => (await Graph.Api.GetContinueWatching()).Any(i => i.TmdbId == movie.Id));
+        Assert.False(failed);
+    }
+
+    [Fact]
+    public async Task TextSearchGivesRowsGroupedUnderTheirHeaders()
+    {
+        await TestUser.SignInAsync();
+        var title = (await Graph.Api.GetHomeShelves(HomeFilter.All)).Popular[0].Title;
+        var word = title.Split(' ').First(w => w.Length >= 3);
+        var model = new SearchModel(Graph.Api);
+
+        model.Query = word;
+        await Until(() => model.Results is not null);
+
+        var rows = model.Rows;
+        Assert.Equal("Top result", Assert.IsType<SearchModel.Row.Title>(rows[0]).Group);
+        // Each header once, in the palette's order, with at most six rows under it.
+        string[] order = ["Top result", "Movies", "Series", "Anime", "People"];
+        var groups = rows.Select(r => r.Group).Where((g, i) => i == 0 || rows[i - 1].Group != g).ToList();
+        Assert.Equal(order.Where(groups.Contains), groups);
+        Assert.All(rows.GroupBy(r => r.Group), g => Assert.InRange(g.Count(), 1, 6));
+        Assert.Contains(rows.OfType<SearchModel.Row.Title>(), r => r.Item.Match is { } m
+            && r.Item.Title.Substring(m.Start, m.Length).Equals(word, StringComparison.OrdinalIgnoreCase));
+        Assert.False(model.NoResults);
+
+        model.Query = "zzqx";
+        await Until(() => model.NoResults);
+    }
+
+    [Fact]
+    public async Task BrowsingWithFiltersPagesOnWithoutRepeats()
+    {
+        await TestUser.SignInAsync();
+        var model = new SearchModel(Graph.Api);
+
+        model.Filters = new SearchFilters().WithType(BrowseType.Movies) with { Sort = BrowseSort.Newest };
+        await Until(() => model.Browsed is not null);
+        var first = model.Browsed;
+        Assert.All(model.Rows, r => Assert.Equal(MediaCategory.Movies, Assert.IsType<SearchModel.Row.Title>(r).Item.Category));
+        var years = first.Items.Select(i => i.ReleaseDate).ToList();
+        Assert.Equal(years.OrderByDescending(y => y, StringComparer.Ordinal), years);
+        Assert.True(first.TotalPages > 1);
+
+        model.LoadMore();
+        await Until(() => model.Browsed.Page == 2);
+        var items = model.Browsed.Items;
+        Assert.True(items.Count > first.Items.Count);
+        Assert.Equal(items.Count, items.Select(i => (i.Category, i.Id)).Distinct().Count());
+        Assert.Equal(first.Total, model.Browsed.Total);
+    }
+
+    [Fact]
+    public void RecentSearchesAreKeptNewestFirstWithoutRepeats()
+    {
+        var model = new SearchModel(Graph.Api);
+        LocalSettings.RecentSearches = ["Dune", "alien"];
+
+        model.Query = "Alien";
+        model.RememberQuery();
+        model.Query = "x";
+        model.RememberQuery();
+
+        Assert.Equal(["Alien", "Dune"], LocalSettings.RecentSearches);
+        Assert.Equal(["Alien", "Dune"], model.Recent);
+    }
+}

@@ -408,13 +408,13 @@ public sealed partial class SearchFilterRow : Grid
                     // the slider at its maximum reads back, so the preset stays highlighted.
                     Set(F with { YearFrom = d.from, YearTo = d.to == now ? null : d.to });
                     RefreshFlyout();
-                }))))
+                })))
             .Append(("This year", F.YearFrom == now, (Action)(() =>
             {
                 // "This year" sets no upper bound, and its active test checks only YearFrom.
                 Set(F with { YearFrom = now, YearTo = null });
                 RefreshFlyout();
-            })));
+            }))));
 
         return Ui.Column(8,
             label,

@@ -118,7 +118,7 @@ public class HomeSearchTests
         model.Query = "x";
         model.RememberQuery();
 
-        Assert.Equal(["Alien", "Dune"], LocalSettings.RecentSearches);
-        Assert.Equal(["Alien", "Dune"], model.Recent);
+        Assert.Equal(new[] { "Alien", "Dune" }, LocalSettings.RecentSearches);
+        Assert.Equal(new[] { "Alien", "Dune" }, model.Recent);
     }
 }

@@ -56,7 +56,7 @@ public class LibraryDetailTests
         Assert.Equal(2, library.Library!.WatchLater.Count);
         Assert.False(library.IsInWatchLater(middle));
         toasts.Current!.Action!();
-        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual([show.Id, movies[0].Id, movies[1].Id]));
+        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual(new[] { show.Id, movies[0].Id, movies[1].Id }));
     }
 
     [Fact]
@@ -73,15 +73,15 @@ public class LibraryDetailTests
 
         library.Move(library.Library!.WatchLater[0], -1);
         library.Move(library.Library!.WatchLater[2], 1);
-        Assert.Equal([a, b, c], Order());
+        Assert.Equal(new[] { a, b, c }, Order());
 
         library.Move(library.Library!.WatchLater[0], 1);
-        Assert.Equal([b, a, c], Order());
-        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual([b, a, c]));
+        Assert.Equal(new[] { b, a, c }, Order());
+        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual(new[] { b, a, c }));
 
         library.PlayNext(library.Library!.WatchLater[2]);
-        Assert.Equal([c, b, a], Order());
-        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual([c, b, a]));
+        Assert.Equal(new[] { c, b, a }, Order());
+        await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual(new[] { c, b, a }));
     }
 
     [Fact]
@@ -134,7 +134,7 @@ public class LibraryDetailTests
         var index = Path.Combine(AppConfig.DataDirectory, "Downloads", Graph.Auth.UserId + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(index)!);
         File.WriteAllText(index, JsonSerializer.Serialize(new DownloadIndex(1, [],
-            new() { [$"{kept.Category.Wire()}:{kept.Id}"] = new TitleSnapshot(kept, []) }), Transport.Json));
+            new() { [$"{kept.Category.Wire()}:{kept.Id}"] = new TitleSnapshot(kept, new()) }), Transport.Json));
         var unknown = new DetailModel(new TitleRef(MediaCategory.Movies, 123456789, "Nowhere"), Graph.Api);
         var offline = new DetailModel(new TitleRef(kept.Category, kept.Id, "?"), Graph.Api);
 

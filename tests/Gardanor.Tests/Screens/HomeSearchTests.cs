@@ -64,7 +64,7 @@ public class HomeSearchTests
     {
         await TestUser.SignInAsync();
         var title = (await Graph.Api.GetHomeShelves(HomeFilter.All)).Popular[0].Title;
-        var word = title.Split(' ').First(w => w.Length >= 3);
+        var word = title.Split(' ').MaxBy(w => w.Length)!;
         var model = new SearchModel(Graph.Api);
 
         model.Query = word;

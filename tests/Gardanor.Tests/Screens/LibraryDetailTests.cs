@@ -89,8 +89,9 @@ public class LibraryDetailTests
     {
         await TestUser.SignInAsync();
         var library = new LibraryModel(Graph.Api, new ToastCenter());
-        var show = (await Popular(HomeFilter.Shows))[0];
-        await Graph.Api.AddFavorite(new AddFavoriteBody { Category = show.Category, TmdbId = show.Id });
+        // A film out in the last two weeks is new to a favourite until it is seen.
+        var fresh = (await Popular(HomeFilter.Movies)).First(m => SavedWording.DaysUntil(m.ReleaseDate) is <= 0 and > -14);
+        await Graph.Api.AddFavorite(new AddFavoriteBody { Category = fresh.Category, TmdbId = fresh.Id });
         await library.RefreshAsync();
         var unseen = library.Unseen;
         Assert.True(unseen > 0);

@@ -20,6 +20,18 @@ public class HomeSearchTests
 
     internal static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
 
+    /// <summary>
+    /// The models schedule onto the calling context as on the UI thread (the searching line, the
+    /// toasts' timers); this one runs each callback on the pool with itself current again.
+    /// </summary>
+    internal sealed class UiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) =>
+            ThreadPool.QueueUserWorkItem(_ => { SetSynchronizationContext(this); callback(state); });
+
+        public static void Install() => SetSynchronizationContext(new UiContext());
+    }
+
     [Theory]
     [InlineData(HomeFilter.All, null)]
     [InlineData(HomeFilter.Movies, MediaCategory.Movies)]
@@ -63,6 +75,7 @@ public class HomeSearchTests
     public async Task TextSearchGivesRowsGroupedUnderTheirHeaders()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var title = (await Graph.Api.GetHomeShelves(HomeFilter.All)).Popular[0].Title;
         var word = title.Split(' ').MaxBy(w => w.Length)!;
         var model = new SearchModel(Graph.Api);
@@ -89,6 +102,7 @@ public class HomeSearchTests
     public async Task BrowsingWithFiltersPagesOnWithoutRepeats()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var model = new SearchModel(Graph.Api);
 
         model.Filters = new SearchFilters().WithType(BrowseType.Movies) with { Sort = BrowseSort.Newest };

@@ -17,6 +17,7 @@ public class LibraryDetailTests
     public async Task FavouriteShowsAtOnceSettlesAndUndoes()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var toasts = new ToastCenter();
         var library = new LibraryModel(Graph.Api, toasts);
         var movie = (await Popular(HomeFilter.Movies))[0];
@@ -34,6 +35,7 @@ public class LibraryDetailTests
     public async Task WatchLaterKeepsEpisodesApartAndRemoveUndoesInPlace()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var toasts = new ToastCenter();
         var library = new LibraryModel(Graph.Api, toasts);
         var movies = await Popular(HomeFilter.Movies);
@@ -63,6 +65,7 @@ public class LibraryDetailTests
     public async Task WatchLaterReordersMovesAndPlaysNext()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var library = new LibraryModel(Graph.Api, new ToastCenter());
         var movies = (await Popular(HomeFilter.Movies)).Take(3).ToList();
         foreach (var movie in movies)
@@ -88,6 +91,7 @@ public class LibraryDetailTests
     public async Task UnseenCountsNewFavouritesUntilMarkedSeen()
     {
         await TestUser.SignInAsync();
+        UiContext.Install();
         var library = new LibraryModel(Graph.Api, new ToastCenter());
         // A film out in the last two weeks is new to a favourite until it is seen.
         var fresh = (await Popular(HomeFilter.Movies)).First(m => SavedWording.DaysUntil(m.ReleaseDate) is <= 0 and > -14);

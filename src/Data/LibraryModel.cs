@@ -134,7 +134,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
             () => adding ? api.AddFavorite(new AddFavoriteBody { Category = category, TmdbId = tmdbId })
                          : api.RemoveFavorite(category, tmdbId));
         toasts.Show(adding ? "Added to Favorites" : "Removed from Favorites", "Undo",
-            () => ToggleFavorite(category, tmdbId), autoHideSeconds: 6);
+            () => ToggleFavorite(category, tmdbId), duration: 6);
     }
 
     public void ToggleWatchLater(LaterTarget target, string? name = null)
@@ -157,7 +157,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
                 Episode = target.Episode,
             }));
             toasts.Show(name is null ? $"Saved to Watch later · {Ordinal(place)} in line" : $"{name} saved to Watch later",
-                "Undo", () => ToggleWatchLater(target), autoHideSeconds: 6);
+                "Undo", () => ToggleWatchLater(target), duration: 6);
             return;
         }
 
@@ -226,7 +226,7 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
         // Undo waits for the remove to land, adds the row again and sends the ids that
         // were ahead of it (`index` is its place in the order the user was looking at)
         // followed by the new one, so it goes back where it was.
-        toasts.Show("Removed from Watch later", "Undo", () => _ = Restore(), autoHideSeconds: 6);
+        toasts.Show("Removed from Watch later", "Undo", () => _ = Restore(), duration: 6);
 
         async Task Restore()
         {

@@ -299,7 +299,7 @@ public sealed class HomeView : Grid, IScrollReporter
         var play = Ui.Button(Ui.Icon("\uF5B0", 13, Ui.Black()), "IconButton", () =>
             Graph.Current.Player.PlayBest(new PlayTarget(item.Category, item.TmdbId, item.Title,
                 item.Season, item.Episode, item.EpisodeName, null, item.ImageUrl, false, null),
-                autoplay: true), "Play");
+                directPlay: true), "Play");
         // A 36 px square with radius 18 renders as a circle.
         play.Width = play.Height = 36;
         play.CornerRadius = new CornerRadius(18);
@@ -497,7 +497,7 @@ public sealed class HomeView : Grid, IScrollReporter
         Graph.Current.Player.PlayBest(new PlayTarget(item.Category, item.TmdbId, item.Title,
             movie ? null : item.Season, movie ? null : item.Episode, item.EpisodeName,
             item.State == ContinueItemState.InProgress ? item.PositionSeconds : null,
-            item.ImageUrl, false, null), autoplay: true);
+            item.ImageUrl, false, null), directPlay: true);
     }
 
     private void Remove(ContinueItem item)

@@ -379,6 +379,9 @@ public sealed partial class LiveModel : ObservableObject
         .Select(at => DateTimeOffset.TryParse(at, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : default(DateTimeOffset?))
         .Max();
 
+    /// <summary>Whether the customer has watched any version of the station; search puts these first.</summary>
+    public bool WasWatched(Station station) => WatchedAt(station) is not null;
+
     /// <summary>
     /// The answer is on screen before the network has said yes, and is put back with a
     /// toast when it fails.

@@ -232,7 +232,7 @@ public static partial class LiveReader
             try
             {
                 // The request asks the provider for up to four programmes per channel.
-                var body = await JsonAsync(LivePlaylistParser.XtreamUrl(login, "get_short_epg", new()
+                var body = await JsonAsync(LivePlaylistParser.XtreamUrl(login, "get_short_epg", new Dictionary<string, string>
                 {
                     ["stream_id"] = entry.XtreamId!,
                     ["limit"] = "4",
@@ -270,6 +270,35 @@ public static partial class LiveReader
         // The playlist is decoded as UTF-8 whatever the server declares. Passing null leaves no
         // login-specific problem for DataAsync.
         return System.Text.Encoding.UTF8.GetString(await DataAsync(url, null));
+    }
+
+    /// <summary>
+    /// The body at a link, at most <see cref="MaxPlaylistBytes"/>. A portal that turns the login away
+    /// (401 or 403) is raised as <paramref name="refused"/> when one is given; anything else that
+    /// stops the download, as the provider being unreachable.
+    /// </summary>
+    private static async Task<byte[]> DataAsync(string url, Problem? refused)
+    {
+        try
+        {
+            using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            if (refused is not null && response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw refused;
+            if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > MaxPlaylistBytes) throw Problem.Unreachable;
+            await using var body = await response.Content.ReadAsStreamAsync();
+            using var copy = new MemoryStream();
+            // Copied a buffer at a time so a body that never says its length still stops at the cap.
+            var buffer = new byte[81920];
+            for (int read; (read = await body.ReadAsync(buffer)) > 0;)
+            {
+                if (copy.Length + read > MaxPlaylistBytes) throw Problem.Unreachable;
+                copy.Write(buffer, 0, read);
+            }
+            return copy.ToArray();
+        }
+        catch (Exception problem) when (problem is HttpRequestException or TaskCanceledException or IOException or InvalidOperationException)
+        {
+            throw Problem.Unreachable;
+        }
     }
 
     /// <summary>

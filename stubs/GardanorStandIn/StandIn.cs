@@ -24,6 +24,7 @@ public static class StandIn
                 ? Error(401, "unauthorized", "Sign in again")
                 : await next(context));
         // Each area's route file adds its Map call here.
+        Live.Map(v1); Live.Map(app);
         return app;
     }
 

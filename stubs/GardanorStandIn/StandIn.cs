@@ -30,11 +30,8 @@ public static class StandIn
         Catalog.Map(v1);
         Local.Map(v1, app);
         Playback.Map(v1, app);
-<<<<<<< HEAD
-        Adult.Map(v1, app);
-=======
         Live.Map(v1); Live.Map(app);
->>>>>>> main
+        Adult.Map(v1, app);
         return app;
     }
 

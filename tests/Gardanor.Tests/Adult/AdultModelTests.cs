@@ -3,9 +3,9 @@
  * the saved lists, the source, the sources rounds, favourite and watch later with their rollback,
  * and progress.
  */
-using System.ComponentModel;
 using Gardanor.Adult;
 using Gardanor.Api;
+using Gardanor.Tests.Screens;
 
 namespace Gardanor.Tests.Adult;
 
@@ -44,6 +44,8 @@ public class AdultModelTests
     [Fact]
     public async Task SourceIsSetKeptOnABadLinkAndRemoved()
     {
+        // A refusal shows a toast, whose timer continues on the caller's context as on the UI thread.
+        HomeSearchTests.UiContext.Install();
         var model = await SwitchedOnAsync();
         var url = await RecommendedAsync();
         Assert.True(await model.UpdateAsync(sourceUrl: url));
@@ -80,6 +82,8 @@ public class AdultModelTests
     [InlineData(false)]
     public async Task ToggleSavesAndRollsBackWhenRefused(bool favorite)
     {
+        // A refusal shows a toast, whose timer continues on the caller's context as on the UI thread.
+        HomeSearchTests.UiContext.Install();
         var model = await SwitchedOnAsync();
         var scene = await SceneAsync();
         bool Saved(string id) => favorite ? model.IsFavorite(id) : model.IsSavedForLater(id);
@@ -105,23 +109,15 @@ public class AdultModelTests
         var model = await SwitchedOnAsync();
         var scene = await SceneAsync();
 
-        await SaveProgressAsync(model, scene, 125.7, 1860);
-        Assert.Equal(125, model.ResumeAt(scene.Id));
+        // SaveProgress is fire-and-forget, as the player calls it.
+        model.SaveProgress(scene, 125.7, 1860);
+        await HomeSearchTests.Until(() => model.ResumeAt(scene.Id) == 125);
         await model.RefreshAsync();
         Assert.Equal(125, model.ResumeAt(scene.Id));
 
-        await SaveProgressAsync(model, scene, 1800, 1860);
+        model.SaveProgress(scene, 1800, 1860);
+        await HomeSearchTests.Until(() => model.ResumeAt(scene.Id) is null);
+        await model.RefreshAsync();
         Assert.Null(model.ResumeAt(scene.Id));
-    }
-
-    /// <summary>SaveProgress is fire-and-forget, as the player calls it: wait for the lists it replaces.</summary>
-    private static async Task SaveProgressAsync(AdultModel model, AdultScene scene, double position, double duration)
-    {
-        var saved = new TaskCompletionSource();
-        PropertyChangedEventHandler changed = (_, e) => { if (e.PropertyName == nameof(AdultModel.Saved)) saved.TrySetResult(); };
-        model.PropertyChanged += changed;
-        model.SaveProgress(scene, position, duration);
-        await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        model.PropertyChanged -= changed;
     }
 }

@@ -44,6 +44,9 @@ public static class SessionStore
 
     public static void Write(StoredSession session)
     {
+        // DPAPI is Windows-only, where the app runs; elsewhere (the tests on Linux) the session
+        // lives in memory only, and Read finds no file.
+        if (!OperatingSystem.IsWindows()) return;
         // Creates the directory on the first write; this does nothing when it already exists.
         Directory.CreateDirectory(AppConfig.DataDirectory);
         var bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(session), Entropy,

@@ -1,0 +1,135 @@
+// Every way into a session through Graph.Auth as SignInView drives it, against the stand-in's
+// sign-in service: sign-up with its code, password, emailed code, recovery, refresh and sign-out.
+using System.Reflection;
+using Gardanor.Api;
+using Gardanor.Auth;
+using GardanorStandIn;
+
+namespace Gardanor.Tests.Auth;
+
+public class AuthTests
+{
+    static AuthModel Auth => Graph.Auth;
+
+    static string NewEmail() => $"auth-{Guid.NewGuid():N}@example.test";
+
+    /// <summary>Creates and confirms an account, then signs out again.</summary>
+    static async Task<string> AccountAsync(string password)
+    {
+        var email = NewEmail();
+        Assert.True(await Auth.SignUpAsync(email, password));
+        await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Signup);
+        await Auth.SignOutAsync();
+        return email;
+    }
+
+    /// <summary>Moves the live session's expiry, and maybe its refresh token, as time would.</summary>
+    static void Age(Func<StoredSession, StoredSession> change)
+    {
+        var field = typeof(AuthModel).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        field.SetValue(Auth, change((StoredSession)field.GetValue(Auth)!));
+    }
+
+    [Fact]
+    public async Task SignUpConfirmSignInAndCallTheBackend()
+    {
+        var email = NewEmail();
+        Assert.True(await Auth.SignUpAsync(email, "first-password"));
+        Assert.False(Auth.InApp);
+        // A code with a dash in it, as it is sometimes pasted, still confirms.
+        var code = Mailbox.LastCode(email);
+        await Auth.VerifyCodeAsync(email, AuthErrors.NormalizeCode(code[..3] + "-" + code[3..]), CodePurpose.Signup);
+        Assert.True(Auth.InApp);
+        await Auth.SignOutAsync();
+
+        await Auth.SignInAsync(email, "first-password");
+        Assert.True(Auth.InApp);
+        Assert.Equal(email, Auth.Email);
+        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
+    }
+
+    [Fact]
+    public async Task SignUpOfAnExistingEmailSaysSo()
+    {
+        var email = await AccountAsync("first-password");
+        var ex = await Assert.ThrowsAsync<AuthException>(() => Auth.SignUpAsync(email, "another-password"));
+        Assert.Equal("This email already has an account. Sign in instead.", AuthErrors.Message(ex));
+    }
+
+    [Fact]
+    public async Task SignInWithAnEmailedCode()
+    {
+        var email = NewEmail();
+        await Auth.SendSignInCodeAsync(email);
+        await Auth.ResendCodeAsync(email, CodePurpose.Email);
+        await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Email);
+        Assert.True(Auth.InApp);
+        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
+    }
+
+    [Fact]
+    public async Task RecoveryHoldsTheGateUntilANewPasswordIsSet()
+    {
+        var email = await AccountAsync("old-password");
+        await Auth.SendResetCodeAsync(email);
+        await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Recovery);
+        // Signed in, but kept out of the app until a password is picked or skipped.
+        Assert.Equal(AuthModel.AuthState.SignedIn, Auth.State);
+        Assert.False(Auth.InApp);
+
+        await Auth.SetNewPasswordAsync("new-password");
+        Assert.True(Auth.InApp);
+        await Auth.SignOutAsync();
+        await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, "old-password"));
+        await Auth.SignInAsync(email, "new-password");
+        Assert.True(Auth.InApp);
+    }
+
+    [Fact]
+    public async Task AWrongPasswordOrCodeGivesTheSentenceForIt()
+    {
+        var email = await AccountAsync("right-password");
+        var wrongPassword = await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, "wrong-password"));
+        Assert.Equal("That email and password don’t match. Try again, or email yourself a code.", AuthErrors.Message(wrongPassword));
+
+        await Auth.SendResetCodeAsync(email);
+        var wrong = Mailbox.LastCode(email) == "000000" ? "111111" : "000000";
+        var wrongCode = await Assert.ThrowsAsync<AuthException>(() => Auth.VerifyCodeAsync(email, wrong, CodePurpose.Recovery));
+        Assert.Equal("That code is wrong or has expired. Check the newest email, or send a new code.", AuthErrors.Message(wrongCode));
+        // A failed recovery code lowers the gate it raised.
+        Assert.False(Auth.Recovering);
+        Assert.False(Auth.InApp);
+    }
+
+    [Fact]
+    public async Task ATokenNearExpiryIsRefreshedAndARefusedRefreshSignsOut()
+    {
+        var email = await AccountAsync("a-password");
+        await Auth.SignInAsync(email, "a-password");
+        var first = await Auth.AccessTokenAsync();
+        // 90 seconds left is still fine; 30 seconds left refreshes first.
+        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(90) });
+        Assert.Equal(first, await Auth.AccessTokenAsync());
+        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30) });
+        var second = await Auth.AccessTokenAsync();
+        Assert.NotEqual(first, second);
+        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
+
+        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30), RefreshToken = "refused" });
+        Assert.Null(await Auth.AccessTokenAsync());
+        Assert.Equal(AuthModel.AuthState.SignedOut, Auth.State);
+    }
+
+    [Fact]
+    public async Task SignOutEndsTheSession()
+    {
+        var email = await AccountAsync("a-password");
+        await Auth.SignInAsync(email, "a-password");
+        await Auth.SignOutAsync();
+        Assert.False(Auth.InApp);
+        Assert.Null(Auth.Email);
+        Assert.Null(await Auth.AccessTokenAsync());
+        var ex = await Assert.ThrowsAsync<ApiException>(() => Graph.Api.GetMe());
+        Assert.Equal(401, ex.Status);
+    }
+}

@@ -1,0 +1,156 @@
+// Linking streaming services, their order, the quality ceiling and the source add-on, through
+// SetupModel and AccountModel as SetupGuide, SourceChoice and the account menu drive them.
+using Gardanor.Api;
+using Gardanor.Data;
+using Gardanor.Screens;
+
+namespace Gardanor.Tests.Setup;
+
+public class SetupTests
+{
+    const string Key = "key-0123456789abcdefghijklmnop";
+
+    static async Task<(AccountModel Account, SetupModel Setup)> SignedInAsync()
+    {
+        await TestUser.SignInAsync();
+        var account = new AccountModel(Graph.Api);
+        await account.RefreshAsync();
+        return (account, new SetupModel(Graph.Api, account));
+    }
+
+    /// <summary>The model's actions are fire-and-forget, as the views call them: wait for their outcome.</summary>
+    static async Task Until(Func<bool> done, int seconds = 10)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "timed out");
+    }
+
+    /// <summary>What another device, or the next launch, reads back from the backend.</summary>
+    static async Task<AccountModel> ReadBackAsync()
+    {
+        var fresh = new AccountModel(Graph.Api);
+        await fresh.RefreshAsync();
+        return fresh;
+    }
+
+    [Fact]
+    public async Task APastedKeyLinksTheService()
+    {
+        var (account, setup) = await SignedInAsync();
+        Assert.True(account.NeedsSetup);
+        setup.Open(new SetupModel.Step.Key(DebridService.Premiumize));
+        setup.Connect(DebridService.Premiumize, "  " + Key + "\n");
+        await Until(() => setup.Current is SetupModel.Step.Success);
+        Assert.Equal(DebridService.Premiumize, account.ActiveService);
+        Assert.False(account.NeedsSetup);
+    }
+
+    [Theory]
+    [InlineData("too-short", "Paste the whole key. It is usually 30 or more characters.")]
+    [InlineData("refused-0123456789abcdefghij", "Premiumize didn't accept that key. Copy it again from your account page, with nothing before or after it.")]
+    public async Task ARefusedKeySaysWhy(string key, string message)
+    {
+        var (account, setup) = await SignedInAsync();
+        setup.Open(new SetupModel.Step.Key(DebridService.Premiumize));
+        setup.Connect(DebridService.Premiumize, key);
+        await Until(() => setup.Error != null && !setup.Busy);
+        Assert.Equal(message, setup.Error);
+        Assert.IsType<SetupModel.Step.Key>(setup.Current);
+        Assert.True(account.NeedsSetup);
+    }
+
+    [Fact]
+    public async Task ADeviceCodeIsPolledUntilLinked()
+    {
+        var (account, setup) = await SignedInAsync();
+        setup.Open(new SetupModel.Step.Code(DebridService.Realdebrid));
+        await Until(() => setup.Device != null);
+        Assert.False(string.IsNullOrEmpty(setup.Device.UserCode));
+        await Until(() => setup.Current is SetupModel.Step.Success, 30);
+        Assert.Equal([DebridService.Realdebrid], account.ServiceOrder);
+        Assert.False(setup.CodeExpired);
+    }
+
+    [Fact]
+    public async Task ReorderHoldsAfterARefreshAndUnlinkRemoves()
+    {
+        var (account, setup) = await SignedInAsync();
+        await account.LinkAsync(DebridService.Premiumize, Key);
+        await account.LinkAsync(DebridService.Alldebrid, Key);
+        Assert.Equal([DebridService.Premiumize, DebridService.Alldebrid], account.ServiceOrder);
+
+        setup.OpenFromMenu();
+        Assert.IsType<SetupModel.Step.Manage>(setup.Current);
+        setup.Move(DebridService.Alldebrid, -1);
+        // The new order shows at once, then the backend's own answer replaces it.
+        var shown = account.Me;
+        Assert.Equal(DebridService.Alldebrid, account.ActiveService);
+        await Until(() => !ReferenceEquals(account.Me, shown));
+        Assert.Equal(DebridService.Alldebrid, account.ActiveService);
+        Assert.Equal([DebridService.Alldebrid, DebridService.Premiumize], (await ReadBackAsync()).ServiceOrder);
+
+        setup.Remove(DebridService.Alldebrid);
+        await Until(() => account.ServiceOrder.Count == 1);
+        setup.Remove(DebridService.Premiumize);
+        // The last one gone, the sheet goes back to choosing a service.
+        await Until(() => setup.Current is SetupModel.Step.Choose);
+        Assert.True((await ReadBackAsync()).NeedsSetup);
+    }
+
+    [Fact]
+    public async Task HighestQualityIsKept()
+    {
+        var (account, _) = await SignedInAsync();
+        await account.SetMaxResolutionAsync(Resolution.R720p);
+        Assert.Equal(Resolution.R720p, account.MaxResolution);
+        Assert.Equal(Resolution.R720p, (await ReadBackAsync()).MaxResolution);
+    }
+
+    [Fact]
+    public async Task TheSourceAddonIsSetRemovedAndPutBackWhenRefused()
+    {
+        var (account, _) = await SignedInAsync();
+        Assert.True(account.NeedsSource);
+        var recommended = (await Graph.Api.GetRecommendedSource()).Url;
+        await account.SetSourceAsync(recommended);
+        Assert.Equal(recommended, (await ReadBackAsync()).SourcesAddonUrl);
+
+        await Assert.ThrowsAsync<ApiException>(() => account.SetSourceAsync("not a link"));
+        Assert.Equal(recommended, account.SourcesAddonUrl);
+
+        await account.SetSourceAsync(null);
+        Assert.True(account.NeedsSource);
+        Assert.Null((await ReadBackAsync()).SourcesAddonUrl);
+    }
+
+    [Theory]
+    [InlineData(5, 5)]
+    [InlineData(0.2, 1)]
+    [InlineData(30, null)]
+    public void APlanEndingSoonGivesTheHomeNotice(double hoursLeft, int? notice)
+    {
+        var account = new AccountModel(Graph.Api)
+        {
+            Me = new Me
+            {
+                Id = "u", Email = "u@example.test",
+                DebridAccounts = [new DebridAccount { Service = DebridService.Torbox, Label = "TorBox", Origin = default }],
+                Preferences = new Preferences(),
+            },
+            Plans = [new DebridPlan { Service = DebridService.Torbox, Active = true, EndsAt = DateTimeOffset.Now.AddHours(hoursLeft).ToString("o") }],
+        };
+        Assert.Equal(notice, (account.Notice as AccountModel.PlanNotice.Ending)?.HoursLeft);
+    }
+
+    [Theory]
+    [InlineData("gardanor://add-source?url=https%3A%2F%2Faddon.example%2Fmanifest.json", true)]
+    [InlineData("gardanor://add-source?url=stremio://addon.example/manifest.json", true)]
+    [InlineData("gardanor://add-source?url=http%3A%2F%2Faddon.example%2Fmanifest.json", false)]
+    [InlineData("gardanor://add-source?url=https%3A%2F%2Fa.example%2F%20b", false)]
+    public void AnAddSourceLinkCarriesOneAddonAddress(string link, bool good)
+    {
+        // As MainWindow.OpenLink reads it.
+        var url = System.Web.HttpUtility.ParseQueryString(new Uri(link).Query)["url"]?.Trim();
+        Assert.Equal(good, url != null && SourceAddon.IsLink(url));
+    }
+}

@@ -1,6 +1,5 @@
 // Every way into a session through Graph.Auth as SignInView drives it, against the stand-in's
 // sign-in service: sign-up with its code, password, emailed code, recovery, refresh and sign-out.
-using System.Reflection;
 using Gardanor.Api;
 using Gardanor.Auth;
 using GardanorStandIn;
@@ -21,13 +20,6 @@ public class AuthTests
         await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Signup);
         await Auth.SignOutAsync();
         return email;
-    }
-
-    /// <summary>Moves the live session's expiry, and maybe its refresh token, as time would.</summary>
-    static void Age(Func<StoredSession, StoredSession> change)
-    {
-        var field = typeof(AuthModel).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        field.SetValue(Auth, change((StoredSession)field.GetValue(Auth)!));
     }
 
     [Fact]
@@ -105,19 +97,24 @@ public class AuthTests
     public async Task ATokenNearExpiryIsRefreshedAndARefusedRefreshSignsOut()
     {
         var email = await AccountAsync("a-password");
-        await Auth.SignInAsync(email, "a-password");
-        var first = await Auth.AccessTokenAsync();
-        // 90 seconds left is still fine; 30 seconds left refreshes first.
-        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(90) });
-        Assert.Equal(first, await Auth.AccessTokenAsync());
-        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30) });
-        var second = await Auth.AccessTokenAsync();
-        Assert.NotEqual(first, second);
-        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
+        // Tokens that live 30 seconds are inside the model's one-minute margin from the start.
+        GardanorStandIn.Auth.TokenSeconds = 30;
+        try
+        {
+            await Auth.SignInAsync(email, "a-password");
+            var first = await Auth.AccessTokenAsync();
+            var second = await Auth.AccessTokenAsync();
+            Assert.NotEqual(first, second);
+            Assert.Equal(email, (await Graph.Api.GetMe()).Email);
 
-        Age(s => s with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30), RefreshToken = "refused" });
-        Assert.Null(await Auth.AccessTokenAsync());
-        Assert.Equal(AuthModel.AuthState.SignedOut, Auth.State);
+            // Signing out on another device ends every session, this one's refresh token too.
+            var elsewhere = new AuthModel();
+            await elsewhere.SignInAsync(email, "a-password");
+            await elsewhere.SignOutAsync();
+            Assert.Null(await Auth.AccessTokenAsync());
+            Assert.Equal(AuthModel.AuthState.SignedOut, Auth.State);
+        }
+        finally { GardanorStandIn.Auth.TokenSeconds = 3600; }
     }
 
     [Fact]

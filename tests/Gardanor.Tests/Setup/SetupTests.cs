@@ -38,16 +38,21 @@ public class SetupTests
     {
         var (account, setup) = await SignedInAsync();
         Assert.True(account.NeedsSetup);
-        setup.Open(new SetupModel.Step.Key(DebridService.Premiumize));
+        await account.SetSourceAsync("https://addon.example/manifest.json");
+        // Opened by Play: once linked, Success shows and playback resumes by itself.
+        var resumed = false;
+        setup.Open(new SetupModel.Step.Key(DebridService.Premiumize), "A film", () => resumed = true);
         setup.Connect(DebridService.Premiumize, "  " + Key + "\n");
         await Until(() => setup.Current is SetupModel.Step.Success);
         Assert.Equal(DebridService.Premiumize, account.ActiveService);
         Assert.False(account.NeedsSetup);
+        await Until(() => resumed);
+        Assert.False(setup.IsOpen);
     }
 
     [Theory]
     [InlineData("too-short", "Paste the whole key. It is usually 30 or more characters.")]
-    [InlineData("refused-0123456789abcdefghij", "Premiumize didn't accept that key. Copy it again from your account page, with nothing before or after it.")]
+    [InlineData("not/a/key/0123456789abcdef", "Premiumize didn't accept that key. Copy it again from your account page, with nothing before or after it.")]
     public async Task ARefusedKeySaysWhy(string key, string message)
     {
         var (account, setup) = await SignedInAsync();
@@ -65,7 +70,10 @@ public class SetupTests
         var (account, setup) = await SignedInAsync();
         setup.Open(new SetupModel.Step.Code(DebridService.Realdebrid));
         await Until(() => setup.Device != null);
-        Assert.False(string.IsNullOrEmpty(setup.Device.UserCode));
+        // The person enters the code on the service's page, which the stand-in serves.
+        using var http = new HttpClient();
+        var page = new Uri(SetupModel.ApproveUrl(setup.Device));
+        (await http.PostAsync(new Uri(page, "/device"), new FormUrlEncodedContent([new("code", setup.Device.UserCode)]))).EnsureSuccessStatusCode();
         await Until(() => setup.Current is SetupModel.Step.Success, 30);
         Assert.Equal([DebridService.Realdebrid], account.ServiceOrder);
         Assert.False(setup.CodeExpired);
@@ -111,7 +119,7 @@ public class SetupTests
     {
         var (account, _) = await SignedInAsync();
         Assert.True(account.NeedsSource);
-        var recommended = (await Graph.Api.GetRecommendedSource()).Url;
+        const string recommended = "https://addon.example/manifest.json";
         await account.SetSourceAsync(recommended);
         Assert.Equal(recommended, (await ReadBackAsync()).SourcesAddonUrl);
 

@@ -70,13 +70,13 @@ public sealed class SignInView : Grid
         code.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) Submit(); };
         newPassword.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) Submit(); };
 
-        // The top 48 pixels stay empty: MainWindow's SignedOutDrag lies there as the window's title
+        // The top 64 pixels stay empty: MainWindow's SignedOutDrag lies there as the window's title
         // bar while signed out, and a control under it could not be clicked.
         var card = new Border
         {
             Child = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
             Width = 400,
-            Margin = new Thickness(24, 48, 24, 24),
+            Margin = new Thickness(24, 64, 24, 24),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Background = Tokens.Brush("Surface"),

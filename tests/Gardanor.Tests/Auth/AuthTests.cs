@@ -12,29 +12,19 @@ public class AuthTests
 
     static string NewEmail() => $"auth-{Guid.NewGuid():N}@example.test";
 
-    /// <summary>Creates and confirms an account, then signs out again.</summary>
-    static async Task<string> AccountAsync(string password)
+    /// <summary>Signs a new account up, confirms it with the mailed code, and signs out again.</summary>
+    static async Task<string> AccountAsync()
     {
-        var email = NewEmail();
-        Assert.True(await Auth.SignUpAsync(email, password));
-        await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Signup);
+        var email = await TestUser.SignInAsync();
         await Auth.SignOutAsync();
         return email;
     }
 
     [Fact]
-    public async Task SignUpConfirmSignInAndCallTheBackend()
+    public async Task AConfirmedAccountSignsInWithItsPasswordAndTheBackendAcceptsIt()
     {
-        var email = NewEmail();
-        Assert.True(await Auth.SignUpAsync(email, "first-password"));
-        Assert.False(Auth.InApp);
-        // A code with a dash in it, as it is sometimes pasted, still confirms.
-        var code = Mailbox.LastCode(email);
-        await Auth.VerifyCodeAsync(email, AuthErrors.NormalizeCode(code[..3] + "-" + code[3..]), CodePurpose.Signup);
-        Assert.True(Auth.InApp);
-        await Auth.SignOutAsync();
-
-        await Auth.SignInAsync(email, "first-password");
+        var email = await AccountAsync();
+        await Auth.SignInAsync(email, TestUser.Password);
         Assert.True(Auth.InApp);
         Assert.Equal(email, Auth.Email);
         Assert.Equal(email, (await Graph.Api.GetMe()).Email);
@@ -43,7 +33,7 @@ public class AuthTests
     [Fact]
     public async Task SignUpOfAnExistingEmailSaysSo()
     {
-        var email = await AccountAsync("first-password");
+        var email = await AccountAsync();
         var ex = await Assert.ThrowsAsync<AuthException>(() => Auth.SignUpAsync(email, "another-password"));
         Assert.Equal("This email already has an account. Sign in instead.", AuthErrors.Message(ex));
     }
@@ -54,7 +44,9 @@ public class AuthTests
         var email = NewEmail();
         await Auth.SendSignInCodeAsync(email);
         await Auth.ResendCodeAsync(email, CodePurpose.Email);
-        await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Email);
+        // Pasted with a space in it, the code is cleaned as the sign-in view cleans it.
+        var code = Mailbox.LastCode(email);
+        await Auth.VerifyCodeAsync(email, AuthErrors.NormalizeCode(code[..3] + " " + code[3..]), CodePurpose.Email);
         Assert.True(Auth.InApp);
         Assert.Equal(email, (await Graph.Api.GetMe()).Email);
     }
@@ -62,7 +54,7 @@ public class AuthTests
     [Fact]
     public async Task RecoveryHoldsTheGateUntilANewPasswordIsSet()
     {
-        var email = await AccountAsync("old-password");
+        var email = await AccountAsync();
         await Auth.SendResetCodeAsync(email);
         await Auth.VerifyCodeAsync(email, Mailbox.LastCode(email), CodePurpose.Recovery);
         // Signed in, but kept out of the app until a password is picked or skipped.
@@ -72,7 +64,7 @@ public class AuthTests
         await Auth.SetNewPasswordAsync("new-password");
         Assert.True(Auth.InApp);
         await Auth.SignOutAsync();
-        await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, "old-password"));
+        await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, TestUser.Password));
         await Auth.SignInAsync(email, "new-password");
         Assert.True(Auth.InApp);
     }
@@ -80,7 +72,7 @@ public class AuthTests
     [Fact]
     public async Task AWrongPasswordOrCodeGivesTheSentenceForIt()
     {
-        var email = await AccountAsync("right-password");
+        var email = await AccountAsync();
         var wrongPassword = await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, "wrong-password"));
         Assert.Equal("That email and password don’t match. Try again, or email yourself a code.", AuthErrors.Message(wrongPassword));
 
@@ -96,12 +88,12 @@ public class AuthTests
     [Fact]
     public async Task ATokenNearExpiryIsRefreshedAndARefusedRefreshSignsOut()
     {
-        var email = await AccountAsync("a-password");
+        var email = await AccountAsync();
         // Tokens that live 30 seconds are inside the model's one-minute margin from the start.
         GardanorStandIn.Auth.TokenSeconds = 30;
         try
         {
-            await Auth.SignInAsync(email, "a-password");
+            await Auth.SignInAsync(email, TestUser.Password);
             var first = await Auth.AccessTokenAsync();
             var second = await Auth.AccessTokenAsync();
             Assert.NotEqual(first, second);
@@ -109,7 +101,7 @@ public class AuthTests
 
             // Signing out on another device ends every session, this one's refresh token too.
             var elsewhere = new AuthModel();
-            await elsewhere.SignInAsync(email, "a-password");
+            await elsewhere.SignInAsync(email, TestUser.Password);
             await elsewhere.SignOutAsync();
             Assert.Null(await Auth.AccessTokenAsync());
             Assert.Equal(AuthModel.AuthState.SignedOut, Auth.State);
@@ -120,8 +112,8 @@ public class AuthTests
     [Fact]
     public async Task SignOutEndsTheSession()
     {
-        var email = await AccountAsync("a-password");
-        await Auth.SignInAsync(email, "a-password");
+        var email = await AccountAsync();
+        await Auth.SignInAsync(email, TestUser.Password);
         await Auth.SignOutAsync();
         Assert.False(Auth.InApp);
         Assert.Null(Auth.Email);

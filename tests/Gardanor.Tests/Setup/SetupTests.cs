@@ -135,18 +135,13 @@ public class SetupTests
     [InlineData(5, 5)]
     [InlineData(0.2, 1)]
     [InlineData(30, null)]
-    public void APlanEndingSoonGivesTheHomeNotice(double hoursLeft, int? notice)
+    public async Task APlanEndingSoonGivesTheHomeNotice(double hoursLeft, int? notice)
     {
-        var account = new AccountModel(Graph.Api)
-        {
-            Me = new Me
-            {
-                Id = "u", Email = "u@example.test",
-                DebridAccounts = [new DebridAccount { Service = DebridService.Torbox, Label = "TorBox", Origin = default }],
-                Preferences = new Preferences(),
-            },
-            Plans = [new DebridPlan { Service = DebridService.Torbox, Active = true, EndsAt = DateTimeOffset.Now.AddHours(hoursLeft).ToString("o") }],
-        };
+        var (account, _) = await SignedInAsync();
+        await account.LinkAsync(DebridService.Torbox, Key);
+        // The stand-in's plan runs a month; the same plan nearer its end.
+        var plan = Assert.Single(account.Plans);
+        account.Plans = [plan with { EndsAt = DateTimeOffset.Now.AddHours(hoursLeft).ToString("o") }];
         Assert.Equal(notice, (account.Notice as AccountModel.PlanNotice.Ending)?.HoursLeft);
     }
 

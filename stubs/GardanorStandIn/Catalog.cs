@@ -68,7 +68,8 @@ public static partial class Catalog
     private static readonly Data Loaded = Load();
     public static IReadOnlyList<Entry> Titles => Loaded.Titles;
 
-    private const int PageSize = 20;
+    // Small, so the small catalogue still spans more than one page of a browse.
+    private const int PageSize = 4;
     private static readonly string[] Categories = ["movies", "shows", "animes"];
 
     [GeneratedRegex(@"^([+-]\d+)d$")]

@@ -19,6 +19,10 @@ public static class StandInServer
     [ModuleInitializer]
     internal static void Start()
     {
+        // WinRT activation (a DispatcherQueue, a launcher) needs Windows: off it, it fails at once
+        // instead of leaving a half-made WinRT module whose finalizer would end the test run.
+        if (!OperatingSystem.IsWindows())
+            WinRT.ActivationFactory.ActivationHandler = (name, _) => throw new PlatformNotSupportedException($"{name} needs Windows");
         var app = GardanorStandIn.StandIn.Build(["--urls", "http://127.0.0.1:0"]);
         app.StartAsync().GetAwaiter().GetResult();
         Url = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());

@@ -32,7 +32,6 @@ public static class StandIn
         Playback.Map(v1, app);
         Live.Map(v1); Live.Map(app);
         Adult.Map(v1, app);
-        Local.Map(v1); Local.Map(app);
         return app;
     }
 

@@ -7,6 +7,8 @@ using Gardanor.Adult;
 using Gardanor.Api;
 using Gardanor.Tests.Screens;
 
+using static Gardanor.Tests.Waiting;
+
 namespace Gardanor.Tests.Adult;
 
 public class AdultModelTests
@@ -45,7 +47,7 @@ public class AdultModelTests
     public async Task SourceIsSetKeptOnABadLinkAndRemoved()
     {
         // A refusal shows a toast, whose timer continues on the caller's context as on the UI thread.
-        HomeSearchTests.UiContext.Install();
+        UiContext.Install();
         var model = await SwitchedOnAsync();
         var url = await RecommendedAsync();
         Assert.True(await model.UpdateAsync(sourceUrl: url));
@@ -83,7 +85,7 @@ public class AdultModelTests
     public async Task ToggleSavesAndRollsBackWhenRefused(bool favorite)
     {
         // A refusal shows a toast, whose timer continues on the caller's context as on the UI thread.
-        HomeSearchTests.UiContext.Install();
+        UiContext.Install();
         var model = await SwitchedOnAsync();
         var scene = await SceneAsync();
         bool Saved(string id) => favorite ? model.IsFavorite(id) : model.IsSavedForLater(id);
@@ -111,12 +113,12 @@ public class AdultModelTests
 
         // SaveProgress is fire-and-forget, as the player calls it.
         model.SaveProgress(scene, 125.7, 1860);
-        await HomeSearchTests.Until(() => model.ResumeAt(scene.Id) == 125);
+        await Until(() => model.ResumeAt(scene.Id) == 125);
         await model.RefreshAsync();
         Assert.Equal(125, model.ResumeAt(scene.Id));
 
         model.SaveProgress(scene, 1800, 1860);
-        await HomeSearchTests.Until(() => model.ResumeAt(scene.Id) is null);
+        await Until(() => model.ResumeAt(scene.Id) is null);
         await model.RefreshAsync();
         Assert.Null(model.ResumeAt(scene.Id));
     }

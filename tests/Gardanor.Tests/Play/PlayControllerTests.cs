@@ -7,6 +7,8 @@ using Gardanor.Local;
 using Gardanor.Play;
 using Gardanor.Screens;
 
+using static Gardanor.Tests.Waiting;
+
 namespace Gardanor.Tests.Play;
 
 public class PlayControllerTests
@@ -22,12 +24,6 @@ public class PlayControllerTests
         await account.SetSourceAsync((await Graph.Api.GetRecommendedSource()).Url);
         var setup = new SetupModel(Graph.Api, account);
         return (new PlayController(Graph.Api, account, Graph.Toasts, setup, new LocalFiles(Graph.Api, account, Graph.Toasts)), account, setup);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done() && waited < 15_000; waited += 50) await Task.Delay(50);
-        Assert.True(done());
     }
 
     [Fact]

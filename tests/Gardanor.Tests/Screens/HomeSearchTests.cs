@@ -3,35 +3,12 @@ using Gardanor.Api;
 using Gardanor.Data;
 using Gardanor.Screens;
 
+using static Gardanor.Tests.Waiting;
+
 namespace Gardanor.Tests.Screens;
 
 public class HomeSearchTests
 {
-    /// <summary>Waits for an async-void flow of a model to land, or fails after five seconds.</summary>
-    internal static async Task Until(Func<Task<bool>> done)
-    {
-        for (var waited = 0; waited < 5000; waited += 25)
-        {
-            if (await done()) return;
-            await Task.Delay(25);
-        }
-        Assert.Fail("timed out");
-    }
-
-    internal static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
-
-    /// <summary>
-    /// The models schedule onto the calling context as on the UI thread (the searching line, the
-    /// toasts' timers); this one runs each callback on the pool with itself current again.
-    /// </summary>
-    internal sealed class UiContext : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback callback, object? state) =>
-            ThreadPool.QueueUserWorkItem(_ => { SetSynchronizationContext(this); callback(state); });
-
-        public static void Install() => SetSynchronizationContext(new UiContext());
-    }
-
     [Theory]
     [InlineData(HomeFilter.All, null)]
     [InlineData(HomeFilter.Movies, MediaCategory.Movies)]

@@ -5,7 +5,7 @@ using Gardanor.Data;
 using Gardanor.Downloads;
 using Gardanor.Play;
 using Gardanor.Screens;
-using static Gardanor.Tests.Screens.HomeSearchTests;
+using static Gardanor.Tests.Waiting;
 
 namespace Gardanor.Tests.Screens;
 

@@ -4,6 +4,8 @@ using Gardanor.Api;
 using Gardanor.Data;
 using Gardanor.Screens;
 
+using static Gardanor.Tests.Waiting;
+
 namespace Gardanor.Tests.Setup;
 
 public class SetupTests
@@ -19,12 +21,6 @@ public class SetupTests
     }
 
     /// <summary>The model's actions are fire-and-forget, as the views call them: wait for their outcome.</summary>
-    static async Task Until(Func<bool> done, int seconds = 10)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "timed out");
-    }
-
     /// <summary>What another device, or the next launch, reads back from the backend.</summary>
     static async Task<AccountModel> ReadBackAsync()
     {

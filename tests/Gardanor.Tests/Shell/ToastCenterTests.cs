@@ -11,7 +11,7 @@ public class ToastCenterTests
     {
         // The dismissal timer continues on the caller's SynchronizationContext, as on the UI thread.
         var before = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        UiContext.Install();
         try
         {
             var toasts = new ToastCenter();

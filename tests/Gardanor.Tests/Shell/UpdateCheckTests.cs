@@ -40,7 +40,7 @@ public class UpdateCheckTests
     static async Task<ToastCenter.Toast?> WithToastsAsync(Func<ToastCenter, Task> run)
     {
         var before = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        UiContext.Install();
         try
         {
             var toasts = new ToastCenter();

@@ -42,10 +42,10 @@ public sealed partial class MainWindow : Window
     private readonly Button DownloadsButton = new() { Visibility = Visibility.Collapsed };
     private readonly Border DownloadsBadge = new() { Visibility = Visibility.Collapsed };
     private readonly TextBlock DownloadsCount = new();
-    /// <summary>Overall progress of the queue, 0..1, under the downloads icon.</summary>
+    /// <summary>Overall progress of the queue, 0..100 as DownloadRows gives it, under the downloads icon.</summary>
     private readonly ProgressBar DownloadsMeter = new()
     {
-        Maximum = 1, Width = 18, MinHeight = 2, Height = 2, Visibility = Visibility.Collapsed,
+        Maximum = 100, Width = 18, MinHeight = 2, Height = 2, Visibility = Visibility.Collapsed,
         VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, -4),
     };
     private readonly TextBlock AvatarInitial = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };

@@ -167,7 +167,7 @@ public sealed class AddedLinksView : StackPanel
         // The bar appears only while the item is pending; a missing progress value draws as 0 of
         // 100.
         if (LocalFiles.IsPending(item))
-            column.Children.Add(new ProgressBar { Value = item.RemoteProgress ?? 0, Maximum = 100, Height = 4, Foreground = Tokens.Brush("Accent") });
+            column.Children.Add(new ProgressBar { Value = (item.RemoteProgress ?? 0) * 100, Maximum = 100, Height = 4, Foreground = Tokens.Brush("Accent") });
         column.Children.Add(Ui.Text(LocalFiles.AddedLine(item), "Meta",
             Tokens.Brush(item.Status == Api.PlaybackStatus.Failed ? "Danger" : "Fg2")));
         // Matched titles and unmatched files are listed only once the item is Ready.

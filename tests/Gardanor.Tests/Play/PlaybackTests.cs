@@ -46,14 +46,20 @@ public class PlaybackTests
         var source = (await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 1001), Graph.Api)).Sources.First(s => s.IsInstant);
         // The services' hosts can't be reached from here: the device's calls end at the stand-in,
         // which refuses to tunnel them, and each is answered with status 0 as the Relay does offline.
+        var proxy = HttpClient.DefaultProxy;
         HttpClient.DefaultProxy = new WebProxy(StandInServer.Url) { BypassProxyOnLocal = true };
         var sent = new List<int>();
 
-        var state = await Relay.Run(relayed =>
+        PlaybackState state;
+        try
         {
-            sent.Add(relayed.Count);
-            return Graph.Api.ResolvePlayback(new ResolvePlaybackBody { Service = DebridService.Realdebrid, Magnet = source.Magnet, Relayed = relayed });
-        }, s => s.DeviceRequests);
+            state = await Relay.Run(relayed =>
+            {
+                sent.Add(relayed.Count);
+                return Graph.Api.ResolvePlayback(new ResolvePlaybackBody { Service = DebridService.Realdebrid, Magnet = source.Magnet, Relayed = relayed });
+            }, s => s.DeviceRequests);
+        }
+        finally { HttpClient.DefaultProxy = proxy; }
 
         Assert.Equal([0, 1, 2], sent);
         Assert.Equal(PlaybackStatus.Ready, state.Status);

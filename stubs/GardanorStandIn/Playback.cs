@@ -13,7 +13,8 @@
  *
  * Rules of this stand-in, not of the backend: the primary add-ons know no title whose TMDB id is
  * 900000 or above, so only the fallback finds those; a hash whose first hex digit is even is
- * cached on every service the user has linked.
+ * cached on every service the user has linked; a service whose paid time has run out needs
+ * reconnecting.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -50,10 +51,12 @@ public static class Playback
     private static readonly ConcurrentDictionary<string, int> Downloads = new();
 
     /// <summary>
-    /// The services the user has linked (wire names), each with whether its key still works. Account
-    /// state lives in Account.cs; until it names them, nobody has linked anything.
+    /// The services the user has linked in Account.cs (wire names), each with whether its link still
+    /// works: a service whose paid time has run out no longer resolves, and the user is asked to
+    /// reconnect it.
     /// </summary>
-    public static Func<string, IReadOnlyDictionary<string, bool>> Linked = _ => new Dictionary<string, bool>();
+    private static Dictionary<string, bool> Linked(string user) =>
+        Account.Store.For(user).Accounts.Values.ToDictionary(a => a.Service, a => a.Ends > DateTimeOffset.UtcNow);
 
     public static void Map(RouteGroupBuilder v1, WebApplication app)
     {

@@ -28,8 +28,10 @@ public static class StandIn
         Account.Map(v1, app);
         Library.Map(v1);
         Catalog.Map(v1);
+        Local.Map(v1, app);
         Playback.Map(v1, app);
-        Local.Map(v1); Local.Map(app);
+        Live.Map(v1); Live.Map(app);
+        Adult.Map(v1, app);
         return app;
     }
 

@@ -40,7 +40,7 @@ public class LocalFilesTests
     public async Task AFolderScansIntoTitlesRescansAndGoes()
     {
         var (files, _) = await SignedInAsync();
-        var root = FolderWith("Inception (2010).mkv", "Breaking Bad/Breaking.Bad.S01E01.mkv", "Breaking Bad/Breaking.Bad.S01E02.mkv",
+        var root = FolderWith("The Lantern Keeper (2024).mkv", "Harbor Street/Harbor.Street.S01E01.mkv", "Harbor Street/Harbor.Street.S01E02.mkv",
             "holiday.mp4", "notes.txt");
 
         await files.AddFolderAsync(root);
@@ -48,13 +48,13 @@ public class LocalFilesTests
         var folder = Assert.Single(files.Folders);
         Assert.Null(files.Matching);
         var (titles, unrecognized) = Summary(folder);
-        Assert.Equal(["Breaking Bad · 2 episodes", "Inception · 1 video"], titles.Select(t => $"{t.Title} · {t.CountLine}"));
+        Assert.Equal(["Harbor Street · 2 episodes", "The Lantern Keeper · 1 video"], titles.Select(t => $"{t.Title} · {t.CountLine}"));
         Assert.Equal(["holiday.mp4"], unrecognized);
-        var episode = files.FileFor(new PlayTarget(MediaCategory.Shows, 1396, "Breaking Bad", 1, 2));
+        var episode = files.FileFor(new PlayTarget(MediaCategory.Shows, 2001, "Harbor Street", 1, 2));
         Assert.True(File.Exists(LocalFiles.PathOf(episode!)));
-        Assert.False(files.Has(new PlayTarget(MediaCategory.Shows, 1396, "Breaking Bad", 1, 3)));
+        Assert.False(files.Has(new PlayTarget(MediaCategory.Shows, 2001, "Harbor Street", 1, 3)));
 
-        Write(root, "The.Matrix.1999.mkv");
+        Write(root, "Iron.Orchard.2019.mkv");
         await files.RefreshFolderAsync(folder);
         Assert.Equal(3, Summary(Assert.Single(files.Folders)).Titles.Count);
 
@@ -68,14 +68,14 @@ public class LocalFilesTests
     public async Task AiConsentThenRematchNamesWhatNamesDidNot()
     {
         var (files, account) = await SignedInAsync();
-        await files.AddFolderAsync(FolderWith("Inception (2010).mkv", "my inception copy.mkv"));
+        await files.AddFolderAsync(FolderWith("The Lantern Keeper (2024).mkv", "a copy of the lantern keeper.mkv"));
         Assert.True(LocalFiles.HasUnrecognized(files.Folders[0]));
 
         await account.SetAiMatchingAsync(true);
         await files.RematchUnrecognizedAsync();
 
         Assert.False(LocalFiles.HasUnrecognized(files.Folders[0]));
-        Assert.Contains(files.Folders[0].Files!, f => f.Match is { By: LocalMatchBy.Ai, TmdbId: 27205 });
+        Assert.Contains(files.Folders[0].Files!, f => f.Match is { By: LocalMatchBy.Ai, TmdbId: 1001 });
     }
 
     [Fact]
@@ -94,8 +94,8 @@ public class LocalFilesTests
         await files.AddDriveFolderAsync(drive, "/Media/Movies");
         var folder = Assert.Single(files.Folders);
         Assert.Equal(drive.Id, folder.Nas!.Id);
-        Assert.Equal(["Inception", "The Matrix"], Summary(folder).Titles.Select(t => t.Title));
-        var (url, _) = await files.DriveStreamUrlAsync(files.FileFor(new PlayTarget(MediaCategory.Movies, 603, "The Matrix"))!.File);
+        Assert.Equal(["Iron Orchard", "The Lantern Keeper"], Summary(folder).Titles.Select(t => t.Title));
+        var (url, _) = await files.DriveStreamUrlAsync(files.FileFor(new PlayTarget(MediaCategory.Movies, 1002, "Iron Orchard"))!.File);
         Assert.StartsWith(StandInServer.Url.ToString(), url);
 
         await files.UpdateDriveAsync(drive, "/Downloads/Movies", drive.ShowsFolder);
@@ -112,8 +112,8 @@ public class LocalFilesTests
     public async Task AMagnetAndATorrentAreAddedMatchedStreamedAndRemoved()
     {
         var (files, _) = await SignedInAsync();
-        await files.AddMagnetAsync(LocalFiles.MagnetIn($"paste: magnet:?xt=urn:btih:{new string('a', 40)}&dn=Inception.2010.1080p end")!);
-        Assert.NotNull(files.AddedFor(new PlayTarget(MediaCategory.Movies, 27205, "Inception")));
+        await files.AddMagnetAsync(LocalFiles.MagnetIn($"paste: magnet:?xt=urn:btih:{new string('a', 40)}&dn=The.Lantern.Keeper.2024.1080p end")!);
+        Assert.NotNull(files.AddedFor(new PlayTarget(MediaCategory.Movies, 1001, "The Lantern Keeper")));
 
         var info = "d6:lengthi42e4:name10:Home Movie12:piece lengthi16384ee";
         await files.AddMagnetAsync(TorrentMagnet.From(Encoding.UTF8.GetBytes($"d4:info{info}e"))!);
@@ -122,8 +122,8 @@ public class LocalFilesTests
         var file = item.Files.First(f => f.Path == "Home Movie/Home Movie.mkv");
         Assert.Null(file.Match);
 
-        Assert.True(await files.MatchAddedAsync(item, file, new LocalMatchTarget { Category = MediaCategory.Movies, TmdbId = 603 }));
-        var found = files.AddedFor(new PlayTarget(MediaCategory.Movies, 603, "The Matrix"));
+        Assert.True(await files.MatchAddedAsync(item, file, new LocalMatchTarget { Category = MediaCategory.Movies, TmdbId = 1002 }));
+        var found = files.AddedFor(new PlayTarget(MediaCategory.Movies, 1002, "Iron Orchard"));
         Assert.Equal(file.Path, found!.File.Path);
         var state = await files.StreamAddedAsync(found);
         using var http = new HttpClient();
@@ -132,7 +132,7 @@ public class LocalFilesTests
 
         await files.RemoveAddedAsync(files.Added[0]);
         await files.RefreshAddedAsync();
-        Assert.Equal(["Inception.2010.1080p"], files.Added.Select(i => i.Title));
+        Assert.Equal(["The.Lantern.Keeper.2024.1080p"], files.Added.Select(i => i.Title));
     }
 
     [Fact]

@@ -24,7 +24,7 @@ public class DownloadsTests
         var finished = new TaskCompletionSource();
         new Thread(() =>
         {
-            var ui = new UiContext();
+            var ui = new OneThread();
             SynchronizationContext.SetSynchronizationContext(ui);
             var test = body();
             test.ContinueWith(_ => ui.Queue.CompleteAdding(), TaskScheduler.Default);
@@ -35,7 +35,7 @@ public class DownloadsTests
         return finished.Task;
     }
 
-    sealed class UiContext : SynchronizationContext
+    sealed class OneThread : SynchronizationContext
     {
         public readonly BlockingCollection<(SendOrPostCallback, object?)> Queue = [];
 
@@ -45,6 +45,7 @@ public class DownloadsTests
             catch (InvalidOperationException) { }
         }
     }
+
     /// <summary>A fresh user signed in as the window does it, with TorBox linked and a source add-on,
     /// downloading into a temporary folder.</summary>
     static async Task<Graph.User> SignedInAsync()
@@ -56,12 +57,6 @@ public class DownloadsTests
         await user.Account.SetSourceAsync((await Graph.Api.GetRecommendedSource()).Url);
         await user.Files.RefreshAsync();
         return user;
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done() && waited < 30_000; waited += 50) await Task.Delay(50);
-        Assert.True(done());
     }
 
     static async Task<(PlayTarget Target, MediaDetail Detail)> FilmAsync(int tmdbId)
@@ -79,7 +74,7 @@ public class DownloadsTests
         // The title page's Download button: no version chosen, so the best one is looked up.
         downloads.Download(film, null, detail);
 
-        await Until(() => downloads.Item(film)?.State == DownloadItem.States.Done);
+        await Waiting.Until(() => downloads.Item(film)?.State == DownloadItem.States.Done, 30);
         var done = downloads.Playable(film)!;
         Assert.StartsWith(Path.Combine(Store.Folder, "Movies", detail.Title + " ("), done.Path);
         var whole = await File.ReadAllBytesAsync(done.Path!);
@@ -95,7 +90,7 @@ public class DownloadsTests
         await File.WriteAllBytesAsync(done.Path + ".part", half);
         downloads.Download(film, null, detail);
 
-        await Until(() => downloads.Item(film)?.State == DownloadItem.States.Done);
+        await Waiting.Until(() => downloads.Item(film)?.State == DownloadItem.States.Done, 30);
         Assert.Equal(half.Concat(whole[half.Length..]).ToArray(), await File.ReadAllBytesAsync(done.Path!));
         Assert.False(File.Exists(done.Path + ".part"));
     });
@@ -114,7 +109,7 @@ public class DownloadsTests
         var queued = downloads.OfTitle(MediaCategory.Shows, 2001);
         Assert.Equal([1, 2, 3], queued.Select(i => i.Episode));
         Assert.Same(season, downloads.Snapshot(MediaCategory.Shows, 2001)!.Seasons["2"]);
-        await Until(() => downloads.OfTitle(MediaCategory.Shows, 2001).All(i => i.State == DownloadItem.States.Done));
+        await Waiting.Until(() => downloads.OfTitle(MediaCategory.Shows, 2001).All(i => i.State == DownloadItem.States.Done), 30);
         Assert.All(downloads.Items, i => Assert.Contains(Path.Combine("Shows", "Harbor Street (2021)", "Season 02", "Harbor Street - S02E0"), i.Path));
     });
 
@@ -128,9 +123,9 @@ public class DownloadsTests
         // run carries on until it has named the file, then stops.
         user.Downloads.Download(paused, null, pausedDetail);
         user.Downloads.Pause(user.Downloads.Item(paused)!.Id);
-        await Until(() => user.Downloads.Item(paused)!.Path is not null);
+        await Waiting.Until(() => user.Downloads.Item(paused)!.Path is not null, 30);
         user.Downloads.Download(finished, null, detail);
-        await Until(() => user.Downloads.Item(finished)?.State == DownloadItem.States.Done);
+        await Waiting.Until(() => user.Downloads.Item(finished)?.State == DownloadItem.States.Done, 30);
         Assert.Equal(DownloadItem.States.Paused, user.Downloads.Item(paused)!.State);
 
         var restarted = new Store(Graph.Auth.UserId, user.Player, Graph.Toasts);
@@ -139,7 +134,7 @@ public class DownloadsTests
         Assert.Equal(detail.Title, restarted.Snapshot(MediaCategory.Movies, 1002)?.Detail.Title);
         Assert.Equal(DownloadItem.States.Paused, restarted.Item(paused)!.State);
         restarted.Resume(restarted.Item(paused)!.Id);
-        await Until(() => restarted.Playable(paused) is not null);
+        await Waiting.Until(() => restarted.Playable(paused) is not null, 30);
     });
 
     [Fact]
@@ -159,7 +154,7 @@ public class DownloadsTests
         await (Task)typeof(DownloadChoice).GetMethod("SaveAsync", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [drive, null, MediaCategory.Shows, episodes])!;
 
-        await Until(() => user.Files.NasDownloads.Count == 2 && picks > 0);
+        await Waiting.Until(() => user.Files.NasDownloads.Count == 2 && picks > 0, 30);
         await Task.Delay(1000);
         var saved = await Graph.Api.ListNasDownloads();
         Assert.Equal(season.Episodes.Count, saved.Count);
@@ -173,7 +168,7 @@ public class DownloadsTests
     {
         var downloads = (await SignedInAsync()).Downloads;
         downloads.DownloadSeason(await Graph.Api.GetSeason(MediaCategory.Shows, 2002, 1), await Graph.Api.GetTitle(MediaCategory.Shows, 2002));
-        await Until(() => downloads.Items.All(i => i.State == DownloadItem.States.Done));
+        await Waiting.Until(() => downloads.Items.All(i => i.State == DownloadItem.States.Done), 30);
         var (first, second) = (downloads.Items[0].Target, downloads.Items[1].Target);
 
         downloads.RecordPosition(second, 300.6, 2400, synced: false);

@@ -3,13 +3,13 @@
  * debrid file host behind them. GET /v1/sources/feeds names three add-ons this stand-in serves
  * under /addons (two primary, one fallback), whose Stremio-style {streams:[...]} are computed from
  * the title id. POST /v1/sources/rank turns whatever the client gathered back into ranked versions:
- * one per info hash, cached ones first, then by resolution and size. POST /v1/playback/resolve
- * answers a Real-Debrid or AllDebrid link with device requests for the client's Relay, two rounds,
- * until every one has an answer; then, like the other services at once, it gives a stream URL
- * under /streams that serves a small generated file with Range support. A version that is not
- * cached is "processing" first and ready on the second poll. Subtitles work alike: a feed naming
- * the subtitle add-on under /addons/subs, and a rank that puts the asked languages and the file's
- * own release first.
+ * one per info hash, cached ones first, then by resolution and size, the title's pick (PUT
+ * /v1/picks) ahead of all. POST /v1/playback/resolve answers a Real-Debrid or AllDebrid link with
+ * device requests for the client's Relay, two rounds, until every one has an answer; then, like the
+ * other services at once, it gives a stream URL under /streams that serves a small generated file
+ * with Range support. A version that is not cached is "processing" first and ready on the second
+ * poll. Subtitles work alike: a feed naming the subtitle add-on under /addons/subs, and a rank that
+ * puts the asked languages and the file's own release first.
  *
  * Rules of this stand-in, not of the backend: the primary add-ons know no title whose TMDB id is
  * 900000 or above, so only the fallback finds those; a hash whose first hex digit is even is
@@ -120,11 +120,20 @@ public static class Playback
                 .ThenByDescending(s => (long?)s["sizeBytes"] ?? 0)
                 .ToList();
             if (ranked.Count > 0) ranked[0]["isBest"] = true;
+            // The title's pick, while this list still holds it, leads and says so.
+            var pick = Library.PickOf(StandIn.UserOf(request), (string)body["category"], (int?)body["tmdbId"] ?? 0);
+            if (ranked.FirstOrDefault(s => (string)s["infoHash"] == pick?.InfoHash.ToLowerInvariant()) is { } picked)
+            {
+                ranked.Remove(picked);
+                ranked.Insert(0, picked);
+                picked["isPick"] = true;
+            }
             return Results.Json(new JsonObject
             {
                 ["imdbId"] = (string)body["imdbId"],
                 ["feeds"] = new JsonArray(feeds.OfType<JsonObject>().Select(f => (JsonNode)new JsonObject { ["feed"] = (string)f["feed"], ["ok"] = (bool?)f["ok"] ?? false }).ToArray()),
-                ["pick"] = null,
+                ["pick"] = pick is null ? null : new JsonObject { ["category"] = pick.Category, ["tmdbId"] = pick.TmdbId, ["infoHash"] = pick.InfoHash,
+                    ["releaseTitle"] = pick.ReleaseTitle, ["updatedAt"] = pick.UpdatedAt.ToString("O") },
                 ["sources"] = new JsonArray(ranked.ToArray<JsonNode>()),
             }, Full);
         });

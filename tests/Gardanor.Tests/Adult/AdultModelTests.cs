@@ -1,7 +1,7 @@
 /*
  * 18+ through AdultModel as AdultSheet and AdultView drive it, against the stand-in: the switch and
  * the saved lists, the source, the sources rounds, favourite and watch later with their rollback,
- * and progress.
+ * progress, and browsing home, scenes, performers and studios as AdultView asks for them.
  */
 using Gardanor.Adult;
 using Gardanor.Api;
@@ -121,5 +121,25 @@ public class AdultModelTests
         await Until(() => model.ResumeAt(scene.Id) is null);
         await model.RefreshAsync();
         Assert.Null(model.ResumeAt(scene.Id));
+    }
+
+    [Fact]
+    public async Task BrowsingHomeThenAPerformersAndAStudiosScenesThenAScene()
+    {
+        await SwitchedOnAsync();
+        var home = await Graph.Api.GetAdultHome();
+        var performer = home.Performers[0];
+        var studio = home.Studios[0];
+
+        var byPerformer = (await Graph.Api.ListAdultScenes(null, performer.ID)).Results;
+        Assert.InRange(byPerformer.Count, 1, home.Scenes.Count - 1);
+        Assert.All(byPerformer, s => Assert.Contains(performer.FullName, s.Performers));
+        var byStudio = (await Graph.Api.ListAdultScenes(null, null, studio.Id)).Results;
+        Assert.InRange(byStudio.Count, 1, home.Scenes.Count - 1);
+        Assert.All(byStudio, s => Assert.Equal(studio.Id, s.Studio.Id));
+
+        var scene = await Graph.Api.GetAdultScene(byStudio[0].Id);
+        Assert.Equal((byStudio[0].Title, studio.Name), (scene.Title, scene.Studio.Name));
+        Assert.Equal(byStudio[0].Performers, scene.Cast.Select(p => p.FullName));
     }
 }

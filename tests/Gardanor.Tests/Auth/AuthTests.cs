@@ -1,5 +1,6 @@
 // Every way into a session through Graph.Auth as SignInView drives it, against the stand-in's
-// sign-in service: sign-up with its code, password, emailed code, recovery, refresh and sign-out.
+// sign-in service: sign-up with its code, password, emailed code, recovery, refresh and sign-out,
+// and the browser sign-in's provider buttons (its PKCE hop opens the browser, which needs Windows).
 using Gardanor.Api;
 using Gardanor.Auth;
 using GardanorStandIn;
@@ -120,5 +121,21 @@ public class AuthTests
         Assert.Null(await Auth.AccessTokenAsync());
         var ex = await Assert.ThrowsAsync<ApiException>(() => Graph.Api.GetMe());
         Assert.Equal(401, ex.Status);
+    }
+
+    [Theory]
+    [InlineData("facebook,google", "google,facebook")]
+    [InlineData("apple,facebook", "facebook")]
+    [InlineData("", "")]
+    public async Task BrowserSignInOffersTheAppsProvidersTheServiceTurnsOn(string on, string offered)
+    {
+        var before = GardanorStandIn.Auth.Providers;
+        GardanorStandIn.Auth.Providers = on.Split(',', StringSplitOptions.RemoveEmptyEntries);
+        try
+        {
+            // A new model asks afresh; one model keeps its first answer.
+            Assert.Equal(offered, string.Join(",", await new AuthModel().EnabledProvidersAsync()));
+        }
+        finally { GardanorStandIn.Auth.Providers = before; }
     }
 }

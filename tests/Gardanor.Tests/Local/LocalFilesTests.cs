@@ -1,4 +1,5 @@
-// Your files through LocalFiles as the pages drive it, against the stand-in and a temporary folder.
+// Your files through LocalFiles as the pages drive it, against the stand-in and a temporary folder,
+// and the title page's Other videos drawn from them.
 using System.Text;
 using Gardanor.Api;
 using Gardanor.Data;
@@ -133,6 +134,22 @@ public class LocalFilesTests
         await files.RemoveAddedAsync(files.Added[0]);
         await files.RefreshAddedAsync();
         Assert.Equal(["The.Lantern.Keeper.2024.1080p"], files.Added.Select(i => i.Title));
+    }
+
+    [Fact]
+    public async Task OtherVideosAreTheUnmatchedFilesOfFoldersOnlyThatTitleHolds()
+    {
+        var (files, _) = await SignedInAsync();
+        await files.AddFolderAsync(FolderWith("The Lantern Keeper/The Lantern Keeper (2024).mkv",
+            "The Lantern Keeper/Extras/The.Lantern.Keeper.Behind-the-Scenes.1080p.mkv",
+            "Harbor Street/Harbor.Street.S01E01.mkv", "Harbor Street/Bloopers.mkv", "holiday.mp4"));
+        string Shown(MediaCategory category, int id) => string.Join("; ", OtherVideos.For(files.Folders, files.Added, category, id)
+            .Select(g => $"{g.Label}: {string.Join(", ", g.Videos.Select(v => v.Name))}"));
+
+        // Extras holds no matched video, so it falls to the folder above; the root holds both titles.
+        Assert.Equal("The Lantern Keeper / Extras: Behind the Scenes", Shown(MediaCategory.Movies, 1001));
+        Assert.Equal("Harbor Street: Bloopers", Shown(MediaCategory.Shows, 2001));
+        Assert.Equal("", Shown(MediaCategory.Movies, 1002));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 // PlayController against the stand-in: a version resolved to its stream with the resume point,
-// the service errors that reopen setup, the next episode after a season's last, saved progress.
+// the service errors that reopen setup, the next episode after a season's last, saved progress,
+// and a version chosen in the title page's Versions panel remembered as the pick, then forgotten.
 // mpv can't start here, so a session is read as soon as it turns to Playing.
 using Gardanor.Api;
 using Gardanor.Data;
@@ -39,6 +40,29 @@ public class PlayControllerTests
         Assert.StartsWith(StandInServer.Url.ToString(), playing.Url);
         Assert.Equal(ranked[0].InfoHash, playing.SourceId);
         Assert.Equal(1234, controller.Current.Target.ResumeAt);
+    }
+
+    [Fact]
+    public async Task A_version_chosen_in_the_panel_leads_the_next_load_until_the_pick_is_forgotten()
+    {
+        var (controller, _, _) = await SignedInAsync();
+        UiContext.Install();
+        var detail = new DetailModel(new TitleRef(Movie.Category, Movie.TmdbId, Movie.Title), Graph.Api);
+        await detail.LoadAsync();
+        await Until(() => detail.Main is { Loading: false, List: not null });
+        var ranked = detail.Main.List!.Sources;
+        var chosen = ranked[^1];
+
+        // The panel's row plays its version and hands AfterPickChange over as onPick.
+        controller.Play(Movie, ranked, chosen, onPick: detail.AfterPickChange);
+        await Until(() => !detail.Main.Loading && detail.Main.Best?.InfoHash == chosen.InfoHash);
+        Assert.Equal("Your pick", Versions.BestLabel(detail.Main.Best!, detail.Main.List!.Pick));
+        Assert.Equal(chosen.InfoHash, detail.Main.List.Pick?.InfoHash);
+
+        detail.ForgetPick();
+        await Until(() => !detail.Main.Loading && detail.Main.List!.Pick is null);
+        Assert.Equal(ranked.Select(s => s.InfoHash), detail.Main.List!.Sources.Select(s => s.InfoHash));
+        Assert.DoesNotContain(detail.Main.List.Sources, s => s.IsPick);
     }
 
     [Theory]

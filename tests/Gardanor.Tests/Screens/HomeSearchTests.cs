@@ -1,4 +1,4 @@
-// Home's shelves and Continue watching, and the search palette's model, against the stand-in.
+// Home's shelves, Continue watching and For you tonight, and the search palette's model, against the stand-in.
 using Gardanor.Api;
 using Gardanor.Data;
 using Gardanor.Screens;
@@ -46,6 +46,26 @@ public class HomeSearchTests
         Assert.Contains(model.ContinueItems, i => i.TmdbId == movie.Id);
         await Until(async () => (await Graph.Api.GetContinueWatching()).Any(i => i.TmdbId == movie.Id));
         Assert.False(failed);
+    }
+
+    [Fact]
+    public async Task TonightComesFromTheLibraryLeavingOutWhatContinueWatchingShows()
+    {
+        await TestUser.SignInAsync();
+        var movies = (await Graph.Api.GetHomeShelves(HomeFilter.Movies)).Popular.Take(2).ToList();
+        foreach (var movie in movies)
+            await Graph.Api.AddToWatchLater(new AddToWatchLaterBody { Category = movie.Category, TmdbId = movie.Id });
+        await Graph.Api.SaveProgress(new SaveProgressBody { Category = movies[0].Category, TmdbId = movies[0].Id, PositionSeconds = 600, DurationSeconds = 6000 });
+        var library = new LibraryModel(Graph.Api, Graph.Toasts);
+        var home = new HomeModel(Graph.Api);
+        await Task.WhenAll(library.RefreshAsync(), home.LoadContinuingAsync());
+
+        var tonight = library.Library!.Tonight;
+        Assert.Equal(movies.Select(m => m.Id), tonight.Select(t => t.TmdbId));
+        Assert.Equal(["Next up", "In your queue"], tonight.Select(SavedWording.Chip));
+        // HomeView drops a pick whose "wire:tmdbId" is a HomeModel.Key of Continue watching.
+        var continuing = home.ContinueItems.Select(HomeModel.Key).ToHashSet();
+        Assert.Equal([movies[1].Id], tonight.Where(t => !continuing.Contains($"{t.Category.Wire()}:{t.TmdbId}")).Select(t => t.TmdbId));
     }
 
     [Fact]

@@ -397,7 +397,11 @@ public static class Local
                 if (state.Drives.FirstOrDefault(d => d.Id == id) is not { } drive) return StandIn.Error(404, "not_found", "No such drive");
                 if (!drive.CanSave) return StandIn.Error(400, "bad_request", $"{drive.Name} can’t save downloads");
                 if (Text(body, "url") is null || Text(body, "title") is not { } title) return StandIn.Error(400, "bad_request", "A download needs a link and a title");
-                var folder = Text(body, "folder") ?? (Text(body, "category") == "movies" ? drive.MoviesFolder : drive.ShowsFolder);
+                var movies = Text(body, "category") == "movies";
+                // A folder given with a download becomes the drive's folder for that kind, so the
+                // items after it follow without one.
+                if (Text(body, "folder") is { } given) { if (movies) drive.MoviesFolder = given; else drive.ShowsFolder = given; }
+                var folder = movies ? drive.MoviesFolder : drive.ShowsFolder;
                 if (folder is null) return StandIn.Error(400, "bad_request", "Choose a folder first", "folder_needed");
                 AddDir(drive, folder);
                 var download = new Download

@@ -113,11 +113,13 @@ public static class Playback
                     sources.Add(Source((string)feed["feed"], hash, stream, linked));
                 }
             }
-            // Cached first, then the higher resolution, then the bigger file.
+            // Cached first, then the higher resolution, then the bigger file; ties by hash, so the
+            // order doesn't hang on which add-on answered first.
             var ranked = sources
                 .OrderByDescending(s => (bool)s["isInstant"])
                 .ThenByDescending(s => Rank((string)s["resolution"]))
                 .ThenByDescending(s => (long?)s["sizeBytes"] ?? 0)
+                .ThenBy(s => (string)s["infoHash"], StringComparer.Ordinal)
                 .ToList();
             if (ranked.Count > 0) ranked[0]["isBest"] = true;
             // The title's pick, while this list still holds it, leads and says so.

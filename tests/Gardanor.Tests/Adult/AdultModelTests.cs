@@ -5,7 +5,6 @@
  */
 using Gardanor.Adult;
 using Gardanor.Api;
-using Gardanor.Tests.Screens;
 
 using static Gardanor.Tests.Waiting;
 

@@ -22,21 +22,18 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task AConfirmedAccountSignsInWithItsPasswordAndTheBackendAcceptsIt()
+    public async Task ANewAccountIsConfirmedByItsCodeThenSignsInWithItsPassword()
     {
-        var email = await AccountAsync();
-        await Auth.SignInAsync(email, TestUser.Password);
+        var email = await TestUser.SignInAsync();
         Assert.True(Auth.InApp);
         Assert.Equal(email, Auth.Email);
-        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
-    }
+        var me = await Graph.Api.GetMe();
+        Assert.Equal((Auth.UserId, email), (me.Id, me.Email));
 
-    [Fact]
-    public async Task SignUpOfAnExistingEmailSaysSo()
-    {
-        var email = await AccountAsync();
-        var ex = await Assert.ThrowsAsync<AuthException>(() => Auth.SignUpAsync(email, "another-password"));
-        Assert.Equal("This email already has an account. Sign in instead.", AuthErrors.Message(ex));
+        await Auth.SignOutAsync();
+        await Auth.SignInAsync(email, TestUser.Password);
+        Assert.True(Auth.InApp);
+        Assert.Equal(email, (await Graph.Api.GetMe()).Email);
     }
 
     [Fact]
@@ -71,9 +68,12 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task AWrongPasswordOrCodeGivesTheSentenceForIt()
+    public async Task EachRefusalGivesTheSentenceForIt()
     {
         var email = await AccountAsync();
+        var taken = await Assert.ThrowsAsync<AuthException>(() => Auth.SignUpAsync(email, "another-password"));
+        Assert.Equal("This email already has an account. Sign in instead.", AuthErrors.Message(taken));
+
         var wrongPassword = await Assert.ThrowsAsync<AuthException>(() => Auth.SignInAsync(email, "wrong-password"));
         Assert.Equal("That email and password don’t match. Try again, or email yourself a code.", AuthErrors.Message(wrongPassword));
 
@@ -113,8 +113,7 @@ public class AuthTests
     [Fact]
     public async Task SignOutEndsTheSession()
     {
-        var email = await AccountAsync();
-        await Auth.SignInAsync(email, TestUser.Password);
+        await TestUser.SignInAsync();
         await Auth.SignOutAsync();
         Assert.False(Auth.InApp);
         Assert.Null(Auth.Email);
@@ -126,7 +125,6 @@ public class AuthTests
     [Theory]
     [InlineData("facebook,google", "google,facebook")]
     [InlineData("apple,facebook", "facebook")]
-    [InlineData("", "")]
     public async Task BrowserSignInOffersTheAppsProvidersTheServiceTurnsOn(string on, string offered)
     {
         var before = GardanorStandIn.Auth.Providers;

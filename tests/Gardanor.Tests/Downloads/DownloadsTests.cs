@@ -154,11 +154,11 @@ public class DownloadsTests
         await (Task)typeof(DownloadChoice).GetMethod("SaveAsync", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [drive, null, MediaCategory.Shows, episodes])!;
 
-        await Waiting.Until(() => user.Files.NasDownloads.Count == 2 && picks > 0, 30);
-        await Task.Delay(1000);
-        var saved = await Graph.Api.ListNasDownloads();
-        Assert.Equal(season.Episodes.Count, saved.Count);
-        Assert.All(saved, d => Assert.StartsWith("/Shows/", d.Destination));
+        // The file list is read back once every episode is sent, so a repeat would show in it.
+        await Waiting.Until(() => user.Files.NasDownloads.Count >= season.Episodes.Count, 30);
+        Assert.Equal(1, picks);
+        Assert.Equal(season.Episodes.Count, user.Files.NasDownloads.Count);
+        Assert.All(user.Files.NasDownloads, d => Assert.StartsWith("/Shows/", d.Destination));
         // The downloads panel shows them as the drive's rows.
         Assert.Equal([drive.Name, drive.Name], user.DownloadsList.Rows.Select(r => r.Place));
     });

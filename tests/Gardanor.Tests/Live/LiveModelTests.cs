@@ -112,7 +112,7 @@ public class LiveModelTests
         live.ToggleFavorite(bbc);
         Assert.True(live.IsFavorite(bbc));
         var saved = new List<LiveChannelMark>();
-        for (var i = 0; i < 200 && saved.Count == 0; i++) { saved = await api.ListLiveMarks(live.PlaylistId!); await Task.Delay(25); }
+        await Until(async () => (saved = await api.ListLiveMarks(live.PlaylistId!)).Count > 0);
         Assert.Equal([(bbc.Versions[0].Entry.Id, true)], saved.Select(m => (m.ChannelId, m.Favorite)));
 
         // The playlist goes away behind the page's back, so the next answer is a refusal.

@@ -123,11 +123,7 @@ public class PlayControllerTests
 
         // The save is not awaited by the controller, so the stand-in is asked until it has it.
         var saved = new List<WatchProgress>();
-        for (var tries = 0; saved.Count == 0 && tries < 100; tries++)
-        {
-            await Task.Delay(50);
-            saved = await Graph.Api.ListProgress(MediaCategory.Movies, 1001);
-        }
+        await Until(async () => (saved = await Graph.Api.ListProgress(MediaCategory.Movies, 1001)).Count > 0);
         Assert.Equal(125, Assert.Single(saved).PositionSeconds);
     }
 }

@@ -1,6 +1,6 @@
 // Playing, as far as it runs without Windows, against the stand-in: versions found and ranked,
-// the Relay answering the backend, resolve reaching the stream, the service errors that send the
-// user to setup, the next episode, saved progress and the subtitle chosen for the account.
+// the Relay answering the backend, resolve reaching the stream, and the subtitle chosen for the
+// account.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;

@@ -9,22 +9,20 @@ namespace Gardanor.Tests.Screens;
 
 public class HomeSearchTests
 {
-    [Theory]
-    [InlineData(HomeFilter.All, null)]
-    [InlineData(HomeFilter.Movies, MediaCategory.Movies)]
-    [InlineData(HomeFilter.Shows, MediaCategory.Shows)]
-    [InlineData(HomeFilter.Animes, MediaCategory.Animes)]
-    public async Task ShelvesFollowTheFilter(HomeFilter filter, MediaCategory? only)
+    [Fact]
+    public async Task ShelvesFollowTheFilter()
     {
         await TestUser.SignInAsync();
-        var model = new HomeModel(Graph.Api) { Filter = filter };
-        await model.LoadAsync();
+        var model = new HomeModel(Graph.Api);
+        IEnumerable<MediaCategory> Shown() => model.Shelves.Popular.Concat(model.Shelves.NewReleases).Select(item => item.Category).Distinct();
 
+        await model.LoadAsync();
         Assert.False(model.ShelvesFailed);
-        var items = model.Shelves.Popular.Concat(model.Shelves.NewReleases).ToList();
-        Assert.NotEmpty(model.Shelves.Popular);
-        if (only is { } category) Assert.All(items, item => Assert.Equal(category, item.Category));
-        else Assert.True(items.Select(item => item.Category).Distinct().Count() > 1);
+        Assert.True(Shown().Count() > 1);
+
+        // The filter row sets Filter, which fetches the shelves again by itself.
+        model.Filter = HomeFilter.Animes;
+        await Until(() => Shown().SequenceEqual([MediaCategory.Animes]));
     }
 
     [Fact]

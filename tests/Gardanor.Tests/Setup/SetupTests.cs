@@ -20,7 +20,6 @@ public class SetupTests
         return (account, new SetupModel(Graph.Api, account));
     }
 
-    /// <summary>The model's actions are fire-and-forget, as the views call them: wait for their outcome.</summary>
     /// <summary>What another device, or the next launch, reads back from the backend.</summary>
     static async Task<AccountModel> ReadBackAsync()
     {

@@ -39,14 +39,9 @@ public class UpdateCheckTests
     /// <summary>Runs a check with its own toasts, on a SynchronizationContext as the UI thread has one.</summary>
     static async Task<ToastCenter.Toast?> WithToastsAsync(Func<ToastCenter, Task> run)
     {
-        var before = SynchronizationContext.Current;
         UiContext.Install();
-        try
-        {
-            var toasts = new ToastCenter();
-            await run(toasts);
-            return toasts.Current;
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(before); }
+        var toasts = new ToastCenter();
+        await run(toasts);
+        return toasts.Current;
     }
 }

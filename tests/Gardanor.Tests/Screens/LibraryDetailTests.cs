@@ -83,7 +83,8 @@ public class LibraryDetailTests
         await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual(new[] { b, a, c }));
 
         library.PlayNext(library.Library!.WatchLater[2]);
-        Assert.Equal(new[] { c, b, a }, Order());
+        // The refresh after the move above may still land first; the new order then follows it.
+        await Until(() => Order().SequenceEqual(new[] { c, b, a }));
         await Until(async () => (await Graph.Api.GetLibrary()).WatchLater.Select(i => i.TmdbId).SequenceEqual(new[] { c, b, a }));
     }
 

@@ -106,6 +106,8 @@ public class LiveModelTests
     public async Task AFavouriteIsSavedAndPutBackWhenTheBackendRefuses()
     {
         var (live, api, toasts, _) = await SignedInAsync();
+        // A refusal shows a toast, whose timer continues on the caller's context as on the UI thread.
+        UiContext.Install();
         await live.AddAsync(new LiveReader.Input.Link(Link("live/playlist.m3u")), null, null);
         var (bbc, sky) = (live.Stations[0], live.Stations[1]);
 
@@ -119,9 +121,10 @@ public class LiveModelTests
         await api.RemoveLivePlaylist(live.PlaylistId!);
         live.ToggleFavorite(sky);
         Assert.True(live.IsFavorite(sky));
-        await Until(() => !live.IsFavorite(sky));
+        // The mark is put back before the toast shows, so the toast is what to wait for.
+        await Until(() => toasts.Current?.Message == "Could not save the favorite");
+        Assert.False(live.IsFavorite(sky));
         Assert.True(live.IsFavorite(bbc));
-        Assert.Equal("Could not save the favorite", toasts.Current?.Message);
     }
 
     [Fact]

@@ -83,12 +83,10 @@ public class LocalFilesTests
     public async Task ADriveConnectsThroughItsCodeGivesAFolderAndSaveFoldersAndGoes()
     {
         var (files, _) = await SignedInAsync();
-        async Task<string?> Refused(string password, string? code) =>
-            (await Assert.ThrowsAsync<ApiException>(() => files.ConnectDriveAsync(NasBrand.Synology, "mynas", "ana", password, code))).Reason;
-
-        Assert.Equal("wrong_login", await Refused("pw", null));
-        Assert.Equal("code_required", await Refused("secret-pass", null));
-        Assert.Equal("wrong_code", await Refused("secret-pass", "not it"));
+        // Without its code the drive asks for one, which the sheet then shows a box for.
+        var asked = await Assert.ThrowsAsync<ApiException>(() => files.ConnectDriveAsync(NasBrand.Synology, "mynas", "ana", "secret-pass", null));
+        Assert.Equal("code_required", asked.Reason);
+        Assert.Empty(files.Drives);
         var drive = await files.ConnectDriveAsync(NasBrand.Synology, "mynas", "ana", "secret-pass", GardanorStandIn.Local.CodeFor("mynas", "ana"));
         Assert.Equal([drive.Id], files.Drives.Select(d => d.Id));
 

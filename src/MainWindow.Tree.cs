@@ -15,7 +15,7 @@ namespace Gardanor;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>Tall caption buttons are 48 high; the top bar lines up with them.</summary>
+    /// <summary>Tall caption buttons are 48 high and sit inside the top bar, which is a little taller.</summary>
     private const double TopBarHeight = 56;
 
     private readonly Grid Root = new();

@@ -77,12 +77,8 @@ public sealed record RecommendedSource
     public required string Url { get; init; }
 }
 
-/// <summary>A page the caller opens (checkout, billing portal).</summary>
-public sealed record RedirectUrl
-{
-    [JsonPropertyName("url")]
-    public required string Url { get; init; }
-}
+/// <summary>A page the caller opens (checkout, billing portal). Nothing here reads it, so it names no members.</summary>
+public sealed record RedirectUrl;
 
 /// <summary>The rows removed from each table when the account was deleted.</summary>
 public sealed record DeleteMeResponse
@@ -91,15 +87,8 @@ public sealed record DeleteMeResponse
     public required Dictionary<string, int> Deleted { get; init; }
 }
 
-/// <summary>A linked service's stored credential, for calls made from the device itself.</summary>
-public sealed record DeviceToken
-{
-    [JsonPropertyName("kind")]
-    public required DeviceTokenKind Kind { get; init; }
-
-    [JsonPropertyName("token")]
-    public required string Token { get; init; }
-}
+/// <summary>A linked service's stored credential. Nothing here reads it, so it names no members.</summary>
+public sealed record DeviceToken;
 
 public sealed record HideContinueItemBody
 {
@@ -232,29 +221,11 @@ public sealed record ScannedFile
     public required long Size { get; init; }
 }
 
-/// <summary>A file of an added link as the service holds it.</summary>
-public sealed record RemoteFile
-{
-    [JsonPropertyName("id")]
-    public required int Id { get; init; }
+/// <summary>A file of an added link as the service holds it. Nothing here reads it, so it names no members.</summary>
+public sealed record RemoteFile;
 
-    [JsonPropertyName("path")]
-    public required string Path { get; init; }
-
-    [JsonPropertyName("size")]
-    public required long Size { get; init; }
-}
-
-/// <summary>What the client saw of an added link at its service, reported back.</summary>
-public sealed record RemoteReport
-{
-    [JsonPropertyName("status")]
-    public required string Status { get; init; }
-
-    /// <summary>0..1.</summary>
-    [JsonPropertyName("progress")]
-    public required double Progress { get; init; }
-}
+/// <summary>What the client saw of an added link at its service. Nothing here sends it, so it names no members.</summary>
+public sealed record RemoteReport;
 
 /// <summary>
 /// One stream an add-on listed, Stremio's shape, cut to what ranking reads. Nulls are left out.

@@ -21,7 +21,7 @@ using Gardanor.Theme;
 namespace Gardanor.Live;
 
 /// <summary>Live TV: the open playlist's channels, its guide, and playing them.</summary>
-public sealed class LiveView : Grid
+public sealed class LiveView : Grid, IScrollReporter
 {
     private const string Star = "\uE734";
     private const string StarFilled = "\uE735";
@@ -67,7 +67,7 @@ public sealed class LiveView : Grid
         var paneBorder = new Border { Child = paneScroller, BorderBrush = Tokens.Brush("Line"), BorderThickness = new Thickness(0, 1, 0, 0) };
         Grid.SetColumn(paneBorder, 1);
         Children.Add(paneBorder);
-        paneScroller.ViewChanged += (_, _) => App.Window?.SetScrolled(paneScroller.VerticalOffset > 2);
+        paneScroller.ViewChanged += (_, _) => App.Window?.SetScrolled(IsScrolled);
 
         model.PropertyChanged += OnModelChanged;
         // What is on now changes with the clock, not with the model.
@@ -75,8 +75,13 @@ public sealed class LiveView : Grid
         clock.Interval = TimeSpan.FromMinutes(1);
         clock.Tick += (_, _) => { if (Visibility == Visibility.Visible) Render(); };
         clock.Start();
+        // The timer would keep a page that a sign-out threw away ticking; leaving the tree stops it.
+        Unloaded += (_, _) => clock.Stop();
         Render();
     }
+
+    /// <summary>Whether the pane has scrolled; the window reads it to draw the frost line when the page comes back.</summary>
+    public bool IsScrolled => paneScroller.VerticalOffset > 2;
 
     /// <summary>Shown: the playlists are read again, and the open one reopened if it changed or failed.</summary>
     public void Opened() => Log.Run(model.RefreshAsync());

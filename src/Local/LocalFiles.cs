@@ -536,7 +536,7 @@ public sealed partial class LocalFiles : ObservableObject
     public static string AddedLine(CollectionItem item)
     {
         if (item.Status == PlaybackStatus.Failed) return item.RemoteStatus is { Length: > 0 } status ? $"Could not get this one ({status})" : "Could not get this one";
-        if (IsPending(item)) return item.RemoteProgress is { } progress ? $"Getting it ready · {Math.Round(progress)}%" : "Getting it ready…";
+        if (IsPending(item)) return item.RemoteProgress is { } progress ? $"Getting it ready · {Math.Round(progress * 100)}%" : "Getting it ready…";
         var (titles, unrecognized) = Summarize((item.Files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match)));
         var line = Plural(item.Files?.Count ?? 0, "video");
         if (titles.Count > 0) line += " · " + Plural(titles.Count, "title");

@@ -246,8 +246,8 @@ public sealed partial class SearchFilterRow : Grid
     }
 
     /// <summary>
-    /// Rebuilds the open flyout's content for openKey: the picker under a small heading, then the
-    /// done button, always the panel's last child, whose text the Browsed handler rewrites.
+    /// Rebuilds the open flyout's content for openKey: the picker, then the done button, always
+    /// the panel's last child, whose text the Browsed handler rewrites.
     /// </summary>
     private void RefreshFlyout()
     {

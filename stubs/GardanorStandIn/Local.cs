@@ -82,7 +82,7 @@ public static class Local
         public string Service { get; set; }
         public string RemoteId { get; set; }
         public string RemoteStatus { get; set; } = "downloaded";
-        public double? RemoteProgress { get; set; } = 100;
+        public double? RemoteProgress { get; set; } = 1;
         public string LastSyncedAt { get; set; }
         public string Status { get; set; } = "ready";
         public List<File> Files { get; set; } = [];

@@ -126,4 +126,23 @@ public class PlayControllerTests
         await Until(async () => (saved = await Graph.Api.ListProgress(MediaCategory.Movies, 1001)).Count > 0);
         Assert.Equal(125, Assert.Single(saved).PositionSeconds);
     }
+
+    [Fact]
+    public async Task Your_own_copy_in_a_computer_folder_plays_before_any_version_is_looked_up()
+    {
+        await TestUser.SignInAsync();
+        var account = new AccountModel(Graph.Api);
+        var files = new LocalFiles(Graph.Api, account, Graph.Toasts);
+        var root = Directory.CreateTempSubdirectory("gardanor-own-").FullName;
+        File.WriteAllText(Path.Combine(root, "The Lantern Keeper (2024).mkv"), "video");
+        await files.AddFolderAsync(root);
+        var controller = new PlayController(Graph.Api, account, Graph.Toasts, new SetupModel(Graph.Api, account), files);
+
+        // No service is linked and no version is given: only the file can play. The session
+        // starts, then mpv (Windows only) can't.
+        Assert.Throws<PlatformNotSupportedException>(() => controller.Play(Movie, []));
+
+        var playing = Assert.IsType<PlayController.Phase.Playing>(controller.Current!.Phase);
+        Assert.Equal(Path.Combine(root, "The Lantern Keeper (2024).mkv"), playing.Url);
+    }
 }

@@ -461,28 +461,29 @@ public sealed partial class LocalFiles : ObservableObject
         return (titles, [.. list.Where(f => f.Match is null).Select(f => f.Path)]);
     }
 
-    private static IEnumerable<(string Path, LocalMatch? Match)> Pairs(LocalFolder folder) =>
-        (folder.Files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match));
+    /// <summary>A folder's or an added link's files, as Summarize reads them.</summary>
+    private static IEnumerable<(string Path, LocalMatch? Match)> Pairs(List<CollectionFile>? files) =>
+        (files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match));
 
     /// <summary>Every title across the folders and the added links.</summary>
     public static List<TitleGroup> LibraryTitles(IReadOnlyList<LocalFolder> folders, IReadOnlyList<CollectionItem> added) =>
-        Summarize(folders.SelectMany(Pairs).Concat(added.SelectMany(item => (item.Files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match))))).Titles;
+        Summarize(folders.SelectMany(f => Pairs(f.Files)).Concat(added.SelectMany(item => Pairs(item.Files)))).Titles;
 
     public static FolderTotals Totals(IReadOnlyList<LocalFolder> folders)
     {
-        var (titles, unrecognized) = Summarize(folders.SelectMany(Pairs));
+        var (titles, unrecognized) = Summarize(folders.SelectMany(f => Pairs(f.Files)));
         var movies = titles.Count(t => t.Category == MediaCategory.Movies);
         return new(folders.Count, titles.Count, movies, titles.Count - movies, folders.Sum(f => f.Files?.Count ?? 0), unrecognized.Count);
     }
 
-    public static bool HasUnrecognized(LocalFolder folder) => Summarize(Pairs(folder)).Unrecognized.Count > 0;
+    public static bool HasUnrecognized(LocalFolder folder) => Summarize(Pairs(folder.Files)).Unrecognized.Count > 0;
 
     /// <summary>The folders whose name, or the name of a title in them, holds the search text, past accents and case.</summary>
     public static List<LocalFolder> FilterFolders(IReadOnlyList<LocalFolder> folders, string filter)
     {
         var q = Fold(filter.Trim());
         return [.. folders.Where(folder => q.Length == 0 || Fold(folder.Name).Contains(q, StringComparison.Ordinal)
-            || Summarize(Pairs(folder)).Titles.Any(t => Fold(t.Title).Contains(q, StringComparison.Ordinal)))];
+            || Summarize(Pairs(folder.Files)).Titles.Any(t => Fold(t.Title).Contains(q, StringComparison.Ordinal)))];
     }
 
     public static string Fold(string text) => OtherVideos.Fold(text);
@@ -537,7 +538,7 @@ public sealed partial class LocalFiles : ObservableObject
     {
         if (item.Status == PlaybackStatus.Failed) return item.RemoteStatus is { Length: > 0 } status ? $"Could not get this one ({status})" : "Could not get this one";
         if (IsPending(item)) return item.RemoteProgress is { } progress ? $"Getting it ready · {Math.Round(progress * 100)}%" : "Getting it ready…";
-        var (titles, unrecognized) = Summarize((item.Files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match)));
+        var (titles, unrecognized) = Summarize(Pairs(item.Files));
         var line = Plural(item.Files?.Count ?? 0, "video");
         if (titles.Count > 0) line += " · " + Plural(titles.Count, "title");
         if (unrecognized.Count > 0) line += $" · {unrecognized.Count} not matched";

@@ -83,11 +83,11 @@ namespace Gardanor.Downloads
         {
             get
             {
-                var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + Path.DirectorySeparatorChar;
                 // Under the profile, the profile prefix and its separator are dropped, so
                 // "C:\Users\name\Videos\Gardanor" shows as "Videos\Gardanor". Any other folder is
                 // shown whole.
-                return Folder.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? Folder[(home.Length + 1)..] : Folder;
+                return Folder.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? Folder[home.Length..] : Folder;
             }
         }
 

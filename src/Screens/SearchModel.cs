@@ -206,6 +206,7 @@ public sealed partial class SearchModel : ObservableObject
             // hidden.
             var progress = await api.ListProgress(null, null, 200);
             watched = progress
+                .Where(p => p.Completed)
                 .Select(p => $"{p.Category.Wire()}:{p.TmdbId}")
                 .ToHashSet();
             // Notifying Rows makes an active hide-watched filter take effect once the set arrives.

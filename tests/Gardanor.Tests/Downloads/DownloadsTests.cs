@@ -1,7 +1,8 @@
 // Downloads to this computer and saves to a drive, through Downloads and DownloadChoice as the title
 // page drives them, against the stand-in and a temporary download folder: a film that completes and
 // one resumed from its partial file, a season's aired episodes, a pause kept across a restart with
-// the index read back for offline use, a drive save through folder_needed, positions synced in order.
+// the index read back for offline use, a drive save through folder_needed, positions synced in order,
+// and the chosen folder as the account menu names it.
 using System.Collections.Concurrent;
 using System.Reflection;
 using Gardanor.Api;
@@ -94,6 +95,22 @@ public class DownloadsTests
         Assert.Equal(half.Concat(whole[half.Length..]).ToArray(), await File.ReadAllBytesAsync(done.Path!));
         Assert.False(File.Exists(done.Path + ".part"));
     });
+
+    [Fact]
+    public void TheChosenFolderDropsOnlyAWholeProfilePrefix()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        try
+        {
+            LocalSettings.DownloadFolder = Path.Combine(home, "Videos", "Gardanor");
+            Assert.Equal(Path.Combine("Videos", "Gardanor"), Store.FolderLabel);
+            LocalSettings.DownloadFolder = home;
+            Assert.Equal(home, Store.FolderLabel);
+            LocalSettings.DownloadFolder = Path.Combine(home + "2", "Videos");
+            Assert.Equal(Path.Combine(home + "2", "Videos"), Store.FolderLabel);
+        }
+        finally { LocalSettings.DownloadFolder = null; }
+    }
 
     [Fact]
     public Task ASeasonQueuesOnlyItsAiredEpisodesAndEachOnce() => OnUiThread(async () =>

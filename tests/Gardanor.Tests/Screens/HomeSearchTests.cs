@@ -114,6 +114,17 @@ public class HomeSearchTests
         Assert.True(items.Count > first.Items.Count);
         Assert.Equal(items.Count, items.Select(i => (i.Category, i.Id)).Distinct().Count());
         Assert.Equal(first.Total, model.Browsed.Total);
+
+        // Hide watched leaves out a finished film, not one only started.
+        await Graph.Api.SaveProgress(new SaveProgressBody { Category = MediaCategory.Movies, TmdbId = 1001, PositionSeconds = 1200, DurationSeconds = 7080 });
+        await Graph.Api.SaveProgress(new SaveProgressBody { Category = MediaCategory.Movies, TmdbId = 1004, PositionSeconds = 7080, DurationSeconds = 7080 });
+        model.Filters = model.Filters with { HideWatched = true };
+        await Until(() => model.Browsed.Page == 1);
+        model.LoadMore();
+        await Until(() => model.Browsed.Page == 2 && model.Rows.Count < model.Browsed.Items.Count);
+        var shown = model.Rows.Select(r => ((SearchModel.Row.Title)r).Item.Id).ToList();
+        Assert.DoesNotContain(1004, shown);
+        Assert.Contains(1001, shown);
     }
 
     [Fact]

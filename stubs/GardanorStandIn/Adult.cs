@@ -221,7 +221,7 @@ public static class Adult
     private static string AddonUrl(HttpRequest request) => $"{request.Scheme}://{request.Host}/adult-addon/manifest.json";
 
     /// <summary>An add-on's base is its manifest link without the file name.</summary>
-    private static string Base(string manifest) =>
+    internal static string Base(string manifest) =>
         manifest.EndsWith("/manifest.json", StringComparison.Ordinal) ? manifest[..^"/manifest.json".Length] : manifest.TrimEnd('/');
 
     private static string Hash(string text) => Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(text)));

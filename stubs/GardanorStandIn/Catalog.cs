@@ -2,6 +2,8 @@
  * Stands in for the backend's catalogue routes: home shelves per filter, search, browse with its
  * filters, sort and pages, and title detail, seasons and recommendations. All of it is computed from
  * the small catalogue in catalog.json (a few movies, series with seasons and episodes, anime, people).
+ * Every title's poster and backdrop and every episode's still is an address under /images, where one
+ * blank image made in code answers them all.
  */
 using System.Globalization;
 using System.Text.Json;
@@ -99,8 +101,8 @@ public static partial class Catalog
 
     public static Entry Find(string category, int id) => Titles.FirstOrDefault(t => t.Category == category && t.Id == id);
 
-    /// <summary>A title as MediaItem; art the catalogue lacks stays out, and the client draws a blank.</summary>
-    public static object Item(Entry t) => new
+    /// <summary>A title as MediaItem.</summary>
+    public static object Item(Entry t, HttpRequest request) => new
     {
         id = t.Id,
         category = t.Category,
@@ -108,11 +110,35 @@ public static partial class Catalog
         overview = t.Overview,
         releaseDate = t.ReleaseDate,
         rating = t.Rating,
+        posterUrl = Image(request, "poster", t),
+        backdropUrl = Image(request, "backdrop", t),
     };
 
-    public static void Map(RouteGroupBuilder v1)
+    /// <summary>
+    /// Where a title's art is served: named by its kind, title and episode, so that a client keeping
+    /// images by their last path segments keeps each one apart.
+    /// </summary>
+    private static string Image(HttpRequest request, string kind, Entry t, string episode = "") =>
+        $"{request.Scheme}://{request.Host}/images/{kind}/{t.Category}-{t.Id}{episode}.bmp";
+
+    /// <summary>A 2×3 grey 24-bit BMP: its file header, its info header, then three rows of two pixels padded to 8 bytes.</summary>
+    private static readonly byte[] Blank = MakeBlank();
+
+    private static byte[] MakeBlank()
     {
-        v1.MapGet("/home/shelves", (string filter) =>
+        var bytes = new byte[54 + 3 * 8];
+        using var file = new BinaryWriter(new MemoryStream(bytes));
+        file.Write("BM"u8); file.Write(bytes.Length); file.Write(0); file.Write(54);
+        file.Write(40); file.Write(2); file.Write(3); file.Write((short)1); file.Write((short)24); file.Write(0); file.Write(3 * 8);
+        for (var i = 54; i < bytes.Length; i++) bytes[i] = 0x80;
+        return bytes;
+    }
+
+    public static void Map(RouteGroupBuilder v1, WebApplication app)
+    {
+        app.MapGet("/images/{kind}/{name}", () => Results.File(Blank, "image/bmp"));
+
+        v1.MapGet("/home/shelves", (HttpRequest request, string filter) =>
         {
             var category = filter is null or "all" ? null : filter;
             if (category is not null && !Categories.Contains(category)) return StandIn.Error(400, "bad_request", "filter must be all, movies, shows or animes");
@@ -122,19 +148,19 @@ public static partial class Catalog
             return StandIn.Reply(new
             {
                 newReleases = shown.Where(t => Aired(t.ReleaseDate) && string.CompareOrdinal(t.LatestAired, recent) >= 0)
-                    .OrderByDescending(t => t.LatestAired, StringComparer.Ordinal).Select(Item),
-                popular = shown.OrderByDescending(t => t.Popularity).Select(Item),
+                    .OrderByDescending(t => t.LatestAired, StringComparer.Ordinal).Select(t => Item(t, request)),
+                popular = shown.OrderByDescending(t => t.Popularity).Select(t => Item(t, request)),
             });
         });
 
-        v1.MapGet("/search", (string q) =>
+        v1.MapGet("/search", (HttpRequest request, string q) =>
         {
             var text = q?.Trim() ?? "";
             if (text.Length == 0) return StandIn.Error(400, "bad_request", "q is required");
             var hits = Titles.Select(t => (t, at: t.Title.IndexOf(text, StringComparison.OrdinalIgnoreCase))).Where(h => h.at >= 0)
                 // Titles that start with the text come first, then the more popular.
                 .OrderBy(h => h.at == 0 ? 0 : 1).ThenByDescending(h => h.t.Popularity).ToList();
-            IEnumerable<object> Of(string kind) => hits.Where(h => kind is null || h.t.Category == kind).Select(h => Hit(h.t, h.at, text.Length));
+            IEnumerable<object> Of(string kind) => hits.Where(h => kind is null || h.t.Category == kind).Select(h => Hit(h.t, h.at, text.Length, request));
             var people = Loaded.People.Select(p => (p, at: p.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase))).Where(h => h.at >= 0)
                 .Select(h => new
                 {
@@ -155,7 +181,7 @@ public static partial class Catalog
             });
         });
 
-        v1.MapGet("/browse", (string type, string q, string yearFrom, string yearTo, string genres, string minRating,
+        v1.MapGet("/browse", (HttpRequest request, string type, string q, string yearFrom, string yearTo, string genres, string minRating,
             string length, string language, string sort, string page) =>
         {
             var category = type switch { null or "all" => "", "movies" or "shows" or "animes" => type, _ => null };
@@ -186,11 +212,11 @@ public static partial class Catalog
                 totalPages = Math.Max(1, (found.Count + PageSize - 1) / PageSize),
                 totalResults = found.Count,
                 genres = found.SelectMany(t => t.Genres).Distinct().Order(),
-                results = sorted.Skip((at - 1) * PageSize).Take(PageSize).Select(Item),
+                results = sorted.Skip((at - 1) * PageSize).Take(PageSize).Select(t => Item(t, request)),
             });
         });
 
-        v1.MapGet("/titles/{category}/{tmdbId:int}", (string category, int tmdbId) =>
+        v1.MapGet("/titles/{category}/{tmdbId:int}", (HttpRequest request, string category, int tmdbId) =>
         {
             if (Find(category, tmdbId) is not { } t) return StandIn.Error(404, "not_found", "No such title");
             var seasons = t.Seasons.Select(s => new
@@ -209,6 +235,8 @@ public static partial class Catalog
                 overview = t.Overview,
                 releaseDate = t.ReleaseDate,
                 rating = t.Rating,
+                posterUrl = Image(request, "poster", t),
+                backdropUrl = Image(request, "backdrop", t),
                 imdbId = t.ImdbId,
                 genres = t.Genres,
                 runtimeMinutes = t.RuntimeMinutes,
@@ -222,19 +250,19 @@ public static partial class Catalog
             });
         });
 
-        v1.MapGet("/titles/{category}/{tmdbId:int}/recommendations", (string category, int tmdbId) =>
+        v1.MapGet("/titles/{category}/{tmdbId:int}/recommendations", (HttpRequest request, string category, int tmdbId) =>
         {
             if (Find(category, tmdbId) is not { } t) return StandIn.Error(404, "not_found", "No such title");
             // Others sharing the most genres, the same kind first.
             return StandIn.Reply(Titles.Where(o => o != t)
                 .Select(o => (o, shared: o.Genres.Intersect(t.Genres).Count() * 2 + (o.Category == t.Category ? 1 : 0)))
                 .Where(x => x.shared > 1).OrderByDescending(x => x.shared).ThenByDescending(x => x.o.Popularity)
-                .Take(10).Select(x => Item(x.o)));
+                .Take(10).Select(x => Item(x.o, request)));
         });
 
-        v1.MapGet("/titles/{category}/{tmdbId:int}/seasons/{number:int}", (string category, int tmdbId, int number) =>
+        v1.MapGet("/titles/{category}/{tmdbId:int}/seasons/{number:int}", (HttpRequest request, string category, int tmdbId, int number) =>
         {
-            if (Find(category, tmdbId)?.Seasons.FirstOrDefault(s => s.SeasonNumber == number) is not { } season)
+            if (Find(category, tmdbId) is not { } t || t.Seasons.FirstOrDefault(s => s.SeasonNumber == number) is not { } season)
                 return StandIn.Error(404, "not_found", "No such season");
             return StandIn.Reply(new
             {
@@ -242,12 +270,16 @@ public static partial class Catalog
                 seasonNumber = season.SeasonNumber,
                 name = season.Name,
                 overview = season.Overview,
-                episodes = season.Episodes,
+                episodes = season.Episodes.Select(e => new
+                {
+                    e.EpisodeNumber, e.Name, e.Overview, e.AirDate, e.RuntimeMinutes,
+                    stillUrl = Image(request, "still", t, $"-s{number}e{e.EpisodeNumber}"),
+                }),
             });
         });
     }
 
-    private static object Hit(Entry t, int at, int length) => new
+    private static object Hit(Entry t, int at, int length, HttpRequest request) => new
     {
         id = t.Id,
         category = t.Category,
@@ -255,6 +287,7 @@ public static partial class Catalog
         overview = t.Overview,
         releaseDate = t.ReleaseDate,
         rating = t.Rating,
+        posterUrl = Image(request, "poster", t),
         match = new { start = at, length },
     };
 

@@ -108,6 +108,20 @@ public static class Local
 
     static string NewId() => Guid.NewGuid().ToString("N")[..12];
 
+    /// <summary>A magnet's btih as 40 lowercase hex digits: 40 hex digits as they are, 32 base32 ones (RFC 4648) read as the same 20 bytes.</summary>
+    static string Hex(string btih)
+    {
+        if (btih.Length == 40) return btih.ToLowerInvariant();
+        var bytes = new byte[20];
+        int bits = 0, buffer = 0, at = 0;
+        foreach (var c in btih.ToUpperInvariant())
+        {
+            buffer = buffer << 5 | (c >= 'A' ? c - 'A' : c - '2' + 26);
+            if ((bits += 5) >= 8) bytes[at++] = (byte)(buffer >> (bits -= 8));
+        }
+        return Convert.ToHexStringLower(bytes);
+    }
+
     static string Now => DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
 
     /// <summary>
@@ -436,7 +450,7 @@ public static class Local
         {
             var body = await StandIn.BodyAsync(request);
             var magnet = Text(body, "magnet") ?? "";
-            var hash = Regex.Match(magnet, "xt=urn:btih:([0-9a-fA-F]{40})");
+            var hash = Regex.Match(magnet, "xt=urn:btih:([0-9a-fA-F]{40}|[a-zA-Z2-7]{32})");
             if (!magnet.StartsWith("magnet:?", StringComparison.Ordinal) || !hash.Success) return StandIn.Error(400, "bad_request", "That isn't a magnet link");
             var dn = Regex.Match(magnet, "[?&]dn=([^&]*)");
             var name = Text(body, "title") ?? (dn.Success ? Uri.UnescapeDataString(dn.Groups[1].Value.Replace('+', ' ')) : hash.Groups[1].Value[..8]);
@@ -444,7 +458,7 @@ public static class Local
             var ai = await AiAllowedAsync(request);
             var item = new Item
             {
-                Id = NewId(), Title = stem, Magnet = magnet, InfoHash = hash.Groups[1].Value.ToLowerInvariant(),
+                Id = NewId(), Title = stem, Magnet = magnet, InfoHash = Hex(hash.Groups[1].Value),
                 Service = Text(body, "service") ?? "realdebrid", RemoteId = NewId(), LastSyncedAt = Now, CreatedAt = Now, UpdatedAt = Now,
                 // What the torrent holds: the video it names and the sample packed beside it.
                 Files = Scan([($"{stem}/{stem}.mkv", 1_800_000_000), ($"{stem}/Sample/sample.mkv", 30_000_000)], [], ai),

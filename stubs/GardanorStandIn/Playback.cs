@@ -1,17 +1,19 @@
 /*
  * Stands in for the backend's sources, subtitles and playback routes, and for the add-ons and the
- * debrid file host behind them. GET /v1/sources/feeds names three add-ons this stand-in serves
- * under /addons (two primary, one fallback), whose Stremio-style {streams:[...]} are computed from
- * the title id. POST /v1/sources/rank turns whatever the client gathered back into ranked versions:
- * one per info hash, cached ones first, then by resolution and size, the title's pick (PUT
- * /v1/picks) ahead of all. POST /v1/playback/resolve answers a Real-Debrid or AllDebrid link with
- * device requests for the client's Relay, two rounds, until every one has an answer; then, like the
- * other services at once, it gives a stream URL under /streams that serves a small generated file
- * with Range support. A version that is not cached is "processing" first and ready on the second
- * poll. Subtitles work alike: a feed naming the subtitle add-on under /addons/subs, and a rank that
+ * debrid file host behind them. GET /v1/sources/feeds names the user's own add-on (the sources
+ * add-on saved in the preferences) as the primary feed, none while there is none, and one fallback
+ * add-on. This stand-in serves three add-ons under /addons, each with its manifest, whose
+ * Stremio-style {streams:[...]} are computed from the title id. POST /v1/sources/rank turns whatever
+ * the client gathered back into ranked versions: one per info hash, those within the quality ceiling
+ * (the body's, else the saved one) first, then cached ones, then by resolution and size, the title's
+ * pick (PUT /v1/picks) ahead of all. POST /v1/playback/resolve answers a Real-Debrid or AllDebrid
+ * link with device requests for the client's Relay, two rounds, until every one has an answer;
+ * then, like the other services at once, it gives a stream URL under /streams that serves a small
+ * generated file with Range support. A version that is not cached is "processing" first and ready
+ * on the second poll. Subtitles work alike: a feed naming the subtitle add-on under /addons/subs, and a rank that
  * puts the asked languages and the file's own release first.
  *
- * Rules of this stand-in, not of the backend: the primary add-ons know no title whose TMDB id is
+ * Rules of this stand-in, not of the backend: alpha and beta know no title whose TMDB id is
  * 900000 or above, so only the fallback finds those; a hash whose first hex digit is even is
  * cached on every service the user has linked; a service whose paid time has run out needs
  * reconnecting.
@@ -33,7 +35,7 @@ public static class Playback
     /// </summary>
     private static readonly JsonSerializerOptions Full = new(JsonSerializerDefaults.Web);
 
-    /// <summary>Primary add-ons first, then the fallback, with the resolutions each one carries.</summary>
+    /// <summary>The add-ons this stand-in serves, with the resolutions each one carries; gamma is the fallback.</summary>
     private static readonly (string Feed, bool Fallback, string[] Resolutions)[] Addons =
     [
         ("alpha", false, ["2160p", "1080p"]),
@@ -63,15 +65,28 @@ public static class Playback
         v1.MapGet("/sources/feeds", (HttpRequest request) =>
         {
             var (type, id) = TitleOf(request);
-            string Url(string feed) => $"{Base(request)}/addons/{feed}/stream/{type}/{id}.json";
-            JsonObject Target(string feed) => new() { ["feed"] = feed, ["url"] = Url(feed), ["tokenKind"] = null };
+            // A feed is named by its add-on's folder, as "alpha" for .../addons/alpha/manifest.json.
+            JsonNode Target(string addon) => new JsonObject
+            {
+                ["feed"] = addon[(addon.LastIndexOf('/') + 1)..], ["url"] = $"{addon}/stream/{type}/{id}.json", ["tokenKind"] = null,
+            };
+            var own = Account.Store.For(StandIn.UserOf(request)).Preferences.SourcesAddonUrl;
             return Results.Json(new JsonObject
             {
                 ["imdbId"] = ImdbId(request),
-                ["feeds"] = new JsonArray(Addons.Where(a => !a.Fallback).Select(a => (JsonNode)Target(a.Feed)).ToArray()),
-                ["fallback"] = new JsonArray(Addons.Where(a => a.Fallback).Select(a => (JsonNode)Target(a.Feed)).ToArray()),
+                ["feeds"] = new JsonArray(own is null ? [] : [Target(AddonBase(own, request))]),
+                ["fallback"] = new JsonArray(Addons.Where(a => a.Fallback).Select(a => Target($"{Base(request)}/addons/{a.Feed}")).ToArray()),
             }, Full);
         });
+
+        app.MapGet("/addons/{feed}/manifest.json", (string feed) => Addons.Any(a => a.Feed == feed)
+            ? Results.Json(new JsonObject
+            {
+                ["id"] = $"standin.{feed}", ["version"] = "1.0.0", ["name"] = $"Stand-in {feed}",
+                ["types"] = new JsonArray("movie", "series"), ["idPrefixes"] = new JsonArray("tt"),
+                ["resources"] = new JsonArray("stream"), ["catalogs"] = new JsonArray(),
+            }, Full)
+            : Results.NotFound());
 
         app.MapGet("/addons/{feed}/stream/{type}/{id}.json", (string feed, string type, string id) =>
         {
@@ -101,6 +116,7 @@ public static class Playback
         {
             var body = await StandIn.BodyAsync(request);
             var linked = Linked(StandIn.UserOf(request)).Keys.ToList();
+            var ceiling = Rank((string)body["maxResolution"] ?? Account.Store.For(StandIn.UserOf(request)).Preferences.MaxResolution);
             var feeds = body["feeds"]?.AsArray() ?? [];
             var seen = new HashSet<string>();
             var sources = new List<JsonObject>();
@@ -113,10 +129,11 @@ public static class Playback
                     sources.Add(Source((string)feed["feed"], hash, stream, linked));
                 }
             }
-            // Cached first, then the higher resolution, then the bigger file; ties by hash, so the
-            // order doesn't hang on which add-on answered first.
+            // Within the quality ceiling first, then cached, then the higher resolution, then the
+            // bigger file; ties by hash, so the order doesn't hang on which add-on answered first.
             var ranked = sources
-                .OrderByDescending(s => (bool)s["isInstant"])
+                .OrderBy(s => Rank((string)s["resolution"]) > ceiling)
+                .ThenByDescending(s => (bool)s["isInstant"])
                 .ThenByDescending(s => Rank((string)s["resolution"]))
                 .ThenByDescending(s => (long?)s["sizeBytes"] ?? 0)
                 .ThenBy(s => (string)s["infoHash"], StringComparer.Ordinal)
@@ -287,6 +304,18 @@ public static class Playback
     private static int Rank(string resolution) => resolution switch { "4K" => 3, "1080p" => 2, "720p" => 1, _ => 0 };
 
     private static string Hash(string text) => Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(text)));
+
+    /// <summary>
+    /// An add-on's address without its manifest file name. A stremio:// link stands for the same
+    /// address on the web, and one naming this stand-in's own host and port is served here.
+    /// </summary>
+    private static string AddonBase(string manifest, HttpRequest request)
+    {
+        var web = new Uri(Adult.Base(Regex.Replace(manifest, "^stremio://", "https://")));
+        return manifest.StartsWith("stremio://", StringComparison.Ordinal) && web.Authority == request.Host.Value
+            ? Base(request) + web.AbsolutePath.TrimEnd('/')
+            : web.GetLeftPart(UriPartial.Path).TrimEnd('/');
+    }
 
     /// <summary>Links point back at this stand-in, wherever it listens.</summary>
     private static string Base(HttpRequest request) => $"{request.Scheme}://{request.Host}";

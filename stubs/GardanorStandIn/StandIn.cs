@@ -27,7 +27,7 @@ public static class StandIn
         Auth.Map(app);
         Account.Map(v1, app);
         Library.Map(v1);
-        Catalog.Map(v1);
+        Catalog.Map(v1, app);
         Local.Map(v1, app);
         Playback.Map(v1, app);
         Live.Map(v1); Live.Map(app);

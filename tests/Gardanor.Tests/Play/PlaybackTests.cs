@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using Gardanor.Api;
+using Gardanor.Data;
 using Gardanor.Play;
 using Gardanor.Player;
 
@@ -12,38 +13,44 @@ namespace Gardanor.Tests.Play;
 
 public class PlaybackTests
 {
-    [Fact]
-    public async Task SourceLookup_ranks_as_each_feed_arrives()
+    /// <summary>A fresh user with the recommended source add-on, which Play needs.</summary>
+    static async Task SignedInWithASourceAsync()
     {
         await TestUser.SignInAsync();
+        await new AccountModel(Graph.Api).SetSourceAsync((await Graph.Api.GetRecommendedSource()).Url);
+    }
+
+    [Fact]
+    public async Task SourceLookup_ranks_the_versions_of_the_users_addon()
+    {
+        await SignedInWithASourceAsync();
         var reports = new List<SourceLookup.Progress>();
 
         var list = await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 603), Graph.Api, reports.Add);
 
-        Assert.Equal([(1, 2), (2, 2)], reports.Select(r => (r.Done, r.Total)));
-        Assert.True(reports[0].List.Sources.Count < list.Sources.Count);
+        Assert.Equal([(1, 1)], reports.Select(r => (r.Done, r.Total)));
         Assert.Equal(Resolution.R4K, list.Sources[0].Resolution);
-        Assert.DoesNotContain(list.Sources, s => s.Provider == "gamma");
+        Assert.All(list.Sources, s => Assert.Equal("alpha", s.Provider));
     }
 
     [Fact]
     public async Task SourceLookup_falls_back_when_the_primary_feeds_find_nothing()
     {
-        await TestUser.SignInAsync();
+        await SignedInWithASourceAsync();
         var reports = new List<SourceLookup.Progress>();
 
         var list = await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Shows, 900001, 1, 2), Graph.Api, reports.Add);
 
-        Assert.Equal([(1, 2), (2, 2), (1, 1)], reports.Select(r => (r.Done, r.Total)));
+        Assert.Equal([(1, 1), (1, 1)], reports.Select(r => (r.Done, r.Total)));
         Assert.Equal("gamma", Assert.Single(list.Sources).Provider);
     }
 
     [Fact]
     public async Task Relay_answers_the_device_requests_until_resolve_gives_a_ranged_stream()
     {
-        await TestUser.SignInAsync();
+        await SignedInWithASourceAsync();
         await Graph.Api.LinkDebridAccount(new LinkDebridAccountBody { Token = "a-working-key-of-thirty-characters" }, DebridService.Realdebrid);
-        var source = (await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 1001), Graph.Api)).Sources.First(s => s.IsInstant);
+        var source = (await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 1002), Graph.Api)).Sources.First(s => s.IsInstant);
         // The services' hosts can't be reached from here: the device's calls end at the stand-in,
         // which refuses to tunnel them, and each is answered with status 0 as the Relay does offline.
         var proxy = HttpClient.DefaultProxy;

@@ -2,6 +2,7 @@
 // SetupModel and AccountModel as SetupGuide, SourceChoice and the account menu drive them.
 using Gardanor.Api;
 using Gardanor.Data;
+using Gardanor.Play;
 using Gardanor.Screens;
 
 using static Gardanor.Tests.Waiting;
@@ -107,6 +108,11 @@ public class SetupTests
         await account.SetMaxResolutionAsync(Resolution.R720p);
         Assert.Equal(Resolution.R720p, account.MaxResolution);
         Assert.Equal(Resolution.R720p, (await ReadBackAsync()).MaxResolution);
+
+        // Play starts the best version: the 720p one, though the add-on also has 1080p.
+        await account.SetSourceAsync(new Uri(StandInServer.Url, "addons/beta/manifest.json").ToString());
+        var versions = await SourceLookup.LoadAsync(new SourceTarget(MediaCategory.Movies, 1001), Graph.Api);
+        Assert.Equal([Resolution.R720p, Resolution.R1080p], versions.Sources.Select(s => s.Resolution));
     }
 
     [Fact]
@@ -120,6 +126,12 @@ public class SetupTests
 
         await Assert.ThrowsAsync<ApiException>(() => account.SetSourceAsync("not a link"));
         Assert.Equal(recommended, account.SourcesAddonUrl);
+        // Play's versions come from the chosen add-on: that one can't be reached from here, so
+        // only the fallback's are found; a stremio:// link to the stand-in's beta add-on gives beta's.
+        var film = new SourceTarget(MediaCategory.Movies, 1001);
+        Assert.Equal(["gamma"], (await SourceLookup.LoadAsync(film, Graph.Api)).Sources.Select(s => s.Provider).Distinct());
+        await account.SetSourceAsync($"stremio://{StandInServer.Url.Authority}/addons/beta/manifest.json");
+        Assert.Equal(["beta"], (await SourceLookup.LoadAsync(film, Graph.Api)).Sources.Select(s => s.Provider).Distinct());
 
         await account.SetSourceAsync(null);
         Assert.True(account.NeedsSource);

@@ -115,8 +115,9 @@ public static class Playback
         v1.MapPost("/sources/rank", async (HttpRequest request) =>
         {
             var body = await StandIn.BodyAsync(request);
-            var linked = Linked(StandIn.UserOf(request)).Keys.ToList();
-            var ceiling = Rank((string)body["maxResolution"] ?? Account.Store.For(StandIn.UserOf(request)).Preferences.MaxResolution);
+            var user = StandIn.UserOf(request);
+            var linked = Linked(user).Keys.ToList();
+            var ceiling = Rank((string)body["maxResolution"] ?? Account.Store.For(user).Preferences.MaxResolution);
             var feeds = body["feeds"]?.AsArray() ?? [];
             var seen = new HashSet<string>();
             var sources = new List<JsonObject>();
@@ -140,7 +141,7 @@ public static class Playback
                 .ToList();
             if (ranked.Count > 0) ranked[0]["isBest"] = true;
             // The title's pick, while this list still holds it, leads and says so.
-            var pick = Library.PickOf(StandIn.UserOf(request), (string)body["category"], (int?)body["tmdbId"] ?? 0);
+            var pick = Library.PickOf(user, (string)body["category"], (int?)body["tmdbId"] ?? 0);
             if (ranked.FirstOrDefault(s => (string)s["infoHash"] == pick?.InfoHash.ToLowerInvariant()) is { } picked)
             {
                 ranked.Remove(picked);

@@ -6,7 +6,8 @@
  * network failures and unsuccessful replies into AuthException. AccessTokenAsync hands out the
  * stored token, refreshing it behind a one-slot semaphore when under a minute remains, and clears
  * the session when the refresh gets a 4xx. The Recovering flag, raised when a recovery code is
- * verified, keeps InApp false until SetNewPasswordAsync succeeds or the person skips.
+ * verified, keeps InApp false until SetNewPasswordAsync succeeds or the person skips; it is stored
+ * with the session, so a restart in between keeps the gate.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
@@ -57,6 +58,15 @@ public sealed partial class AuthModel : ObservableObject
     private bool recovering;
 
     /// <summary>
+    /// The stored session carries the flag, so lowering it is written too; otherwise the next
+    /// launch would raise the gate again after a password was set or skipped.
+    /// </summary>
+    partial void OnRecoveringChanged(bool value)
+    {
+        if (session is { } current && current.Recovering != value) SessionStore.Write(session = current with { Recovering = value });
+    }
+
+    /// <summary>
     /// Read off the UI thread by AccessTokenAsync; Store sets it directly so a token request right
     /// after sign-in sees the new session before the UI update runs.
     /// </summary>
@@ -73,6 +83,8 @@ public sealed partial class AuthModel : ObservableObject
         // constructor returns.
         session = SessionStore.Read();
         Apply(session);
+        // A recovery cut short by a restart comes back gated.
+        Recovering = session?.Recovering == true;
     }
 
     // A recovery session is a session — until the password is set, the app stays gated.
@@ -287,7 +299,8 @@ public sealed partial class AuthModel : ObservableObject
             json["refresh_token"]!.GetValue<string>(),
             DateTimeOffset.UtcNow.AddSeconds(seconds),
             json["user"]?["id"]?.GetValue<string>() ?? "",
-            json["user"]?["email"]?.GetValue<string>());
+            json["user"]?["email"]?.GetValue<string>(),
+            Recovering);
         // Persisted first, so a restart after this point restores the session.
         SessionStore.Write(next);
         session = next;

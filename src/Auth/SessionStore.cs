@@ -71,4 +71,5 @@ public sealed record StoredSession(
     string RefreshToken,
     DateTimeOffset ExpiresAt,
     string UserId,
-    string Email);
+    string Email,
+    bool Recovering = false);

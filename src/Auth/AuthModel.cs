@@ -119,8 +119,10 @@ public sealed partial class AuthModel : ObservableObject
             current = session;
             if (current is null) return null;
             if (current.ExpiresAt - DateTimeOffset.UtcNow > TimeSpan.FromSeconds(60)) return current.AccessToken;
-            // TokenAsync stores the new session, so later callers find it in the field.
-            return (await TokenAsync("refresh_token", new { refresh_token = current.RefreshToken }, cancel)).AccessToken;
+            // Store puts the new session in the field for later callers, but only while the session
+            // refreshed is still the one held: a sign-out during the refresh is not undone by its reply.
+            var json = await PostAsync("token?grant_type=refresh_token", new { refresh_token = current.RefreshToken }, cancel);
+            return session?.RefreshToken == current.RefreshToken ? Store(json).AccessToken : null;
         }
         catch (AuthException ex) when (ex.Status is >= 400 and < 500)
         {

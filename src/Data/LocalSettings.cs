@@ -189,9 +189,10 @@ public static class LocalSettings
             System.IO.Directory.CreateDirectory(AppConfig.DataDirectory);
             System.IO.File.WriteAllText(File, JsonSerializer.Serialize(Current));
         }
-        catch (IOException)
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         {
-            // A preference not written is not a reason to stop playing.
+            // A preference not written, a read-only file or a folder that denies writing included, is
+            // not a reason to stop playing.
         }
     }
 }

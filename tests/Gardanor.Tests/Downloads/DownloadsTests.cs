@@ -2,7 +2,7 @@
 // page drives them, against the stand-in and a temporary download folder: a film that completes and
 // one resumed from its partial file, a season's aired episodes, a pause kept across a restart with
 // the index read back for offline use, a drive save through folder_needed, positions synced in order,
-// and the chosen folder as the account menu names it.
+// and the chosen folder as the account menu names it, kept for the session where it can't be saved.
 using System.Collections.Concurrent;
 using System.Reflection;
 using Gardanor.Api;
@@ -110,6 +110,22 @@ public class DownloadsTests
             Assert.Equal(Path.Combine(home + "2", "Videos"), Store.FolderLabel);
         }
         finally { LocalSettings.DownloadFolder = null; }
+    }
+
+    [Fact]
+    public void AFolderChosenWhileThePreferencesCannotBeWrittenHoldsForTheSession()
+    {
+        // A folder where preferences.json goes: writing it is refused as for a read-only file.
+        var file = Path.Combine(AppConfig.DataDirectory, "preferences.json");
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        try
+        {
+            var chosen = Path.Combine(Path.GetTempPath(), "Gardanor");
+            LocalSettings.DownloadFolder = chosen;
+            Assert.Equal(chosen, LocalSettings.DownloadFolder);
+        }
+        finally { Directory.Delete(file); LocalSettings.DownloadFolder = null; }
     }
 
     [Fact]

@@ -255,7 +255,10 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
             }
             catch (ApiException)
             {
+                // The row is not shown as saved on the strength of a failed undo: the server says.
+                Override(key, null);
                 toasts.Show("Could not bring it back");
+                await RefreshAsync();
             }
         }
     }

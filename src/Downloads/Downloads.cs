@@ -363,8 +363,9 @@ namespace Gardanor.Downloads
             _ = RunAsync(next.Id, cancel.Token).ContinueWith(_ =>
             {
                 // If Pause or Remove already cleared or replaced running, that path called Pump
-                // itself. Returning here avoids starting a second transfer.
-                if (running?.Id != next.Id) return;
+                // itself. Returning here avoids starting a second transfer. The source, not the
+                // id, tells this run apart from a later run of the same item after a resume.
+                if (running?.Source != cancel) return;
                 running = null;
                 Pump();
             }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -532,13 +533,14 @@ namespace Gardanor.Downloads
             await using (var stream = await response.Content.ReadAsStreamAsync(cancel))
             {
                 // Appends after the bytes already held when resumed. FileShare.Read lets other
-                // readers open the file while it grows.
-                await using var file = new FileStream(partial, resumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1024 * 1024, useAsync: true);
+                // readers open the file while it grows, and FileShare.Delete lets a delete remove
+                // it while the cancelled transfer still holds it open.
+                await using var file = new FileStream(partial, resumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Delete, 1024 * 1024, useAsync: true);
                 var buffer = new byte[1024 * 1024];
                 var done = from;
                 var reported = DateTime.MinValue;
                 int read;
-                while ((read = await stream.ReadAsync(buffer, cancel)) > 0)
+                while ((read = await ReadBodyAsync(stream, buffer, cancel)) > 0)
                 {
                     await file.WriteAsync(buffer.AsMemory(0, read), cancel);
                     done += read;
@@ -558,6 +560,14 @@ namespace Gardanor.Downloads
                 if (total is { } expected && done < expected) throw new HttpRequestException("The connection dropped");
                 return done;
             }
+        }
+
+        /// <summary>The next piece of the body. A read that fails, as when the connection drops
+        /// mid-body, counts as a dropped connection too, so RunAsync waits and resumes.</summary>
+        private static async Task<int> ReadBodyAsync(Stream body, byte[] buffer, CancellationToken cancel)
+        {
+            try { return await body.ReadAsync(buffer, cancel); }
+            catch (IOException dropped) { throw new HttpRequestException("The connection dropped", dropped); }
         }
 
         private void Fail(string id, string message)

@@ -9,7 +9,7 @@
  * pick (PUT /v1/picks) ahead of all. POST /v1/playback/resolve answers a Real-Debrid or AllDebrid
  * link with device requests for the client's Relay, two rounds, until every one has an answer;
  * then, like the other services at once, it gives a stream URL under /streams that serves a small
- * generated file with Range support. A version that is not cached is "processing" first and ready
+ * generated file with Range support (a test can have the next whole one drop partway). A version that is not cached is "processing" first and ready
  * on the second poll. Subtitles work alike: a feed naming the subtitle add-on under /addons/subs, and a rank that
  * puts the asked languages and the file's own release first.
  *
@@ -51,6 +51,10 @@ public static class Playback
 
     /// <summary>Downloads a service is making, by remote id: how many times each was asked about.</summary>
     private static readonly ConcurrentDictionary<string, int> Downloads = new();
+
+    /// <summary>A test may set this to have the next whole-file request send that many bytes and then
+    /// drop the connection, as a network going away mid-body does; it is cleared once used.</summary>
+    public static int? DropAfter { get; set; }
 
     /// <summary>
     /// The services the user has linked in Account.cs (wire names), each with whether its link still
@@ -217,10 +221,19 @@ public static class Playback
         });
 
         // The file a service would host: 64 KiB made from its hash, served in ranges as players ask.
-        app.MapGet("/streams/{hash}/{filename}", (string hash, string filename) =>
+        app.MapGet("/streams/{hash}/{filename}", async (HttpContext context, string hash, string filename) =>
         {
             var bytes = new byte[64 * 1024];
             for (var i = 0; i < bytes.Length; i += 20) SHA1.HashData(Encoding.UTF8.GetBytes($"{hash}:{i}")).AsSpan(0, Math.Min(20, bytes.Length - i)).CopyTo(bytes.AsSpan(i));
+            if (DropAfter is { } cut && context.Request.Headers.Range.Count == 0)
+            {
+                DropAfter = null;
+                context.Response.ContentLength = bytes.Length;
+                await context.Response.Body.WriteAsync(bytes.AsMemory(0, cut));
+                await context.Response.Body.FlushAsync();
+                context.Abort();
+                return Results.Empty;
+            }
             return Results.File(bytes, "video/x-matroska", filename, enableRangeProcessing: true);
         });
 

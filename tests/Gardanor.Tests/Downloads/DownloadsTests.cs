@@ -1,8 +1,9 @@
 // Downloads to this computer and saves to a drive, through Downloads and DownloadChoice as the title
 // page drives them, against the stand-in and a temporary download folder: a film that completes and
-// one resumed from its partial file, a season's aired episodes, a pause kept across a restart with
-// the index read back for offline use, a drive save through folder_needed, positions synced in order,
-// and the chosen folder as the account menu names it.
+// one resumed from its partial file, one whose connection drops mid-body, a season's aired episodes,
+// a pause kept across a restart with the index read back for offline use, a pause and resume during
+// the version lookup, a drive save through folder_needed, positions synced in order, and the chosen
+// folder as the account menu names it.
 using System.Collections.Concurrent;
 using System.Reflection;
 using Gardanor.Api;
@@ -97,6 +98,23 @@ public class DownloadsTests
     });
 
     [Fact]
+    public Task AConnectionDroppedMidBodyWaitsForTheNetworkAndTheRestIsResumed() => OnUiThread(async () =>
+    {
+        var downloads = (await SignedInAsync()).Downloads;
+        var (film, detail) = await FilmAsync(1003);
+        GardanorStandIn.Playback.DropAfter = 16 * 1024;
+        downloads.Download(film, null, detail);
+
+        await Waiting.Until(() => downloads.Item(film)?.State is DownloadItem.States.Paused or DownloadItem.States.Failed, 30);
+        Assert.Equal("Waiting for network", downloads.Item(film)!.Message);
+        // Pausing and resuming tries again at once, from the part already on disk.
+        downloads.Pause(downloads.Item(film)!.Id);
+        downloads.Resume(downloads.Item(film)!.Id);
+        await Waiting.Until(() => downloads.Item(film)?.State == DownloadItem.States.Done, 30);
+        Assert.Equal(64 * 1024, new FileInfo(downloads.Item(film)!.Path!).Length);
+    });
+
+    [Fact]
     public void TheChosenFolderDropsOnlyAWholeProfilePrefix()
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -152,6 +170,26 @@ public class DownloadsTests
         Assert.Equal(DownloadItem.States.Paused, restarted.Item(paused)!.State);
         restarted.Resume(restarted.Item(paused)!.Id);
         await Waiting.Until(() => restarted.Playable(paused) is not null, 30);
+    });
+
+    [Fact]
+    public Task AFilmPausedAndResumedWhileItsVersionIsLookedUpStillRunsAlone() => OnUiThread(async () =>
+    {
+        var downloads = (await SignedInAsync()).Downloads;
+        var (first, detail) = await FilmAsync(1002);
+        var (next, nextDetail) = await FilmAsync(1004);
+        var together = false;
+        downloads.PropertyChanged += (_, _) =>
+            together |= downloads.Items.Count(i => i.State is DownloadItem.States.Preparing or DownloadItem.States.Downloading) > 1;
+
+        // The first run's lookup can't be cancelled: it ends after the second run has started.
+        downloads.Download(first, null, detail);
+        downloads.Pause(downloads.Item(first)!.Id);
+        downloads.Resume(downloads.Item(first)!.Id);
+        downloads.Download(next, null, nextDetail);
+
+        await Waiting.Until(() => downloads.Items.All(i => i.State == DownloadItem.States.Done), 30);
+        Assert.False(together);
     });
 
     [Fact]

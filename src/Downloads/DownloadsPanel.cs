@@ -62,9 +62,9 @@ public sealed class DownloadsPanel : Grid
         Children.Add(scroller);
 
         // The handler is attached only while the panel is in the visual tree, so an unloaded panel
-        // stops redrawing on list changes. The constructor renders once so content exists when the
-        // panel first appears.
-        Loaded += (_, _) => list.PropertyChanged += OnListChanged;
+        // stops redrawing on list changes; loading renders again to catch up on changes missed
+        // meanwhile. The constructor renders once so content exists when the panel first appears.
+        Loaded += (_, _) => { list.PropertyChanged += OnListChanged; Render(); };
         Unloaded += (_, _) => list.PropertyChanged -= OnListChanged;
         Render();
     }

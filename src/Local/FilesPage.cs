@@ -195,8 +195,9 @@ public sealed class FilesPage : Grid, IScrollReporter
 		kind = "all";
 		unrecognizedOpen = false;
 		Render();
-		// Jumps to the top without animation, as the last argument disables it.
-		paneScroller.ChangeView(null, 0.0, null, true);
+		// Jumps to the top without animation, as the last argument disables it. Queued behind the
+		// re-render's restore of the old offset, so the top wins.
+		DispatcherQueue.TryEnqueue(() => paneScroller.ChangeView(null, 0.0, null, true));
 	}
 
 	void Render() {

@@ -52,7 +52,8 @@ public sealed class AddedMatch : StackPanel
     /// </summary>
     private CancellationTokenSource? pending;
     /// <summary>
-    /// Read only when hit rows are built, so rows created during a save start disabled.
+    /// Read when hit rows are built, so rows created during a save start disabled, and on each
+    /// row's click.
     /// </summary>
     private bool saving;
 
@@ -197,9 +198,10 @@ public sealed class AddedMatch : StackPanel
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
         button.Padding = new(4);
-        // Read once at creation; existing rows are not disabled when a save starts later.
+        // Rows made during a save start disabled; rows made before it ignore clicks until it ends,
+        // so saves never overlap and done runs once.
         button.IsEnabled = !saving;
-        button.Click += (_, _) => onClick();
+        button.Click += (_, _) => { if (!saving) onClick(); };
         return button;
     }
 
@@ -213,14 +215,17 @@ public sealed class AddedMatch : StackPanel
         var episode = NumberField((guess?.Episode ?? 1).ToString());
         // The lambda refers to save, so the variable must exist before it is assigned.
         Button save = null!;
-        save = Ui.Button("Save", "PrimaryButton", () =>
+        save = Ui.Button("Save", "PrimaryButton", async () =>
         {
             // Non-numeric or negative input ignores the click; zero is accepted.
             if (!int.TryParse(season.Text, out var number) || !int.TryParse(episode.Text, out var at)
                 || number < 0 || at < 0) return;
             save.Content = "Saving…";
             save.IsEnabled = false;
-            _ = SaveAsync(hit, (number, at));
+            await SaveAsync(hit, (number, at));
+            // A failed save leaves the panel up, so Save is offered again.
+            save.Content = "Save";
+            save.IsEnabled = true;
         });
         Children.Add(HitRow(hit, "Change", () =>
         {

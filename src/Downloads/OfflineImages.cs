@@ -67,7 +67,10 @@ public static class OfflineImages
                 try
                 {
                     var bytes = await Http.GetByteArrayAsync(url);
-                    await System.IO.File.WriteAllBytesAsync(path, bytes);
+                    // Written under another name first, so a write cut short is never taken for a
+                    // kept copy.
+                    await System.IO.File.WriteAllBytesAsync(path + ".part", bytes);
+                    System.IO.File.Move(path + ".part", path, overwrite: true);
                 }
                 catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
             }

@@ -63,6 +63,10 @@ public sealed class NasSheet : Sheet
     /// </summary>
     bool loading = false;
     /// <summary>
+    /// Counts the sheet's visits, so a listing that lands after the sheet was opened again is dropped.
+    /// </summary>
+    int visits = 0;
+    /// <summary>
     /// Whether the new-folder input replaces the "New folder" row; Load resets it, so moving to
     /// another folder closes an open input.
     /// </summary>
@@ -146,6 +150,7 @@ public sealed class NasSheet : Sheet
     /// </summary>
     void Start(NasDrive? on, PickMode? mode, System.Action? closed)
     {
+        visits++;
         drive = on;
         pick = mode;
         onClosed = closed;
@@ -327,11 +332,15 @@ public sealed class NasSheet : Sheet
         loading = true;
         // Re-render now so the rows dim while the fetch is in flight.
         Render();
+        var visit = visits;
         try
         {
             // On failure, list keeps its previous value, including its Path, so the browser stays
             // in the folder it was showing.
-            list = await Graph.Api.ListNasFolders(on.Id, at, default);
+            var listed = await Graph.Api.ListNasFolders(on.Id, at, default);
+            // Opened again meanwhile: this listing belongs to the earlier visit.
+            if (visit != visits) return;
+            list = listed;
         }
         catch (Gardanor.Api.ApiException e)
         {

@@ -56,12 +56,13 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
 
     // Local copies of header-gated subtitles, mapped back to the URL they
     // were fetched from so the track list shows the original address.
-    private readonly Dictionary<string, string> subtitleCopies = new();
+    // Written on the UI thread and read by ReadTracks on the event thread.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> subtitleCopies = new();
     /// <summary>
-    /// Set by Load when the current stream carries headers, and decides whether AddSubtitle lets
-    /// mpv fetch the file or downloads a copy itself.
+    /// Set by Load to the current stream's headers, null when it carries none, and decides whether
+    /// AddSubtitle lets mpv fetch the file or downloads a copy itself with these headers.
     /// </summary>
-    private bool sendsHeaders;
+    private IReadOnlyDictionary<string, string>? sendsHeaders;
 
     public MpvPlayer()
     {
@@ -127,7 +128,7 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
         // previous stream never carry over; each entry is sent as "Name: value".
         foreach (var (name, value) in headers ?? new Dictionary<string, string>())
             Command("change-list", "http-header-fields", "append", $"{name}: {value}");
-        sendsHeaders = headers is { Count: > 0 };
+        sendsHeaders = headers is { Count: > 0 } ? headers : null;
         var args = new List<string> { url, "replace", "-1" };
         // The resume time is truncated to whole seconds and passed as a per-file option, so 93.7
         // becomes start=93; null, zero or a negative start plays from the beginning.
@@ -186,18 +187,19 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
     public void AddSubtitle(string url, string? title, string? language)
     {
         // Without headers mpv fetches and selects the URL itself; with headers the file is
-        // downloaded first and the local copy is added.
-        if (!sendsHeaders) Command("sub-add", url, "select", title!, language!);
-        else AddCopy(url, title, language);
+        // downloaded with them first and the local copy is added. A missing title goes as "",
+        // which mpv reads as none, so it does not end the arguments before the language.
+        if (sendsHeaders is null) Command("sub-add", url, "select", title ?? "", language!);
+        else AddCopy(url, title, language, sendsHeaders);
     }
 
-    private void AddCopy(string url, string? title, string? language) =>
-        SubtitleCopy.Fetch(url, SubtitleClient, path =>
+    private void AddCopy(string url, string? title, string? language, IReadOnlyDictionary<string, string> headers) =>
+        SubtitleCopy.Fetch(url, SubtitleClient, headers, path =>
         {
             // Recorded before sub-add so the track-list change it triggers can already map the
             // temporary path back to url.
             subtitleCopies[path] = url;
-            Command("sub-add", path, "select", title!, language!);
+            Command("sub-add", path, "select", title ?? "", language!);
         });
 
     /// <summary>
@@ -387,14 +389,18 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
 internal static class SubtitleCopy
 {
     /// <summary>
-    /// Downloads url, writes it to the temp folder and passes the path to added. Network, timeout,
-    /// file and malformed-URL failures are swallowed, and added is then never called.
+    /// Downloads url with the stream's headers, writes it to the temp folder and passes the path to
+    /// added. Network, timeout, file and malformed-URL failures are swallowed, and added is then
+    /// never called.
     /// </summary>
-    public static async void Fetch(string url, HttpClient client, Action<string> added)
+    public static async void Fetch(string url, HttpClient client, IReadOnlyDictionary<string, string> headers, Action<string> added)
     {
         try
         {
-            var bytes = await client.GetByteArrayAsync(url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
+            using var response = await client.SendAsync(request);
+            var bytes = await response.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
             var ext = Path.GetExtension(new Uri(url).AbsolutePath);
             // Extensions of one to four characters after the dot are kept, such as .vtt or .ass;
             // anything else, including no extension, becomes .srt.

@@ -360,8 +360,12 @@ public sealed partial class MainWindow : Window
             user.Player.PropertyChanged -= OnPlayerChanged;
             user.DownloadsList.PropertyChanged -= OnDownloadsChanged;
             // The player is closed only after its handler is removed, so closing it does not run
-            // OnPlayerChanged's restore and refresh work.
+            // OnPlayerChanged's refresh work; the window is put back from the player here instead.
             user.Player.Close();
+            Pages.IsHitTestVisible = TopBar.IsHitTestVisible = true;
+            TopBar.Visibility = Frost.Visibility = Visibility.Visible;
+            SetFullScreen(false);
+            SetPictureInPicture(false);
         }
         Graph.SignedIn = null;
         // Clearing the three hosts drops every page and sheet. The page fields are nulled so

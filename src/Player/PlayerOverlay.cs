@@ -5,7 +5,7 @@
  * exist, it shows a VideoPlayerView. The overlay remembers which player its video was built for,
  * so repeat notifications for that same player change nothing. A new player tears the old video
  * down before the replacement is built. When the session goes null, the overlay fades out and
- * collapses, unless another session began during the fade.
+ * collapses, unless another session began during the fade, which fades it back up.
  */
 using System;
 using Microsoft.UI;
@@ -65,10 +65,10 @@ public sealed class PlayerOverlay : Grid
                 // dissolves INTO view instead of snapping to it.
                 //
                 // Guard the tail: if a new session started within the fade, Current is
-                // no longer null and collapsing now would bury its overlay.
+                // no longer null and collapsing now would bury its overlay, so it fades back up.
                 Motion.Fade(this, 0, TimeSpan.FromMilliseconds(280), onDone: () =>
                 {
-                    if (controller.Current != null) return;
+                    if (controller.Current != null) { Motion.Fade(this, 1, TimeSpan.FromMilliseconds(280)); return; }
                     Visibility = Visibility.Collapsed;
                     // Children are cleared only after the fade, so the last frame stays on screen
                     // while it dissolves.

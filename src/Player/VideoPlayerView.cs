@@ -228,8 +228,8 @@ public sealed class VideoPlayerView : Grid
 
         scrubber.ValueChanged += (_, e) =>
         {
-            // Moves made from code are ignored here. A user drag updates the clock and remaining
-            // time live but doesn't seek until the pointer is released.
+            // Moves made from code are ignored here. A user drag or key updates the clock and
+            // remaining time live but doesn't seek until the pointer or the key is released.
             if (updatingScrubber) return;
             scrubbing = true;
             clock.Text = Clock(e.NewValue);
@@ -239,6 +239,9 @@ public sealed class VideoPlayerView : Grid
         // handled. Capture loss covers drags that end without a normal release.
         scrubber.AddHandler(PointerReleasedEvent, new PointerEventHandler((_, _) => Seek()), true);
         scrubber.AddHandler(PointerCaptureLostEvent, new PointerEventHandler((_, _) => Seek()), true);
+        // Keys the player leaves to the focused slider (Home, End, Page Up and Down) move it with
+        // no pointer event, so their release seeks.
+        scrubber.AddHandler(KeyUpEvent, new KeyEventHandler((_, _) => Seek()), true);
 
         controls.Children.Add(footer);
         controls.IsHitTestVisible = true;

@@ -53,8 +53,8 @@ public static class ContinueCard
         AutomationName(remove, $"Remove {item.Title} from Continue watching");
 
         // NextEpisode items label this button Play, and all others label it Resume.
-        var affordance = Ui.Button(Ui.Icon("\uF5B0", 13, Ui.Black()), "IconButton", onResume,
-                item.State == ContinueItemState.NextEpisode ? "Play" : "Resume")
+        var action = item.State == ContinueItemState.NextEpisode ? "Play" : "Resume";
+        var affordance = Ui.Button(Ui.Icon("\uF5B0", 13, Ui.Black()), "IconButton", onResume, action)
             .Apply(b =>
             {
                 b.Width = b.Height = 36;
@@ -64,7 +64,7 @@ public static class ContinueCard
                 b.VerticalAlignment = VerticalAlignment.Top;
                 b.Margin = new Thickness(8);
             });
-        AutomationName(affordance, $"Resume {item.Title}");
+        AutomationName(affordance, $"{action} {item.Title}");
 
         var grid = new Grid
         {

@@ -136,7 +136,10 @@ public sealed class Segmented : Grid
         // later layout pass.
         if (active.Button is null || active.Button.ActualWidth == 0)
         {
+            // The target is forgotten with the thumb, so showing it again at the same place is
+            // not taken for no change.
             _thumb.Opacity = 0;
+            _target = (-1, -1);
             return;
         }
 

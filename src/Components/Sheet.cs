@@ -63,8 +63,10 @@ public abstract class Sheet : Grid
     protected void Show()
     {
         // The sheet is made visible before Render rebuilds Body, and the entry motion plays after
-        // that.
+        // that. Fading back to full replaces a Close fade still running, whose end would collapse
+        // the sheet again.
         Visibility = Visibility.Visible;
+        Motion.Fade(this, 1, Motion.Fast);
         Render();
         Motion.Enter(_dialog, rise: 6);
     }

@@ -135,10 +135,11 @@ public sealed partial class DetailModel : ObservableObject
     public async Task RefreshProgressAsync()
     {
         var rows = await Safe(() => api.ListProgress(Ref.Category, Ref.TmdbId, 200));
-        // On failure the previous rows are kept. Main is ensured again because new progress can
-        // move the current episode.
+        // On failure the previous rows are kept. Main is ensured again, and the shown season
+        // loaded, because new progress can move the current episode to another season.
         ProgressRows = rows ?? ProgressRows;
         if (MainSourceTarget is { } target) Main.Ensure(target);
+        await LoadSeasonAsync();
     }
 
     /// <summary>

@@ -128,6 +128,12 @@ public class LibraryDetailTests
         Assert.NotNull(model.EpisodeName(model.CurrentEpisode!));
         Assert.NotEmpty(model.Recommendations);
         Assert.DoesNotContain(model.Recommendations, r => r.Id == show.Id && r.Category == show.Category);
+
+        // Finishing season 1's last episode moves next-up to season 2, and its episodes come with it.
+        await Graph.Api.SaveProgress(new SaveProgressBody { Category = show.Category, TmdbId = show.Id, Season = 1, Episode = model.Seasons[0].EpisodeCount, PositionSeconds = 1500, DurationSeconds = 1500 });
+        await model.RefreshProgressAsync();
+        Assert.Equal(new EpisodeRef(2, 1, null), model.CurrentEpisode);
+        Assert.Equal(2, model.SeasonData!.SeasonNumber);
     }
 
     [Fact]

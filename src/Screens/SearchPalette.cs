@@ -161,8 +161,8 @@ public sealed class SearchPalette : Grid
         {
             Motion.Fade(this, 0, Motion.Fast, () =>
             {
-                // Reopened during the fade: stay.
-                if (model.IsOpen) return;
+                // Reopened during the fade: stay, and undo the fade, which has just set Opacity to 0.
+                if (model.IsOpen) { Opacity = 1; return; }
                 Visibility = Visibility.Collapsed;
                 Opacity = 1;
             });

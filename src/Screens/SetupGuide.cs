@@ -131,10 +131,10 @@ public sealed class SetupGuide : Grid
             case nameof(SetupModel.IsOpen):
                 // Render runs before the enter animation so the card animates with its content
                 // already built. On close, the fade callback checks IsOpen again because the model
-                // may reopen during the fade, and it restores Opacity to 1 so the next open is not
-                // invisible.
+                // may reopen during the fade, and it restores Opacity to 1 either way, so neither a
+                // sheet reopened during the fade nor the next open is invisible.
                 if (model.IsOpen) { Visibility = Visibility.Visible; Render(); Motion.Enter(dialog, 6); }
-                else Motion.Fade(this, 0, Motion.Fast, () => { if (!model.IsOpen) { Visibility = Visibility.Collapsed; Opacity = 1; } });
+                else Motion.Fade(this, 0, Motion.Fast, () => { if (!model.IsOpen) Visibility = Visibility.Collapsed; Opacity = 1; });
                 break;
             // An error change only updates text and visibility in place, without a rebuild, so
             // whatever the user typed into the current step's fields stays.

@@ -39,6 +39,10 @@ public sealed class SourceChoice : StackPanel
     /// While true, every button is disabled and the offer button reads "One moment…".
     /// </summary>
     private bool busy;
+    /// <summary>
+    /// What the user typed into the paste field, put back into the field Render builds anew.
+    /// </summary>
+    private string typed = "";
 
     /// <summary>
     /// Raised only after a successful save, with the URL that was set, which is null when the
@@ -156,7 +160,9 @@ public sealed class SourceChoice : StackPanel
             Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["Field"],
             PlaceholderText = "https://…/manifest.json",
             IsSpellCheckEnabled = false,
+            Text = typed,
         };
+        field.TextChanged += (_, _) => typed = field.Text;
         // Text is trimmed and checked by SourceAddon.IsLink first, and a failing link sets the
         // error and re-renders without calling the account.
         Action submit = () =>

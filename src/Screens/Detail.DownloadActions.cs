@@ -175,7 +175,7 @@ public sealed partial class DetailView
     {
         // Only folder, added-file and drive changes can change which files belong to this title.
         if (e.PropertyName is not (nameof(LocalFiles.Folders) or nameof(LocalFiles.Added) or nameof(LocalFiles.Drives))) return;
-        SwapVersionLabel(); ShowStatus(); ShowEpisodes();
+        ShowDownload(); SwapVersionLabel(); ShowStatus(); ShowEpisodes();
         // The other videos list also comes from the folders and added files.
         ShowOtherVideos();
     }
@@ -197,8 +197,9 @@ public sealed partial class DetailView
             sourceShown = url;
             if (!firstTime) model.AfterPickChange();
         }
-        // The status is refreshed on every account change, since sign-in or the active service may
-        // have changed.
+        // The version label and the status are refreshed on every account change, since sign-in or
+        // the active service may have changed.
+        SwapVersionLabel();
         ShowStatus();
     }
 
@@ -373,6 +374,7 @@ public sealed partial class DetailView
         {
             if (columns == 2) { hero.Height = height; hero.ColumnDefinitions[1].Width = new GridLength(panelWidth); }
             else if (columns == 1) { hero.RowDefinitions[0].Height = new GridLength(height); if (hero.ColumnDefinitions.Count > 1) hero.ColumnDefinitions[1].Width = new GridLength(panelWidth); }
+            else hero.RowDefinitions[0].Height = new GridLength(Math.Max(420, width * 0.9));
             return;
         }
         // Empties every old container so the long-lived controls can move into the new ones.

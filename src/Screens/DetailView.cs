@@ -273,7 +273,7 @@ public sealed partial class DetailView : Grid, IScrollReporter, IDisposable
     }
 
     /// Re-reads watch progress when coming back from the player.
-    public void Refresh() => model.RefreshProgressAsync();
+    public void Refresh() => Log.Run(model.RefreshProgressAsync());
 
     /// Escape: close the trailer first, then the Versions panel.
     public bool CloseOverlay()

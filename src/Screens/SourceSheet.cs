@@ -192,6 +192,8 @@ public sealed class SourceSheet : Grid
                 Close();
             }
         );
+        // A save already sent can't be taken back, so Cancel waits for it like Add source.
+        keep.IsEnabled = !busy;
         body.Children.Add(Ui.Row(8, ok, keep));
     }
 

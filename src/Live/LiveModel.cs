@@ -37,9 +37,9 @@ public sealed partial class LiveModel : ObservableObject
     /// <summary>The entries whose per-channel guide has already been asked for, so each is asked once.</summary>
     private readonly HashSet<string> guideAsked = new();
     /// <summary>
-    /// Raised by each OpenAsync. Asynchronous work records the value when it starts and drops its
-    /// result if the value has changed by the time it finishes, so a slow earlier open cannot
-    /// overwrite a later one.
+    /// Raised by each OpenAsync and by Reset. Asynchronous work records the value when it starts
+    /// and drops its result if the value has changed by the time it finishes, so a slow earlier
+    /// open cannot overwrite a later one, nor refill the page after its playlist was removed.
     /// </summary>
     private int generation;
 
@@ -139,6 +139,7 @@ public sealed partial class LiveModel : ObservableObject
     /// <summary>Nothing is open: the state Start is in, and the one deleting the open playlist returns to.</summary>
     private void Reset()
     {
+        generation++;
         PlaylistId = null;
         Stations = [];
         Groups = [];

@@ -205,10 +205,12 @@ public static class XmltvReader
             // 3-character closer cut off.
             if (text.StartsWith("<![CDATA[", StringComparison.Ordinal) && text.EndsWith("]]>", StringComparison.Ordinal)) {
                 text = text[9..^3];
+            } else {
+                text = Decode(text);
             }
             // Entries that are blank after trimming are dropped, so FirstOrDefault yields the
             // first non-empty text.
-            text = Decode(text).Trim();
+            text = text.Trim();
             if (text.Length > 0) {
                 found.Add(text);
             }

@@ -357,9 +357,11 @@ public sealed partial class SearchModel : ObservableObject
             await BrowseFirstPage(text, immediate);
             return;
         }
-        // Short text never reaches the server; the local list already shown is the whole answer.
+        // Short text never reaches the server; the local list already shown is the whole answer,
+        // so a search for longer text still in flight is dropped.
         if (text.Length < 2)
         {
+            sequence++;
             Searching = false;
             HighlightChanged();
             return;

@@ -179,7 +179,9 @@ public sealed partial class SetupModel : ObservableObject
                 if (result.Status == DeviceAuthPollStatus.Linked)
                 {
                     await account.LinkedAsync(service);
-                    Succeed(service);
+                    // The service stays linked, but a step changed or a sheet closed meanwhile
+                    // is not overridden by Success.
+                    if (!cancel.IsCancellationRequested) Succeed(service);
                     return;
                 }
             }

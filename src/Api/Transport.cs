@@ -3,8 +3,8 @@
  * query pairs, and adds Accept and a bearer token fetched fresh for each request. It serializes
  * any body with the shared options and sends through one static HttpClient. Non-success statuses
  * become an ApiException read from the JSON error envelope when one is present. Network failures
- * and timeouts become status 0 with code network. The typed CallAsync decodes the body with the
- * same lenient options and treats a null result as an error.
+ * and timeouts, the token refresh's included, become status 0 with code network. The typed
+ * CallAsync decodes the body with the same lenient options and treats a null result as an error.
  */
 namespace Gardanor.Api;
 
@@ -132,7 +132,11 @@ public sealed class Transport
         using var request = new HttpRequestMessage(new HttpMethod(method), url.ToString());
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-        var token = await accessToken(cancel);
+        // A token refresh that fails (AuthException, status 0 when the sign-in service can't be
+        // reached) fails the call like any other, so callers that carry on offline catch it too.
+        string token;
+        try { token = await accessToken(cancel); }
+        catch (Gardanor.Auth.AuthException failure) { throw new ApiException(failure.Status, failure.Code, failure.Message, null); }
         if (token != null)
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // Serialized by runtime type, so derived or anonymous objects keep all their properties,

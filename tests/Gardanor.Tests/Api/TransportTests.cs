@@ -56,6 +56,11 @@ public sealed class TransportTests : IAsyncLifetime
         var closed = new Transport(new Uri("http://127.0.0.1:1"), _ => Task.FromResult<string>(null!));
         var network = await Assert.ThrowsAsync<ApiException>(() => closed.CallAsync("GET", "/echo", [], null!, default));
         Assert.Equal((0, "network"), (network.Status, network.Code));
+
+        // Offline with a stale token, the refresh fails before the request is sent.
+        var offline = new Transport(url, _ => Task.FromException<string>(new Gardanor.Auth.AuthException("network", "Can't reach Gardanor right now.", 0)));
+        var refresh = await Assert.ThrowsAsync<ApiException>(() => offline.CallAsync("GET", "/echo", [], null!, default));
+        Assert.Equal((0, "network"), (refresh.Status, refresh.Code));
     }
 
     [Fact]

@@ -29,7 +29,8 @@ public sealed partial class DetailView
             if (panelHost.Visibility == Visibility.Visible)
                 Motion.Fade(panelHost, 0, Motion.Fast, () =>
                 {
-                    if (model.PanelTarget is not null) return;   // reopened during the fade
+                    // Reopened during the fade: stay, and undo the fade, which has just set Opacity to 0.
+                    if (model.PanelTarget is not null) { panelHost.Opacity = 1; return; }
                     panelHost.Visibility = Visibility.Collapsed;
                     foreach (var panel in panelHost.Children.OfType<VersionsPanel>()) panel.Dispose();
                     panelHost.Children.Clear();

@@ -83,7 +83,10 @@ public sealed class SourceSheet : Grid
         pending = link;
         error = null;
         busy = false;
+        // Fading back to full replaces a Close fade still running, whose end would collapse the
+        // sheet again.
         Visibility = Visibility.Visible;
+        Motion.Fade(this, 1, Motion.Fast);
         Render();
         Motion.Enter(dialog, rise: 6);
     }

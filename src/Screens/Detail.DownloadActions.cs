@@ -367,6 +367,9 @@ public sealed partial class DetailView
         // keeping 2:3; a width of 800 gives 288, raised to 420, with a poster of 280.
         var height = Math.Min(540, Math.Max(420, width * 0.36));
         var panelWidth = Math.Round(height * 2 / 3);
+        // The stacked layout's backdrop row is at least 420 pixels and grows with the width: 500
+        // gives 450.
+        var stackedHeight = Math.Max(420, width * 0.9);
         var layoutChanged = columns != previousColumns;
         laidOutWidth = width;
         // On a resize within the same layout only resize the tracks, so the tiles and a playing trailer stay
@@ -374,7 +377,7 @@ public sealed partial class DetailView
         {
             if (columns == 2) { hero.Height = height; hero.ColumnDefinitions[1].Width = new GridLength(panelWidth); }
             else if (columns == 1) { hero.RowDefinitions[0].Height = new GridLength(height); if (hero.ColumnDefinitions.Count > 1) hero.ColumnDefinitions[1].Width = new GridLength(panelWidth); }
-            else hero.RowDefinitions[0].Height = new GridLength(Math.Max(420, width * 0.9));
+            else hero.RowDefinitions[0].Height = new GridLength(stackedHeight);
             return;
         }
         // Empties every old container so the long-lived controls can move into the new ones.
@@ -444,9 +447,8 @@ public sealed partial class DetailView
         }
         else
         {
-            // The backdrop row is at least 420 pixels and grows with the width: 500 gives 450. The
-            // next row is 198 pixels, a 2:3 poster 132 wide.
-            hero.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Max(420, width * 0.9)) });
+            // The backdrop row, then a 198-pixel row, a 2:3 poster 132 wide.
+            hero.RowDefinitions.Add(new RowDefinition { Height = new GridLength(stackedHeight) });
             hero.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Round(132 * 1.5)) });
             if (model.IsShow)
                 hero.RowDefinitions.Add(new RowDefinition { Height = new GridLength(136) });

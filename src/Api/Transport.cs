@@ -119,14 +119,14 @@ public sealed class Transport
                                          object body, CancellationToken cancel)
     {
         var url = new StringBuilder(baseUrl.ToString().TrimEnd('/')).Append(path);
-        // sep stays true until the first included pair. The first non-null entry gets '?' and
+        // first stays true until the first included pair. The first non-null entry gets '?' and
         // later ones get '&', and skipped nulls do not shift this.
-        var sep = true;
+        var first = true;
         foreach (var (name, value) in query)
         {
             if (value == null) continue;
-            url.Append(sep ? '?' : '&').Append(Uri.EscapeDataString(name)).Append('=').Append(Uri.EscapeDataString(value));
-            sep = false;
+            url.Append(first ? '?' : '&').Append(Uri.EscapeDataString(name)).Append('=').Append(Uri.EscapeDataString(value));
+            first = false;
         }
 
         using var request = new HttpRequestMessage(new HttpMethod(method), url.ToString());

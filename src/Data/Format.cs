@@ -63,7 +63,7 @@ public static class Format
             DateTime value;
             // The date must match the exact pattern and is read as UTC midnight; null or malformed
             // input returns null.
-            if (date is null || !DateTime.TryParseExact(date, DateFrameExact, Invariant,
+            if (date is null || !DateTime.TryParseExact(date, DatePattern, Invariant,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value)) return null;
             TimeSpan age = DateTime.UtcNow - value;
             // Only dates from now back to the given number of days are shown, as day and month
@@ -115,7 +115,7 @@ public static class Format
         return hours > 0 ? $"{hours}:{minutes:00}:{secs:00}" : $"{minutes}:{secs:00}";
     }
 
-        private static readonly string DateFrameExact = "yyyy-MM-dd";
+        private static readonly string DatePattern = "yyyy-MM-dd";
 
             private static readonly string[] Months =
                 ["Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"];

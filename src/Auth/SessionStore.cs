@@ -23,14 +23,14 @@ public static class SessionStore
     // "Gardanor" so another app running as this user cannot simply call DPAPI and
     // read THIS session. It is compiled in; it never leaves this machine.
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("app.gardanor.session");
-    private static string File => Path.Combine(AppConfig.DataDirectory, "session.bin");
+    private static string FilePath => Path.Combine(AppConfig.DataDirectory, "session.bin");
 
     public static StoredSession Read()
     {
         try
         {
-            if (!System.IO.File.Exists(File)) return null;
-            var bytes = ProtectedData.Unprotect(System.IO.File.ReadAllBytes(File), Entropy,
+            if (!System.IO.File.Exists(FilePath)) return null;
+            var bytes = ProtectedData.Unprotect(System.IO.File.ReadAllBytes(FilePath), Entropy,
                                                 DataProtectionScope.CurrentUser);
             // A payload of JSON null also deserializes to null and reaches the caller the same way
             // as a missing file.
@@ -53,14 +53,14 @@ public static class SessionStore
                                           DataProtectionScope.CurrentUser);
         // The blob is written to a temp file and then moved over the old file. A failure mid-write
         // therefore leaves the previous session file whole rather than a truncated blob.
-        var temp = File + ".tmp";
+        var temp = FilePath + ".tmp";
         System.IO.File.WriteAllBytes(temp, bytes);
-        System.IO.File.Move(temp, File, overwrite: true);
+        System.IO.File.Move(temp, FilePath, overwrite: true);
     }
 
     public static void Clear()
     {
-        try { System.IO.File.Delete(File); }
+        try { System.IO.File.Delete(FilePath); }
         catch (IOException) { } // already gone ⇒ already signed out
     }
 }

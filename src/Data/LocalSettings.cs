@@ -17,9 +17,9 @@ namespace Gardanor.Data;
 /// </summary>
 public static class LocalSettings
 {
-    private static readonly string File = Path.Combine(AppConfig.DataDirectory, "preferences.json");
+    private static readonly string FilePath = Path.Combine(AppConfig.DataDirectory, "preferences.json");
     /// <summary>
-    /// Read runs once, at type initialisation, after File is set just above; the file is not read
+    /// Read runs once, at type initialisation, after FilePath is set just above; the file is not read
     /// again, so outside edits made while the app runs are not picked up.
     /// </summary>
     private static readonly Values Current = Read();
@@ -170,7 +170,7 @@ public static class LocalSettings
         {
             // A file holding the JSON literal null also falls back to defaults through the ??
             // branch.
-            return System.IO.File.Exists(File) ? JsonSerializer.Deserialize<Values>(System.IO.File.ReadAllText(File)) ?? new Values() : new Values();
+            return System.IO.File.Exists(FilePath) ? JsonSerializer.Deserialize<Values>(System.IO.File.ReadAllText(FilePath)) ?? new Values() : new Values();
         }
         catch (Exception)
         {
@@ -187,7 +187,7 @@ public static class LocalSettings
         {
             // The directory is created on each save in case the data folder is missing.
             System.IO.Directory.CreateDirectory(AppConfig.DataDirectory);
-            System.IO.File.WriteAllText(File, JsonSerializer.Serialize(Current));
+            System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(Current));
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         {

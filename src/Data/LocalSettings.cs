@@ -72,7 +72,7 @@ public static class LocalSettings
         get => Current.RecentSearches;
         // Copies the incoming list and keeps its first eight entries, so ten searches store the
         // first eight and later changes to the caller's list never reach the stored one.
-        set => Save(() => Current.RecentSearches = new List<string>(new List<string>(value).GetRange(0, Math.Min(value.Count, 8))));
+        set => Save(() => Current.RecentSearches = new List<string>(value).GetRange(0, Math.Min(value.Count, 8)));
     }
 
     public static bool SetupNudgeDismissed
@@ -155,7 +155,7 @@ public static class LocalSettings
         get => Current.ClearedDownloads;
         // Keeps the last 300 entries: 350 entries give GetRange(50, 300), and 100 give GetRange(0,
         // 100).
-        set => Save(() => Current.ClearedDownloads = new List<string>(new List<string>(value).GetRange(Math.Max(0, value.Count - 300), Math.Min(value.Count, 300))));
+        set => Save(() => Current.ClearedDownloads = new List<string>(value).GetRange(Math.Max(0, value.Count - 300), Math.Min(value.Count, 300)));
     }
 
     public static string? UpdateToasted

@@ -333,8 +333,8 @@ public sealed partial class LibraryModel(GardanorApi api, ToastCenter toasts) : 
     {
         // For example, 112 leaves 12, which is in 11–13, so it gives 112th. 22 gives 22nd and 101
         // gives 101st.
-        int hundred = place % 100;
-        string suffix = hundred is >= 11 and <= 13
+        int lastTwo = place % 100;
+        string suffix = lastTwo is >= 11 and <= 13
             ? "th"
             : (place % 10) switch { 1 => "st", 2 => "nd", 3 => "rd", _ => "th" };
         return $"{place}{suffix}";

@@ -131,7 +131,7 @@ public sealed record AdultPerformerPage
 }
 
 // ---------------------------------------------------------------
-// POST
+// PUT
 // ---------------------------------------------------------------
 
 public sealed record AdultSavedUpdate

@@ -22,7 +22,7 @@ public enum TvSignInPollStatus
 }
 
 /// <summary>
-/// Returned by <c>GET /api/auth/sign-in/tv/poll/{deviceCode}</c>. <c>tokenHash</c> is only present on
+/// Returned by <c>POST /v1/auth/tv/poll</c>. <c>tokenHash</c> is only present on
 /// <c>approved</c>.
 /// </summary>
 public sealed record TvSignInPoll

@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace Gardanor.Api;
 
 /// <summary>
-/// Body for <c>POST /api/auth/sign-in/tv/approve</c>. The user reads the code off the TV and types it in.
+/// Body for <c>POST /v1/auth/tv/approve</c>. The user reads the code off the TV and types it in.
 /// </summary>
 public sealed record ApproveTvSignInBody
 {
@@ -16,7 +16,7 @@ public sealed record ApproveTvSignInBody
 }
 
 /// <summary>
-/// Response to <c>POST /api/auth/sign-in/tv/approve</c>. Only confirms the server accepted the approval —
+/// Response to <c>POST /v1/auth/tv/approve</c>. Only confirms the server accepted the approval —
 /// the TV's next poll is what actually logs it in.
 /// </summary>
 public sealed record ApproveTvSignInResponse

@@ -4,7 +4,7 @@ namespace Gardanor.Api;
 
 /// <summary>
 /// A drill-down listing of subdirectories inside one NAS mount —
-/// <c>GET /api/nas/browse</c>. Folder colors live client-side, so this
+/// <c>GET /v1/nas/{id}/folders</c>. Folder colors live client-side, so this
 /// carries no styling.
 /// </summary>
 public sealed record NasFolderList

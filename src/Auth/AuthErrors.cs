@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace Gardanor.Auth;
 
-/// <summary>The failure shape raised by <see cref="AuthClient"/>, with Supabase's stable error code.</summary>
+/// <summary>The failure shape raised by <see cref="AuthModel"/>, with Supabase's stable error code.</summary>
 public sealed class AuthException : Exception
 {
     /// <summary>

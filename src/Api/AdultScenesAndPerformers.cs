@@ -1,9 +1,9 @@
 /*
  * Defines the JSON shapes for the adult section: service status, scene details with their studio,
  * paged performer lists, and a viewer's saved scenes. Saved scenes are read back in three lists
- * and written one scene at a time as an update. Every reply type marks its members required, so
- * System.Text.Json rejects a reply that lacks any of those keys. Nullable required members still
- * need the key but accept null. AdultScene is shared by the saved-scene types, so changing it
+ * and written one scene at a time as an update. Every reply type marks its members required, but
+ * Transport.Json reads each key as optional, so a reply that lacks one leaves that member at its
+ * default. AdultScene is shared by the saved-scene types, so changing it
  * changes both the read and the write payloads.
  */
 using System.Collections.Generic;
@@ -67,7 +67,7 @@ public sealed record AdultScene
     public required string Date { get; set; }
 
     /// <summary>
-    /// Required yet nullable: the key must be present, but its value may be null.
+    /// May be null, whether the reply sends null or leaves the key out.
     /// </summary>
     [JsonPropertyName("durationSeconds")]
     public required int? DurationSeconds { get; set; }
@@ -171,8 +171,8 @@ public sealed record AdultSavedScene
     public required AdultScene Scene { get; set; }
 
     /// <summary>
-    /// Unlike the update, these flags are required plain bools, so a reply must carry each as true
-    /// or false.
+    /// Unlike the update, these flags are plain bools, so a reply that leaves one out reads as
+    /// false.
     /// </summary>
     [JsonPropertyName("favorite")]
     public required bool Favorite { get; set; }

@@ -1,7 +1,7 @@
 /*
  * Defines the JSON shapes for the age-restricted section's settings, settings updates, stream
- * sources, paged scene listings and scene details. Required members make System.Text.Json reject a
- * payload that lacks that key.
+ * sources, paged scene listings and scene details. Transport.Json reads every key as optional, so
+ * a payload that lacks one leaves that member at its default.
  */
 using System.Text.Json.Serialization;
 
@@ -66,8 +66,7 @@ public sealed record AdultSceneDetail
     [JsonPropertyName("title")] public required string Title { get; set; }
     [JsonPropertyName("date")] public required string Date { get; set; }
     /// <summary>
-    /// This member is required but nullable, so the key must be present in the JSON while its value
-    /// may be null.
+    /// May be null, whether the payload sends null or leaves the key out.
     /// </summary>
     [JsonPropertyName("durationSeconds")] public required int? DurationSeconds { get; set; }
     [JsonPropertyName("studio")] public required AdultSceneDetailStudio Studio { get; set; }

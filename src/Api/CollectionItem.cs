@@ -1,7 +1,7 @@
 /*
  * Describes one saved torrent as the web API exchanges it, with System.Text.Json mapping each
- * property to its camelCase key. Every property except DeviceRequests is marked required, so
- * deserializing a payload that lacks any of those keys throws, even where the value may be null.
+ * property to its camelCase key. Every property except DeviceRequests is marked required, but
+ * Transport.Json reads each key as optional, so a payload that lacks one leaves the default.
  * Timestamps stay as the raw strings the API sends and are not parsed here.
  */
 using System.Text.Json.Serialization;
@@ -68,7 +68,7 @@ public sealed record CollectionItem
     public required string? LastSyncedAt { get; init; }
 
     /// <summary>
-    /// The key must be present, but its value may be null when no playback status is set.
+    /// Null when no playback status is set.
     /// </summary>
     [JsonPropertyName("status")]
     public required PlaybackStatus? Status { get; init; }

@@ -1,7 +1,7 @@
 /*
  * Immutable records that System.Text.Json fills from the engine's JSON replies, each property
- * bound to a fixed key by its attribute. Every property is required, so deserializing fails when
- * any listed key is missing.
+ * bound to a fixed key by its attribute. Every property is required, but Transport.Json reads each
+ * key as optional, so a missing key leaves the default.
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
@@ -85,8 +85,8 @@ public sealed record TonightItem
     public required string Title { get; init; }
 
     /// <summary>
-    /// Required on a nullable int means the key must be present but may hold null: "season": null
-    /// deserializes, while a reply without the key fails.
+    /// A nullable int: "season": null deserializes, and a reply without the key reads as null
+    /// too.
     /// </summary>
     [JsonPropertyName("season")]
     public required int? Season { get; init; }

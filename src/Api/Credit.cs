@@ -1,6 +1,6 @@
 /*
- * Holds one credit line: a role string and the names under it. Both keys are required when
- * deserializing.
+ * Holds one credit line: a role string and the names under it. Both members are required when
+ * built.
  */
 using System.Text.Json.Serialization;
 

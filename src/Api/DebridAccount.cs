@@ -1,5 +1,5 @@
 /*
- * Records one linked download-service account. All four keys are required when deserializing, and
+ * Records one linked download-service account. All four members are required when built, and
  * LinkedAt stays a raw string.
  */
 using System.Text.Json.Serialization;

@@ -1,7 +1,7 @@
 /*
  * Describes one favorite title as the backend sends it. Episode fields are filled only for shows
- * and are null for movies. Every property is marked required, so System.Text.Json rejects a
- * payload that lacks any key, while nullable ones still accept an explicit null. Status and Reason
+ * and are null for movies. Every property is marked required, but Transport.Json reads each key
+ * as optional, so a payload that lacks one leaves the default. Status and Reason
  * together mark a show as new or in its grace window, and progress travels as whole seconds.
  */
 using System.Linq;
@@ -27,7 +27,7 @@ public sealed record class FavoriteItem
     public required string Title { get; set; }
 
     /// <summary>
-    /// Two separate image addresses are carried, and both must be present as strings.
+    /// Two separate image addresses are carried, both as strings.
     /// </summary>
     [JsonPropertyName("posterUrl")]
     public required string PosterUrl { get; set; }

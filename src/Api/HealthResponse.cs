@@ -1,5 +1,5 @@
 /*
- * Health reply; System.Text.Json throws if either ok or version is missing.
+ * Health reply; Transport.Json reads keys as optional, so a missing ok or version reads as null.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;

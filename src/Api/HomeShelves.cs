@@ -1,6 +1,5 @@
 /*
- * Carries the two home-page rows, new releases and popular titles, as MediaItem lists that must
- * both appear in the reply.
+ * Carries the two home-page rows, new releases and popular titles, as MediaItem lists.
  */
 using System.Collections.Generic;
 using System.Text.Json;

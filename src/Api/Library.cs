@@ -1,6 +1,6 @@
 /*
  * Holds the user's saved media: watch-later, favorites and tonight's picks, plus a count. Every
- * list is required in the JSON but may arrive empty. Unseen comes from the backend and is not
+ * list may arrive empty. Unseen comes from the backend and is not
  * recomputed here, so it can drift from Favorites after local edits.
  */
 using System.Collections.Generic;

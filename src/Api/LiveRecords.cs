@@ -1,8 +1,7 @@
 /*
  * Records that System.Text.Json reads and writes as the live service's payloads, each property
- * bound to a fixed key by JsonPropertyName. Every property is marked required, so deserializing a
- * payload that lacks any key throws a JsonException instead of leaving the property at its
- * default.
+ * bound to a fixed key by JsonPropertyName. Every property is marked required, but Transport.Json
+ * reads each key as optional, so a payload that lacks one leaves the property at its default.
  */
 namespace Gardanor.Api
 {
@@ -22,7 +21,7 @@ namespace Gardanor.Api
         public required string Group { get; set; }
 
         /// <summary>
-        /// Nullable yet required: the key must appear, but its value may be null, so callers must
+        /// Nullable: the value may be null or the key left out, so callers must
         /// handle a channel with no number.
         /// </summary>
         [JsonPropertyName("number")]

@@ -15,8 +15,7 @@ public sealed record LocalMatch
     public required int TmdbId { get; set; }
 
     /// <summary>
-    /// These keys are required but nullable, so the JSON must carry season and episode, even as
-    /// null.
+    /// Season and episode are nullable: null, or a key left out, reads as null.
     /// </summary>
     [JsonPropertyName("season")]
     public required int? Season { get; set; }

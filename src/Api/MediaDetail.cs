@@ -1,7 +1,7 @@
 /*
  * Full details of one title as read from JSON: artwork, ids, genres, runtime and counts, seasons,
- * extra backdrops, videos, certification and credits. Every property is required, so a missing key
- * fails deserialization, while the nullable ones may still arrive as null.
+ * extra backdrops, videos, certification and credits. Every property is required, but
+ * Transport.Json reads each key as optional, so a missing key leaves the default.
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

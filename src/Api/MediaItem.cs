@@ -9,8 +9,8 @@ namespace Gardanor.Api;
 public sealed record MediaItem
 {
     /// <summary>
-    /// Every property is required, so System.Text.Json throws during deserialization when a key is
-    /// missing instead of leaving a default.
+    /// Every property is required, but Transport.Json reads each key as optional, so a missing key
+    /// leaves a default.
     /// </summary>
     [JsonPropertyName("id")]
     public required int Id { get; init; }

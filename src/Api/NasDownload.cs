@@ -27,8 +27,7 @@ public sealed record NasDownload
     public required NasDownloadStatus Status { get; init; }
 
     /// <summary>
-    /// This is required yet nullable, so the key must be present in the JSON but its value may be
-    /// null.
+    /// This is nullable: null, or a key left out, reads as null.
     /// </summary>
     [JsonPropertyName("progress")]
     public required double? Progress { get; init; }

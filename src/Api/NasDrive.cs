@@ -28,7 +28,7 @@ public sealed record NasDrive
     public required string Username { get; init; }
 
     /// <summary>
-    /// Both flags are required keys, so JSON missing either fails to deserialize.
+    /// Both flags are required members; JSON missing either reads as false.
     /// </summary>
     [JsonPropertyName("canSave")]
     public required bool CanSave { get; init; }

@@ -1,8 +1,8 @@
 /*
  * Describes one playback request as it advances: Service and Status say where it stands, Progress
  * reports caching, and StreamUrl, Filename and Message fill in later. Most nullable properties are
- * still required, so a sender must write each key, even as null. DeviceRequests alone may be
- * missing entirely, and it is left out of written JSON when null.
+ * still required, though Transport.Json reads a missing key as null. DeviceRequests alone is left
+ * out of written JSON when null.
  */
 using System.Text.Json.Serialization;
 

@@ -1,7 +1,7 @@
 /*
  * Records mapped to the service's JSON, with each property bound to a fixed field name through
- * JsonPropertyName. Every property except AudioCodecs is required, so System.Text.Json throws when
- * a payload lacks any of those fields, and code that builds these records must set them all. As
+ * JsonPropertyName. Every property except AudioCodecs is required, so code that builds these
+ * records must set them all, while Transport.Json reads a payload's missing fields as defaults. As
  * records, they compare by value.
  */
 using System.Text.Json.Serialization;

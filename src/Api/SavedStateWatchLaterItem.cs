@@ -1,6 +1,5 @@
 /*
- * One watch-later entry: a string id, plus season and episode keys that must appear in the JSON
- * but may hold null.
+ * One watch-later entry: a string id, plus season and episode keys that may hold null.
  */
 using System.Text.Json.Serialization;
 

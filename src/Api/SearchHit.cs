@@ -1,6 +1,6 @@
 /*
- * A single search result for a title, mapped to camelCase JSON keys; every member is required, so
- * System.Text.Json rejects a payload that lacks any of them.
+ * A single search result for a title, mapped to camelCase JSON keys; every member is required, but
+ * Transport.Json reads a payload that lacks one with that member at its default.
  */
 using System.Text.Json.Serialization;
 

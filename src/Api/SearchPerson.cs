@@ -1,6 +1,6 @@
 /*
- * A person found by search, with a role, a profile URL and known-for titles; every key is required
- * in the JSON.
+ * A person found by search, with a role, a profile URL and known-for titles; every member is
+ * required.
  */
 using System.Text.Json.Serialization;
 

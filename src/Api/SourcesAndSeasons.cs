@@ -1,8 +1,8 @@
 /*
  * Records that mirror the catalogue service's JSON. Each property is bound to an explicit
- * camelCase name, not to a naming policy. Every property is required and init-only, so
- * System.Text.Json rejects a payload that leaves out any key. As sealed records, the instances
- * stay immutable and compare by value.
+ * camelCase name, not to a naming policy. Every property is required and init-only, but
+ * Transport.Json reads each key as optional, so a payload that leaves one out keeps the default.
+ * As sealed records, the instances stay immutable and compare by value.
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
@@ -61,7 +61,7 @@ public sealed record SourceFeedTarget
 	public required string Url { get; init; }
 
 	/// <summary>
-	/// Required but nullable, so the key must be present in the JSON while its value may be null.
+	/// Nullable: the value may be null, or the key left out.
 	/// </summary>
 	[JsonPropertyName("tokenKind")]
 	public required SourceFeedTargetTokenKind? TokenKind { get; init; }

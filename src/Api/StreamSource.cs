@@ -1,8 +1,8 @@
 /*
  * Describes one stream source read from or sent to the backend, with each property bound to a
- * camelCase JSON key through JsonPropertyName. Every member except VideoSupported is required, so
- * System.Text.Json deserialization fails when any of those keys is missing. This holds even for
- * nullable properties, whose value may still be JSON null. Members are init-only, so an instance
+ * camelCase JSON key through JsonPropertyName. Every member except VideoSupported is required, but
+ * Transport.Json reads each key as optional, so a missing key leaves the default, null for the
+ * nullable properties. Members are init-only, so an instance
  * changes only by copying with a with expression, except for VideoSupported.
  */
 using System.Text.Json.Serialization;

@@ -1,6 +1,6 @@
 /*
- * Holds one subtitle entry from the backend. All five keys are required and none is nullable, so
- * the payload must supply a value for each.
+ * Holds one subtitle entry from the backend. All five members are required and none is nullable,
+ * though Transport.Json reads a missing key as the default.
  */
 using System.Text.Json.Serialization;
 

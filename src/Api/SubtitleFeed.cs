@@ -1,5 +1,5 @@
 /*
- * Pairs the imdbId key with a URL, and both JSON keys must be present.
+ * Pairs the imdbId key with a URL.
  */
 using System.Text.Json.Serialization;
 

@@ -1,8 +1,8 @@
 /*
  * Wire shapes for saved watch-later entries and per-title resume state. WatchLaterItem relies on
  * Kind to decide which of its fields carry meaning, while WatchProgress always names a concrete
- * season and episode. Every member is marked required, so System.Text.Json rejects a payload that
- * omits any property, even one whose value may be null.
+ * season and episode. Every member is marked required, but Transport.Json reads each key as
+ * optional, so a payload that omits one leaves the default.
  */
 using System.Text.Json.Serialization;
 
@@ -45,8 +45,7 @@ public sealed record WatchLaterItem
     public required WatchLaterItemKind Kind { get; init; }
 
     /// <summary>
-    /// Required yet nullable: the property must appear in the JSON, but a null value is accepted,
-    /// as a title entry sends for episode.
+    /// Nullable: a null value is accepted, as a title entry sends for episode.
     /// </summary>
     [JsonPropertyName("season")]
     public required int? Season { get; init; }
@@ -110,8 +109,8 @@ public sealed record WatchProgress
     public required int TmdbId { get; init; }
 
     /// <summary>
-    /// Plain ints here, unlike WatchLaterItem, so a progress reply with a missing or null season or
-    /// episode fails to deserialize.
+    /// Plain ints here, unlike WatchLaterItem, so a progress reply with a null season or episode
+    /// fails to deserialize, and a missing one reads as 0.
     /// </summary>
     [JsonPropertyName("season")]
     public required int Season { get; init; }

@@ -285,8 +285,7 @@ public sealed partial class AuthModel : ObservableObject
 
     private async Task<StoredSession> TokenAsync(string grant, object body, CancellationToken cancel)
     {
-        var json = await PostAsync("token?grant_type=" + grant, body, cancel);
-        return Store(json);
+        return Store(await PostAsync("token?grant_type=" + grant, body, cancel));
     }
 
     private StoredSession Store(JsonNode json)

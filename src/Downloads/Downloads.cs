@@ -239,7 +239,7 @@ namespace Gardanor.Downloads
                         DurationSeconds = item.Duration is > 0 ? Math.Floor(item.Duration.Value) : null,
                     });
                 }
-                catch (Exception StopTheSequenceSoLaterWritesCannotJumpAheadOfIt) when (StopTheSequenceSoLaterWritesCannotJumpAheadOfIt is ApiException or HttpRequestException)
+                catch (Exception failure) when (failure is ApiException or HttpRequestException)
                 {
                     // Leaves this item and every later one flagged, so the next call sends them
                     // again in the same order.
@@ -321,7 +321,7 @@ namespace Gardanor.Downloads
         {
             // A locked or protected file stays on disk, and the removal goes ahead anyway.
             try { File.Delete(path); }
-            catch (Exception StopForType) when (StopForType is IOException or UnauthorizedAccessException) { }
+            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
         }
 
         private static void PruneEmptyFolders(string? directory)
@@ -339,7 +339,7 @@ namespace Gardanor.Downloads
                     if (Directory.EnumerateFileSystemEntries(directory).Any()) return;
                     Directory.Delete(directory);
                 }
-                catch (Exception StopForType) when (StopForType is IOException or UnauthorizedAccessException) { return; }
+                catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { return; }
                 directory = Path.GetDirectoryName(directory);
             }
         }
@@ -465,7 +465,7 @@ namespace Gardanor.Downloads
                         if (retries % 4 == 0)
                         {
                             try { link = await ResolveAsync(id, source, item.Target, cancel); }
-                            catch (Exception StopVariable) when (StopVariable is ApiException or HttpRequestException or DownloadFailure) { }
+                            catch (Exception failure) when (failure is ApiException or HttpRequestException or DownloadFailure) { }
                         }
                     }
                 }
@@ -486,11 +486,11 @@ namespace Gardanor.Downloads
             {
                 Fail(id, "The link stopped working");
             }
-            catch (Exception StopMigeht) when (StopMigeht is ApiException or HttpRequestException or IOException or UnauthorizedAccessException or DownloadFailure)
+            catch (Exception failure) when (failure is ApiException or HttpRequestException or IOException or UnauthorizedAccessException or DownloadFailure)
             {
                 // These fail the item with the exception's own message. Other exception types
                 // fault the task, and Pump's continuation still frees the slot.
-                Fail(id, StopMigeht.Message);
+                Fail(id, failure.Message);
             }
         }
 
@@ -631,7 +631,7 @@ namespace Gardanor.Downloads
             // Requires 1 GiB free beyond the bytes asked for. If the drive cannot be queried, the
             // download is allowed.
             try { return new DriveInfo(Path.GetPathRoot(path)!).AvailableFreeSpace > bytes + 1024L * 1024 * 1024; }
-            catch (Exception StopVariable) when (StopVariable is IOException or ArgumentException or UnauthorizedAccessException) { return true; }
+            catch (Exception failure) when (failure is IOException or ArgumentException or UnauthorizedAccessException) { return true; }
         }
 
         private void Load()
@@ -663,7 +663,7 @@ namespace Gardanor.Downloads
                     : i.State == DownloadItem.States.Paused && i.Message is not null ? i with { State = DownloadItem.States.Queued, Message = null }
                     : i).ToList();
             }
-            catch (Exception StopVariable) when (StopVariable is IOException or JsonException or NotSupportedException) { }
+            catch (Exception failure) when (failure is IOException or JsonException or NotSupportedException) { }
             // Posted to the dispatcher, so queued work starts only after the constructor has
             // returned.
             if (Items.Any(i => i.State == DownloadItem.States.Queued)) App.Ui?.TryEnqueue(Pump);

@@ -98,7 +98,7 @@ public static class DownloadViews
         // Paused included, gives the Ring beside Label's text: a paused copy at Fraction 0.42
         // reads "Paused · 42%" unless it carries a Message.
         var content = item == null
-            ? Row(6, Icon("\uE896", 13, White(1)), Sans("Download", 15, 500, White(1)))
+            ? Row(6, Icon(DownloadGlyph, 13, White(1)), Sans("Download", 15, 500, White(1)))
             : item.State == DownloadItem.States.Done
                 ? Row(6, Icon("\uE73E", 13, Tokens.Brush("Instant")), Sans("Downloaded", 15, 500, White(1)))
                 : Row(6, Ring(item, 14), Sans(Label(item), 15, 500, White(1)));
@@ -148,7 +148,7 @@ public static class DownloadViews
         // Unlike HeroButton, a failed copy gets a "!" here rather than a ring.
         FrameworkElement glyph = item switch
         {
-            null => Icon("\uE896", 11, White(1)),
+            null => Icon(DownloadGlyph, 11, White(1)),
             { State: DownloadItem.States.Done } => Icon("\uE73E", 11, Tokens.Brush("Instant")),
             { State: DownloadItem.States.Failed } => Sans("!", 12, 700, Tokens.Brush("Danger")),
             _ => Ring(item, 14),
@@ -230,7 +230,7 @@ public static class DownloadViews
             // Failed and unsaved episodes both count as remaining: 10 aired with 4 done offers
             // "Download the other 6".
             var remaining = aired.Count - done;
-            content = Row(6, Icon("\uE896", 12, Tokens.Brush("Fg")),
+            content = Row(6, Icon(DownloadGlyph, 12, Tokens.Brush("Fg")),
                 Sans(done > 0 ? $"Download the other {remaining}" : "Download season", 13, 500));
         }
 

@@ -261,10 +261,10 @@ public static class DownloadViews
         // The first copy that has not failed, a finished one included, drives the progress line
         // and the Accent caption; the title caption appears only when every copy in the group
         // failed.
-        var total = group.FirstOrDefault(i => i.State is not DownloadItem.States.Failed);
-        if (total != null)
+        var copy = group.FirstOrDefault(i => i.State is not DownloadItem.States.Failed);
+        if (copy != null)
         {
-            var progress = CardFrame.ProgressLine(total.Fraction, Tokens.Brush("Accent"), White(0.28));
+            var progress = CardFrame.ProgressLine(copy.Fraction, Tokens.Brush("Accent"), White(0.28));
             progress.VerticalAlignment = VerticalAlignment.Bottom;
             progress.Margin = new Thickness(8);
             body.Children.Add(progress);
@@ -273,13 +273,13 @@ public static class DownloadViews
         // For a movie the version is the part of Versions.Label before the first " · ", left out
         // when there is no Source; for a show the count is the group's size, so 3 copies read "3
         // episodes".
-        TextBlock caption = total == null
+        TextBlock caption = copy == null
             ? Text(Format.Dots(first.Category == MediaCategory.Movies
                     ? ["Movie", (first.Source == null ? null : Versions.Label(first.Source).Split(" · ")[0])]
                     : [Format.Kind(first.Category), $"{group.Count} {(group.Count == 1 ? "episode" : "episodes")}"]),
                 "Caption")
-            : Text(total.State == DownloadItem.States.Downloading
-                    ? $"Downloading {(int)(total.Fraction * 100)}%" : Label(total),
+            : Text(copy.State == DownloadItem.States.Downloading
+                    ? $"Downloading {(int)(copy.Fraction * 100)}%" : Label(copy),
                 "Caption", Tokens.Brush("Accent"));
 
         // The poster is passed to CardFrame.Make separately from the body it sits in; a click

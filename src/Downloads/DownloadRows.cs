@@ -1,5 +1,5 @@
 /*
- * Maps three kinds of job record onto one Row shape and merges them into the Save panel's list.
+ * Maps three kinds of job record onto one Row shape and merges them into the Downloads shelf's list.
  * Each mapper picks the row's state text, active flag, progress and Ok outcome from the job's
  * phase. It also prefixes the job id with its kind, so that ids from different stores cannot
  * collide. Build runs all three mappers and drops the null rows. It keeps active rows and recent
@@ -9,8 +9,8 @@
 namespace Gardanor.Downloads;
 
 /// <summary>
-/// Building the "Downloads" half of the Save panel: one row per job it shows — onto this
-/// computer, onto a USB stick, or added to the library — newest first, the ACTIVE ones floated
+/// Building the Downloads shelf: one row per job it shows — onto this
+/// computer, onto a network drive, or added to the library — newest first, the ACTIVE ones floated
 /// to the top. State lives in the stores that own it; this just shapes it for the panel.
 /// </summary>
 public static class DownloadRows
@@ -21,7 +21,7 @@ public static class DownloadRows
     /// failed or done.</summary>
     public enum ComputerPhase { Waiting, Preparing, Downloading, Paused, Failed, Done }
 
-    /// <summary>A USB-stick copy: still saving, saved, or failed.</summary>
+    /// <summary>A network-drive copy: still saving, saved, or failed.</summary>
     public enum DriveStatus { Pending, Done, Failed }
 
     /// <summary>A file being added to the library: still being fetched, ready to play, or failed.</summary>
@@ -116,7 +116,7 @@ public static class DownloadRows
         return new(id, job.Title, null, Where.Added, "Your files", true, "Getting it", pct, null, job.CreatedAt);
     }
 
-    /// <summary>The Save panel’s rows, newest first, active ones floated to the top.
+    /// <summary>The Downloads shelf’s rows, newest first, active ones floated to the top.
     /// Active rows always show; the others only when they’re from <paramref name="since"/> on
     /// and not in <paramref name="cleared"/>.</summary>
     public static IReadOnlyList<Row> Build(

@@ -44,14 +44,14 @@ public sealed record DownloadItem
     public StreamSource? Source { get; init; }
 
     /// <summary>
-    /// The downloaded file's name, relative to the output root:
-    /// <c>Movies/Dune (2021).mp4</c>, <c>TV/Show/Show S01E02 - Episode.mp4</c>.
+    /// The file name the resolved link came with, when the server gave one; only its extension
+    /// is used for the file on disk.
     /// </summary>
     public string? Filename { get; init; }
 
     /// <summary>
-    /// The downloaded file on disk: <c>Filename</c> joined onto the download folder.
-    /// Null until the prepare has named it.
+    /// The downloaded file on disk, under the download folder: <c>Movies\Dune (2021)\Dune (2021).mp4</c>,
+    /// <c>Shows\Show\Season 01\Show - S01E02 - Episode.mp4</c>. Null until the prepare has named it.
     /// </summary>
     public string? Path { get; init; }
 

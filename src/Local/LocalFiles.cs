@@ -463,7 +463,7 @@ public sealed partial class LocalFiles : ObservableObject
 
     /// <summary>A folder's or an added link's files, as Summarize reads them.</summary>
     private static IEnumerable<(string Path, LocalMatch? Match)> Pairs(List<CollectionFile>? files) =>
-        (files ?? []).Select(f => (f.Path, (LocalMatch?)f.Match));
+        (files ?? []).Select(f => (f.Path, f.Match));
 
     /// <summary>Every title across the folders and the added links.</summary>
     public static List<TitleGroup> LibraryTitles(IReadOnlyList<LocalFolder> folders, IReadOnlyList<CollectionItem> added) =>

@@ -76,7 +76,7 @@ public static class OtherVideos
                     (claims.TryGetValue(ancestor, out var held) ? held : claims[ancestor] = new()).Add($"{m.Category}:{m.TmdbId}");
         // None of the title's own videos is in this list: nothing here belongs to it.
         if (!claims.TryGetValue("", out var mine) || !mine.Contains(title)) return new();
-        var out_ = new List<int>();
+        var chosen = new List<int>();
         for (var i = 0; i < files.Count; i++)
         {
             if (files[i].Match is not null) continue;
@@ -86,9 +86,9 @@ public static class OtherVideos
             // counts only if "Show" holds this title and no other. A file at a root shared by two
             // titles is skipped.
             if (claimed is null || claims[claimed] is not { Count: 1 } heldby || !heldby.Contains(title)) continue;
-            out_.Add(i);
+            chosen.Add(i);
         }
-        return out_;
+        return chosen;
     }
 
     public static List<Group> For(

@@ -177,7 +177,7 @@ public static class OtherVideos
     /// </summary>
     private static readonly Regex HyphenRun = new(@"\S+(?:-\S+){2,}");
     private static readonly Regex Release = new(@"\b(2160p|1080[pi]|720p|576p|480p|4k|uhd|hdr10?|web[ -]?dl|webrip|bluray|bdrip|brrip|dvdrip|hdtv|remux|x26[45]|h ?26[45]|hevc|xvid|divx)\b", RegexOptions.IgnoreCase);
-    private static readonly Regex Padding = new(@"\(\s*\)");
+    private static readonly Regex EmptyParentheses = new(@"\(\s*\)");
     private static readonly Regex Blanks = new(@"\s+");
     /// <summary>
     /// Also trims a trailing "(" left when a release tag was cut off inside parentheses.
@@ -206,7 +206,7 @@ public static class OtherVideos
         // trims it to "Trailer".
         if (tag.Success && tag.Index > 0) name = name[..tag.Index];
         // Parentheses left empty go too.
-        name = Padding.Replace(name, " ");
+        name = EmptyParentheses.Replace(name, " ");
         name = Blanks.Replace(name, " ");
         name = Edges.Replace(name, "");
         // The first folder that strips wins. For scanned files the library name is tried before

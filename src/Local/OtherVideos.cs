@@ -23,7 +23,7 @@ namespace Gardanor.Local;
 public static class OtherVideos
 {
     /// <summary>
-    /// Key is "local:" or "added:" plus the file's id. For sets exactly one of Local and Added,
+    /// Key is "local:" or "added:" plus the file's id. Exactly one of Local and Added is set,
     /// matching that prefix.
     /// </summary>
     public record Video(string Key, string Name, long Size, FoundFile? Local, FoundAdded? Added);

@@ -36,7 +36,7 @@ public sealed class NasSheet : Sheet
     /// The LocalFiles instance from the constructor; it performs the connect and registers a saved
     /// folder as a scan root.
     /// </summary>
-    LocalFiles adp;
+    LocalFiles files;
 
     /// <summary>
     /// The signed-in drive; null until a connect succeeds or the caller passes one in.
@@ -107,7 +107,7 @@ public sealed class NasSheet : Sheet
 
     public NasSheet(LocalFiles files) : base(480, 680)
     {
-        adp = files;
+        this.files = files;
         made = new();
         address = new() { PlaceholderText = "mynas" };
         username = new();
@@ -273,7 +273,7 @@ public sealed class NasSheet : Sheet
         try
         {
             // The address goes out as typed; the trim above only checks for emptiness.
-            var connected = await adp.ConnectDriveAsync(
+            var connected = await files.ConnectDriveAsync(
                 brand, address.Text, username.Text, password.Password,
                 needsCode ? code.Text.Trim() : null
             );
@@ -453,7 +453,7 @@ public sealed class NasSheet : Sheet
             if (wanted is null)
             {
                 // One call registers the folder as a root.
-                adp.AddDriveFolderAsync(on, path);
+                files.AddDriveFolderAsync(on, path);
                 // Clearing onClosed before base.Close keeps this save from being treated as a
                 // cancel.
                 onClosed = null; // an explicit save, not a cancel

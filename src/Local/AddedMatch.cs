@@ -218,11 +218,11 @@ public sealed class AddedMatch : StackPanel
         save = Ui.Button("Save", "PrimaryButton", async () =>
         {
             // Non-numeric or negative input ignores the click; zero is accepted.
-            if (!int.TryParse(season.Text, out var number) || !int.TryParse(episode.Text, out var at)
-                || number < 0 || at < 0) return;
+            if (!int.TryParse(season.Text, out var seasonNumber) || !int.TryParse(episode.Text, out var episodeNumber)
+                || seasonNumber < 0 || episodeNumber < 0) return;
             save.Content = "Saving…";
             save.IsEnabled = false;
-            await SaveAsync(hit, (number, at));
+            await SaveAsync(hit, (seasonNumber, episodeNumber));
             // A failed save leaves the panel up, so Save is offered again.
             save.Content = "Save";
             save.IsEnabled = true;

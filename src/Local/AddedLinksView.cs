@@ -223,16 +223,16 @@ public sealed class AddedLinksView : StackPanel
                 Background = Tokens.Brush("Surface3"),
                 Child = Ui.Icon("\uF5B0", 9, Tokens.Brush("Fg")),
             };
-            var sans = Ui.Sans(name, 14, 500);
-            sans.TextTrimming = TextTrimming.CharacterEllipsis;
+            var nameText = Ui.Sans(name, 14, 500);
+            nameText.TextTrimming = TextTrimming.CharacterEllipsis;
             var size = Ui.Mono(Versions.Size(file.Size) ?? "", 12, color: Tokens.Brush("Fg3"));
             var inner = new Grid { ColumnSpacing = 10 };
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             inner.Children.Add(plate);
-            Grid.SetColumn(sans, 1); sans.VerticalAlignment = VerticalAlignment.Center;
-            inner.Children.Add(sans);
+            Grid.SetColumn(nameText, 1); nameText.VerticalAlignment = VerticalAlignment.Center;
+            inner.Children.Add(nameText);
             Grid.SetColumn(size, 2); size.VerticalAlignment = VerticalAlignment.Center;
             inner.Children.Add(size);
             var row = new Button { Content = inner, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["CardButton"],

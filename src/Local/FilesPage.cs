@@ -201,7 +201,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 	}
 
 	void Render() {
-		// Traced: wide shows both panels with a 320 rail. Compact with no place fills the screen
+		// Wide shows both panels with a 320 rail. Compact with no place fills the screen
 		// with the rail and hides the pane. Compact with a place collapses the rail to width 0 and
 		// gives the pane the whole width.
 		var pageOpen = !compact || place is not null;

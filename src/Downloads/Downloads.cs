@@ -115,7 +115,7 @@ namespace Gardanor.Downloads
 
         /// <summary>Every title with downloads, newest added first, one list per title.</summary>
         public IReadOnlyList<IReadOnlyList<DownloadItem>> ByTitle =>
-            [.. Items.OrderByDescending(i => i.AddedAt).GroupBy(i => i.TitleKey).Select(g => (IReadOnlyList<DownloadItem>)g.ToList())];
+            [.. Items.OrderByDescending(i => i.AddedAt).GroupBy(i => i.TitleKey).Select(g => g.ToList())];
 
         public void Download(PlayTarget target, StreamSource? source, MediaDetail? detail)
         {

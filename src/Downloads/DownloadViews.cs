@@ -98,7 +98,7 @@ public static class DownloadViews
         // Paused included, gives the Ring beside Label's text: a paused copy at Fraction 0.42
         // reads "Paused · 42%" unless it carries a Message.
         var content = item == null
-            ? Row(6, Icon("\uE896", 13, White(1)), Sans("Download", 15, 500, White(1)))
+            ? Row(6, Icon(DownloadGlyph, 13, White(1)), Sans("Download", 15, 500, White(1)))
             : item.State == DownloadItem.States.Done
                 ? Row(6, Icon("\uE73E", 13, Tokens.Brush("Instant")), Sans("Downloaded", 15, 500, White(1)))
                 : Row(6, Ring(item, 14), Sans(Label(item), 15, 500, White(1)));
@@ -148,7 +148,7 @@ public static class DownloadViews
         // Unlike HeroButton, a failed copy gets a "!" here rather than a ring.
         FrameworkElement glyph = item switch
         {
-            null => Icon("\uE896", 11, White(1)),
+            null => Icon(DownloadGlyph, 11, White(1)),
             { State: DownloadItem.States.Done } => Icon("\uE73E", 11, Tokens.Brush("Instant")),
             { State: DownloadItem.States.Failed } => Sans("!", 12, 700, Tokens.Brush("Danger")),
             _ => Ring(item, 14),
@@ -230,7 +230,7 @@ public static class DownloadViews
             // Failed and unsaved episodes both count as remaining: 10 aired with 4 done offers
             // "Download the other 6".
             var remaining = aired.Count - done;
-            content = Row(6, Icon("\uE896", 12, Tokens.Brush("Fg")),
+            content = Row(6, Icon(DownloadGlyph, 12, Tokens.Brush("Fg")),
                 Sans(done > 0 ? $"Download the other {remaining}" : "Download season", 13, 500));
         }
 
@@ -261,10 +261,10 @@ public static class DownloadViews
         // The first copy that has not failed, a finished one included, drives the progress line
         // and the Accent caption; the title caption appears only when every copy in the group
         // failed.
-        var total = group.FirstOrDefault(i => i.State is not DownloadItem.States.Failed);
-        if (total != null)
+        var copy = group.FirstOrDefault(i => i.State is not DownloadItem.States.Failed);
+        if (copy != null)
         {
-            var progress = CardFrame.ProgressLine(total.Fraction, Tokens.Brush("Accent"), White(0.28));
+            var progress = CardFrame.ProgressLine(copy.Fraction, Tokens.Brush("Accent"), White(0.28));
             progress.VerticalAlignment = VerticalAlignment.Bottom;
             progress.Margin = new Thickness(8);
             body.Children.Add(progress);
@@ -273,13 +273,13 @@ public static class DownloadViews
         // For a movie the version is the part of Versions.Label before the first " · ", left out
         // when there is no Source; for a show the count is the group's size, so 3 copies read "3
         // episodes".
-        TextBlock caption = total == null
+        TextBlock caption = copy == null
             ? Text(Format.Dots(first.Category == MediaCategory.Movies
                     ? ["Movie", (first.Source == null ? null : Versions.Label(first.Source).Split(" · ")[0])]
                     : [Format.Kind(first.Category), $"{group.Count} {(group.Count == 1 ? "episode" : "episodes")}"]),
                 "Caption")
-            : Text(total.State == DownloadItem.States.Downloading
-                    ? $"Downloading {(int)(total.Fraction * 100)}%" : Label(total),
+            : Text(copy.State == DownloadItem.States.Downloading
+                    ? $"Downloading {(int)(copy.Fraction * 100)}%" : Label(copy),
                 "Caption", Tokens.Brush("Accent"));
 
         // The poster is passed to CardFrame.Make separately from the body it sits in; a click

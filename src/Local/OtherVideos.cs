@@ -23,7 +23,7 @@ namespace Gardanor.Local;
 public static class OtherVideos
 {
     /// <summary>
-    /// Key is "local:" or "added:" plus the file's id. For sets exactly one of Local and Added,
+    /// Key is "local:" or "added:" plus the file's id. Exactly one of Local and Added is set,
     /// matching that prefix.
     /// </summary>
     public record Video(string Key, string Name, long Size, FoundFile? Local, FoundAdded? Added);
@@ -76,7 +76,7 @@ public static class OtherVideos
                     (claims.TryGetValue(ancestor, out var held) ? held : claims[ancestor] = new()).Add($"{m.Category}:{m.TmdbId}");
         // None of the title's own videos is in this list: nothing here belongs to it.
         if (!claims.TryGetValue("", out var mine) || !mine.Contains(title)) return new();
-        var out_ = new List<int>();
+        var chosen = new List<int>();
         for (var i = 0; i < files.Count; i++)
         {
             if (files[i].Match is not null) continue;
@@ -86,9 +86,9 @@ public static class OtherVideos
             // counts only if "Show" holds this title and no other. A file at a root shared by two
             // titles is skipped.
             if (claimed is null || claims[claimed] is not { Count: 1 } heldby || !heldby.Contains(title)) continue;
-            out_.Add(i);
+            chosen.Add(i);
         }
-        return out_;
+        return chosen;
     }
 
     public static List<Group> For(
@@ -177,7 +177,7 @@ public static class OtherVideos
     /// </summary>
     private static readonly Regex HyphenRun = new(@"\S+(?:-\S+){2,}");
     private static readonly Regex Release = new(@"\b(2160p|1080[pi]|720p|576p|480p|4k|uhd|hdr10?|web[ -]?dl|webrip|bluray|bdrip|brrip|dvdrip|hdtv|remux|x26[45]|h ?26[45]|hevc|xvid|divx)\b", RegexOptions.IgnoreCase);
-    private static readonly Regex Padding = new(@"\(\s*\)");
+    private static readonly Regex EmptyParentheses = new(@"\(\s*\)");
     private static readonly Regex Blanks = new(@"\s+");
     /// <summary>
     /// Also trims a trailing "(" left when a release tag was cut off inside parentheses.
@@ -206,7 +206,7 @@ public static class OtherVideos
         // trims it to "Trailer".
         if (tag.Success && tag.Index > 0) name = name[..tag.Index];
         // Parentheses left empty go too.
-        name = Padding.Replace(name, " ");
+        name = EmptyParentheses.Replace(name, " ");
         name = Blanks.Replace(name, " ");
         name = Edges.Replace(name, "");
         // The first folder that strips wins. For scanned files the library name is tried before

@@ -15,7 +15,7 @@ using Gardanor.Theme;
 using Windows.Foundation;
 
 /// <summary>
-/// The segmented toggle (T3 / L1). One thumb slides as a single shape, animating width and position
+/// The segmented toggle. One thumb slides as a single shape, animating width and position
 /// together; set options first, then the selection, after the segments have been measured.
 /// </summary>
 public sealed class Segmented : Grid
@@ -119,7 +119,7 @@ public sealed class Segmented : Grid
         Restyle();
     }
 
-    /// <summary>The selected label carries --fg, unselected --fg2 (T3).</summary>
+    /// <summary>The selected label carries Fg, unselected Fg2.</summary>
     private void Restyle()
     {
         foreach (var (option, _, label) in _segments)

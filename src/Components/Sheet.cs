@@ -14,7 +14,7 @@ using Gardanor.Theme;
 
 /// <summary>
 /// The off-station base for every Sheet: a card on a scrim, enter/exit, close on
-/// backdrop tap (L7, L8). Subclasses rebuild Body on Show.
+/// backdrop tap. Subclasses rebuild Body on Show.
 /// </summary>
 public abstract class Sheet : Grid
 {
@@ -71,7 +71,7 @@ public abstract class Sheet : Grid
         Motion.Enter(_dialog, rise: 6);
     }
 
-    /// <summary>Close fades the whole sheet out, then hides it (M4, L8).</summary>
+    /// <summary>Close fades the whole sheet out, then hides it.</summary>
     public virtual void Close()
     {
         // The fade runs on the whole sheet, backdrop included. Opacity goes back to 1 only after
@@ -83,7 +83,7 @@ public abstract class Sheet : Grid
         });
     }
 
-    /// <summary>A chrome link, not a pill (L8): accent text in places like Delete group.</summary>
+    /// <summary>A chrome link, not a pill: accent text in places like Delete group.</summary>
     public static Button Link(string text, Action onClick, string token = "Accent")
     {
         var button = Ui.Button(Ui.Sans(text, 13, 500, Tokens.Brush(token)), "BaseButton", onClick);
@@ -95,7 +95,7 @@ public abstract class Sheet : Grid
         return button;
     }
 
-    /// <summary>Dashed add-row with 1px line borders, not a filled tile (L8).</summary>
+    /// <summary>Dashed add-row with 1px line borders, not a filled tile.</summary>
     public static Button DashedRow(string text, Action onClick)
     {
         // A fixed 44 px grid, with the dashed rectangle stretched as its background and the icon
@@ -128,7 +128,7 @@ public abstract class Sheet : Grid
         return button;
     }
 
-    /// <summary>A labelled section of a Sheet: section title then one-line Meta (P2).</summary>
+    /// <summary>A labelled section of a Sheet: section title then one-line Meta.</summary>
     public static StackPanel Section(string title, string? line = null)
     {
         var section = Ui.Column(4, Ui.Text(title, "SectionTitle"));

@@ -39,7 +39,7 @@ public static class ContinueCard
         var open = CardFrame.Make(Ui.Column(8, art, CardFrame.Caption(item.Title, Format.ContinueMeta(item))),
             image, () => Graph.Open(new TitleRef(item.Category, item.TmdbId, item.Title)));
 
-        var remove = Ui.Button(Ui.Icon("\uE711", 10, Ui.White()), "IconButton", onRemove, "Remove from Continue watching")
+        var remove = Ui.Button(Ui.Icon(Ui.Glyph.Close, 10, Ui.White()), "IconButton", onRemove, "Remove from Continue watching")
             .Apply(b =>
             {
                 b.Width = b.Height = 24;
@@ -54,7 +54,7 @@ public static class ContinueCard
 
         // NextEpisode items label this button Play, and all others label it Resume.
         var action = item.State == ContinueItemState.NextEpisode ? "Play" : "Resume";
-        var affordance = Ui.Button(Ui.Icon("\uF5B0", 13, Ui.Black()), "IconButton", onResume, action)
+        var affordance = Ui.Button(Ui.Icon(Ui.Glyph.Play, 13, Ui.Black()), "IconButton", onResume, action)
             .Apply(b =>
             {
                 b.Width = b.Height = 36;

@@ -57,7 +57,7 @@ public static class FeatureTile
             stack.Children.Add(body);
             // Any category other than Movies gets the episodes icon and label.
             bool movie = item.Category == MediaCategory.Movies;
-            Border cta = new Border { Child = Ui.Row(8, Ui.Icon(movie ? "\uF5B0" : "\uE8FD", 13, Ui.Black(1)), Ui.Sans(movie ? "Play" : "View episodes", 15, 600, Ui.Black(1))), Background = Ui.White(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(16, 0, 16, 0), Height = 38, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+            Border cta = new Border { Child = Ui.Row(8, Ui.Icon(movie ? Ui.Glyph.Play : Ui.Glyph.List, 13, Ui.Black(1)), Ui.Sans(movie ? "Play" : "View episodes", 15, 600, Ui.Black(1))), Background = Ui.White(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(16, 0, 16, 0), Height = 38, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
             (cta.Child as StackPanel).VerticalAlignment = VerticalAlignment.Center;
             stack.Children.Add(cta);
         }

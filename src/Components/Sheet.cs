@@ -110,7 +110,7 @@ public abstract class Sheet : Grid
             RadiusY = 8,
         });
         var content = Ui.Row(8,
-            Ui.Icon("\uE710", 12, Tokens.Brush("Fg2")),
+            Ui.Icon(Ui.Glyph.Add, 12, Tokens.Brush("Fg2")),
             Ui.Sans(text, 14, 500, Tokens.Brush("Fg2")));
         content.HorizontalAlignment = HorizontalAlignment.Center;
         content.VerticalAlignment = VerticalAlignment.Center;

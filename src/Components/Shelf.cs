@@ -58,8 +58,8 @@ public Shelf(string title)
                 XYFocusKeyboardNavigation = XYFocusKeyboardNavigationMode.Enabled,
             };
 
-            prev = Arrow("\uE76B", "Scroll back", -1, HorizontalAlignment.Left);
-            next = Arrow("\uE76C", "Scroll forward", 1, HorizontalAlignment.Right);
+            prev = Arrow(Ui.Glyph.Back, "Scroll back", -1, HorizontalAlignment.Left);
+            next = Arrow(Ui.Glyph.Forward, "Scroll forward", 1, HorizontalAlignment.Right);
 
             // All three children share the grid's single cell, so the arrows, added later, lie
             // over the scroller.

@@ -275,7 +275,7 @@ public sealed class PrepareView : Grid
         // Done shows the icon, Active a spinning ring, and Pending an outlined circle.
         FrameworkElement mark = state switch
         {
-            StepState.Done => Ui.Icon("\uEC61", 16, Tokens.Brush("Instant")),
+            StepState.Done => Ui.Icon(Ui.Glyph.CheckCircle, 16, Tokens.Brush("Instant")),
             StepState.Active => new ProgressRing
             {
                 IsActive = true, Width = 16, Height = 16, Foreground = Tokens.Brush("Accent"),

@@ -42,7 +42,7 @@ public sealed class VideoPlayerView : Grid
     readonly TextBlock failureText = Text("", "Body", White(0.8));
 
     readonly Button playPause;
-    readonly FontIcon playPauseIcon = Icon("\uF8AE", 18, White());
+    readonly FontIcon playPauseIcon = Icon(Glyph.Pause, 18, White());
     readonly TextBlock clock = Mono("0:00", 13, color: White());
     readonly TextBlock remaining = Mono("", 13, color: White(0.7));
     readonly Slider scrubber = new() { Minimum = 0, Maximum = 1, StepFrequency = 1, IsThumbToolTipEnabled = false, VerticalAlignment = VerticalAlignment.Center };
@@ -189,9 +189,9 @@ public sealed class VideoPlayerView : Grid
         header.ColumnDefinitions.Add(new() { Width = Microsoft.UI.Xaml.GridLength.Auto });
         header.Children.Add(Column(2, Sans(target.Title, 17, 600, White()), Text(Dots(subtitle, specLine), "Meta", White(0.65))));
 
-        Button audio = RoundButton("\uE7F0", ToggleDrawer, "Subtitles (S)");
+        Button audio = RoundButton(Glyph.Captions, ToggleDrawer, "Subtitles (S)");
         Button pip = RoundButton("\uEE49", TogglePictureInPicture, "Picture in picture (P)");
-        Button closeButton = RoundButton("\uE711", Close, "Close (Esc)");
+        Button closeButton = RoundButton(Glyph.Close, Close, "Close (Esc)");
         StackPanel actions = Row(8, audio, pip, closeButton);
         actions.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetColumn(actions, 1);
@@ -211,9 +211,9 @@ public sealed class VideoPlayerView : Grid
             footer.ColumnDefinitions.Add(new() { Width = width });
 
         playPause.Foreground = White();
-        Button mute = RoundButton("\uE767", player.ToggleMute, "Mute (M)");
+        Button mute = RoundButton(Glyph.Volume, player.ToggleMute, "Mute (M)");
         mute.Background = null;
-        Button full = RoundButton("\uE740", ToggleFullScreen, "Full screen (F)");
+        Button full = RoundButton(Glyph.FullScreen, ToggleFullScreen, "Full screen (F)");
         full.Background = null;
 
         int column = 0;
@@ -305,7 +305,7 @@ public sealed class VideoPlayerView : Grid
                 }
                 break;
             case nameof(MpvPlayer.Paused):
-                playPauseIcon.Glyph = player.Paused ? "\uF5B0" : "\uF8AE";
+                playPauseIcon.Glyph = player.Paused ? Glyph.Play : Glyph.Pause;
                 // Pausing saves progress right away and keeps the controls on screen. Resuming
                 // restarts the idle hide timer.
                 if (player.Paused) { Save(); ShowControls(); } else Poke();
@@ -379,7 +379,7 @@ public sealed class VideoPlayerView : Grid
         title.MaxWidth = 240;
 
         Button play = Button(Row(6,
-            Icon("\uF5B0", 10, Black()),
+            Icon(Glyph.Play, 10, Black()),
             Sans(countdown is { } n ? $"Playing in {n}" : "Play next", 13, 600, Black())),
             "BaseButton", PlayNext, "Play next (N)");
         play.Height = 30;
@@ -390,7 +390,7 @@ public sealed class VideoPlayerView : Grid
 
         StackPanel text = Column(8, Column(2, Text("Next episode", "Caption", White(0.65)), title), play);
 
-        Button dismiss = Button(Icon("\uE711", 10, White()), "IconButton", () =>
+        Button dismiss = Button(Icon(Glyph.Close, 10, White()), "IconButton", () =>
         {
             // Dismissing also stops any running countdown, and the ShowNext call then removes the
             // card.

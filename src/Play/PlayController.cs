@@ -471,7 +471,7 @@ public sealed partial class PlayController : ObservableObject
         // a version that is not instant gets no alternatives.
         if (first.IsInstant)
         {
-            attempts.AddRange(ranked.Where(source => source.IsInstant && source.Id != first.Id).Take(2));
+            attempts.AddRange(ranked.Where(source => source.IsInstant && source.Id != first.Id).Take(StaleRetries));
         }
 
         // Each call builds a new Session, so the shown service follows the service actually being

@@ -623,21 +623,21 @@ public sealed partial class PlayController : ObservableObject
         var via = Versions.PlayService(source, account.ServiceOrder) ?? account.ActiveService ?? throw new HttpRequestException("Connect a streaming service to download");
         // Same resolve-and-poll loop as StartAsync, but progress goes to the caller's callback and
         // there are no other versions to fall back to.
-        var state2 = await Resolve(target, via, source);
-        while (state2.Status is PlaybackStatus.Queued or PlaybackStatus.Processing && state2.RemoteId is { } remoteId)
+        var resolved = await Resolve(target, via, source);
+        while (resolved.Status is PlaybackStatus.Queued or PlaybackStatus.Processing && resolved.RemoteId is { } remoteId)
         {
-            progress(state2.Progress);
+            progress(resolved.Progress);
             // Only the delay observes the token, so cancelling shows up as a canceled Task.Delay
             // between checks.
             await Task.Delay(PollInterval, cancel);
-            state2 = await Resolve(target, via, source, remoteId);
+            resolved = await Resolve(target, via, source, remoteId);
         }
 
         // Anything other than Ready with a URL becomes an exception carrying the service's message
         // or a generic one.
-        return state2.Status == PlaybackStatus.Ready && state2.StreamUrl is { } ready
-            ? new ResolvedLink(ready, state2.Filename)
-            : throw new HttpRequestException(state2.Message ?? $"{Versions.ServiceName(via)} could not prepare this version");
+        return resolved.Status == PlaybackStatus.Ready && resolved.StreamUrl is { } ready
+            ? new ResolvedLink(ready, resolved.Filename)
+            : throw new HttpRequestException(resolved.Message ?? $"{Versions.ServiceName(via)} could not prepare this version");
     }
 
     /// <summary>

@@ -59,14 +59,14 @@ public sealed class TrailerPlayer : Grid
         spinner.VerticalAlignment = VerticalAlignment.Center;
         Children.Add(spinner);
 
-        Button close_button = Ui.Button(Ui.Icon(Ui.Glyph.Close, 12, Ui.White()), "IconButton", close, "Close (Esc)");
-        close_button.Width = close_button.Height = 32;
-        close_button.CornerRadius = new CornerRadius(16);
-        close_button.Background = Tokens.Brush("Glass");
-        close_button.Margin = new Thickness(12);
-        close_button.HorizontalAlignment = HorizontalAlignment.Right;
-        close_button.VerticalAlignment = VerticalAlignment.Top;
-        this.Children.Add(close_button);
+        Button closeButton = Ui.Button(Ui.Icon(Ui.Glyph.Close, 12, Ui.White()), "IconButton", close, "Close (Esc)");
+        closeButton.Width = closeButton.Height = 32;
+        closeButton.CornerRadius = new CornerRadius(16);
+        closeButton.Background = Tokens.Brush("Glass");
+        closeButton.Margin = new Thickness(12);
+        closeButton.HorizontalAlignment = HorizontalAlignment.Right;
+        closeButton.VerticalAlignment = VerticalAlignment.Top;
+        this.Children.Add(closeButton);
 
         // Not awaited, so the constructor returns with the spinner running. Failures during core
         // setup are caught inside LoadAsync.

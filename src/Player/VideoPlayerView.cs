@@ -189,10 +189,10 @@ public sealed class VideoPlayerView : Grid
         header.ColumnDefinitions.Add(new() { Width = Microsoft.UI.Xaml.GridLength.Auto });
         header.Children.Add(Column(2, Sans(target.Title, 17, 600, White()), Text(Dots(subtitle, specLine), "Meta", White(0.65))));
 
-        Button audio = RoundButton(Glyph.Captions, ToggleDrawer, "Subtitles (S)");
+        Button captions = RoundButton(Glyph.Captions, ToggleDrawer, "Subtitles (S)");
         Button pip = RoundButton("\uEE49", TogglePictureInPicture, "Picture in picture (P)");
         Button closeButton = RoundButton(Glyph.Close, Close, "Close (Esc)");
-        StackPanel actions = Row(8, audio, pip, closeButton);
+        StackPanel actions = Row(8, captions, pip, closeButton);
         actions.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetColumn(actions, 1);
         header.Children.Add(actions);

@@ -62,7 +62,7 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
     /// Set by Load to the current stream's headers, null when it carries none, and decides whether
     /// AddSubtitle lets mpv fetch the file or downloads a copy itself with these headers.
     /// </summary>
-    private IReadOnlyDictionary<string, string>? sendsHeaders;
+    private IReadOnlyDictionary<string, string>? streamHeaders;
 
     public MpvPlayer()
     {
@@ -128,7 +128,7 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
         // previous stream never carry over; each entry is sent as "Name: value".
         foreach (var (name, value) in headers ?? new Dictionary<string, string>())
             Command("change-list", "http-header-fields", "append", $"{name}: {value}");
-        sendsHeaders = headers is { Count: > 0 } ? headers : null;
+        streamHeaders = headers is { Count: > 0 } ? headers : null;
         var args = new List<string> { url, "replace", "-1" };
         // The resume time is truncated to whole seconds and passed as a per-file option, so 93.7
         // becomes start=93; null, zero or a negative start plays from the beginning.
@@ -189,8 +189,8 @@ public sealed partial class MpvPlayer : ObservableObject, IDisposable
         // Without headers mpv fetches and selects the URL itself; with headers the file is
         // downloaded with them first and the local copy is added. A missing title goes as "",
         // which mpv reads as none, so it does not end the arguments before the language.
-        if (sendsHeaders is null) Command("sub-add", url, "select", title ?? "", language!);
-        else AddCopy(url, title, language, sendsHeaders);
+        if (streamHeaders is null) Command("sub-add", url, "select", title ?? "", language!);
+        else AddCopy(url, title, language, streamHeaders);
     }
 
     private void AddCopy(string url, string? title, string? language, IReadOnlyDictionary<string, string> headers) =>

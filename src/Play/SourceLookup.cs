@@ -130,12 +130,12 @@ public static partial class SourceLookup
 
     internal static RawStream RawStreamOf(JsonElement value)
     {
-        string? infoHash = null;
+        string? urlFromHash = null;
         var url = Str(value, "url", 10_000);
         // Url keeps the text from the first 40-character hex run onward, cut to 2000 characters,
         // and a url with no such run leaves Url null.
         if (url is { } && InfoHashPattern().Match(url) is { Success: true } match)
-            infoHash = Cut(url[match.Index..], 2000);
+            urlFromHash = Cut(url[match.Index..], 2000);
         // Only a non-negative whole number that fits an int is kept, so -1 or 1.5 gives null.
         int? fileIndex = value.TryGetProperty("fileIdx", out var idx) &&
             idx.ValueKind == JsonValueKind.Number && idx.TryGetInt32(out var index) && index >= 0
@@ -152,7 +152,7 @@ public static partial class SourceLookup
             Name = Str(value, "name", 500), Title = Str(value, "title", 2000),
             Description = Str(value, "description", 2000),
             InfoHash = Str(value, "infoHash", 64), FileIdx = fileIndex,
-            Url = infoHash, BehaviorHints = hints
+            Url = urlFromHash, BehaviorHints = hints
         };
     }
 

@@ -122,21 +122,21 @@ public Shelf(string title)
 
         Button Arrow(string glyph, string label, int direction, HorizontalAlignment side)
         {
-            Button Arrow = Ui.Button(Ui.Icon(glyph, 13, Tokens.Brush("Fg")), "BaseButton", () => Page(direction), label);
-            Arrow.Width = Arrow.Height = ArrowSize;
-            Arrow.CornerRadius = new CornerRadius(ArrowSize / 2);
-            Arrow.Padding = new(0);
-            Arrow.Background = Tokens.Brush("Frosted");
-            Arrow.BorderBrush = Tokens.Brush("Line");
-            Arrow.BorderThickness = new(1);
-            Arrow.HorizontalAlignment = side;
-            Arrow.VerticalAlignment = VerticalAlignment.Top;
-            Arrow.Margin = new(8, 0, 8, 0);
-            Arrow.IsTabStop = false;
+            Button button = Ui.Button(Ui.Icon(glyph, 13, Tokens.Brush("Fg")), "BaseButton", () => Page(direction), label);
+            button.Width = button.Height = ArrowSize;
+            button.CornerRadius = new CornerRadius(ArrowSize / 2);
+            button.Padding = new(0);
+            button.Background = Tokens.Brush("Frosted");
+            button.BorderBrush = Tokens.Brush("Line");
+            button.BorderThickness = new(1);
+            button.HorizontalAlignment = side;
+            button.VerticalAlignment = VerticalAlignment.Top;
+            button.Margin = new(8, 0, 8, 0);
+            button.IsTabStop = false;
             // Arrows start hidden and not hit-testable; Set turns both on and off together.
-            Arrow.Opacity = 0;
-            Arrow.IsHitTestVisible = false;
-            return Arrow;
+            button.Opacity = 0;
+            button.IsHitTestVisible = false;
+            return button;
         }
 
         void PlaceArrows()

@@ -27,7 +27,7 @@ public static class ContinueCard
         var art = new Grid();
         art.Children.Add(image);
 
-        var progress = Format.Progress(item.PositionSeconds, item.DurationSeconds is { } n ? n : (double?)null);
+        var progress = Format.Progress(item.PositionSeconds, item.DurationSeconds);
         // Drawn only for InProgress items that have some progress; a missing duration is passed to
         // Format.Progress as null.
         if (item.State == ContinueItemState.InProgress && progress > 0)

@@ -25,11 +25,10 @@ public static class FeatureTile
         RemoteImage backdrop = new RemoteImage(item.BackdropUrl, 12);
         Grid content = new Grid { CornerRadius = new CornerRadius(12) };
         content.Children.Add(backdrop);
-        UIElementCollection layers = content.Children;
         Border shade = new Border();
         shade.Background = Ui.Shade((0, 0), (lead ? .38 : .45, 0), (1, lead ? .78 : .7));
         shade.IsHitTestVisible = false;
-        layers.Add(shade);
+        content.Children.Add(shade);
         // The nested conditionals pick the rank size: compact lead 28, compact other 18, wide lead
         // 44, wide other 28.
         TextBlock rankText = Ui.Mono(rank.ToString(), compact ? lead ? 28 : 18 : lead ? 44 : 28, true, Ui.White(1));

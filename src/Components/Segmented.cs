@@ -89,7 +89,7 @@ public sealed class Segmented : Grid
             var content = Ui.Row(4, label);
             if (option.Count is { } count)
             {
-                content.Children.Add(Ui.Mono(count.ToString()!, 12, color: Tokens.Brush("Fg3")));
+                content.Children.Add(Ui.Mono(count.ToString(), 12, color: Tokens.Brush("Fg3")));
             }
 
             var button = new Button

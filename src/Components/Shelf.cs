@@ -181,7 +181,7 @@ public Shelf(string title)
         void Page(int direction)
         {
             scroller.ChangeView(ShelfPaging.PageTarget(Metrics(), direction), null, null,
-                Motion.Reduced ? true : false);
+                Motion.Reduced);
         }
 
         void OnPressed(object sender, PointerRoutedEventArgs e)

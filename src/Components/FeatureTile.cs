@@ -25,11 +25,10 @@ public static class FeatureTile
         RemoteImage backdrop = new RemoteImage(item.BackdropUrl, 12);
         Grid content = new Grid { CornerRadius = new CornerRadius(12) };
         content.Children.Add(backdrop);
-        UIElementCollection layers = content.Children;
         Border shade = new Border();
         shade.Background = Ui.Shade((0, 0), (lead ? .38 : .45, 0), (1, lead ? .78 : .7));
         shade.IsHitTestVisible = false;
-        layers.Add(shade);
+        content.Children.Add(shade);
         // The nested conditionals pick the rank size: compact lead 28, compact other 18, wide lead
         // 44, wide other 28.
         TextBlock rankText = Ui.Mono(rank.ToString(), compact ? lead ? 28 : 18 : lead ? 44 : 28, true, Ui.White(1));
@@ -57,7 +56,7 @@ public static class FeatureTile
             stack.Children.Add(body);
             // Any category other than Movies gets the episodes icon and label.
             bool movie = item.Category == MediaCategory.Movies;
-            Border cta = new Border { Child = Ui.Row(8, Ui.Icon(movie ? "\uF5B0" : "\uE8FD", 13, Ui.Black(1)), Ui.Sans(movie ? "Play" : "View episodes", 15, 600, Ui.Black(1))), Background = Ui.White(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(16, 0, 16, 0), Height = 38, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+            Border cta = new Border { Child = Ui.Row(8, Ui.Icon(movie ? Ui.Glyph.Play : Ui.Glyph.List, 13, Ui.Black(1)), Ui.Sans(movie ? "Play" : "View episodes", 15, 600, Ui.Black(1))), Background = Ui.White(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(16, 0, 16, 0), Height = 38, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
             (cta.Child as StackPanel).VerticalAlignment = VerticalAlignment.Center;
             stack.Children.Add(cta);
         }

@@ -15,7 +15,7 @@ using Gardanor.Theme;
 using Windows.Foundation;
 
 /// <summary>
-/// The segmented toggle (T3 / L1). One thumb slides as a single shape, animating width and position
+/// The segmented toggle. One thumb slides as a single shape, animating width and position
 /// together; set options first, then the selection, after the segments have been measured.
 /// </summary>
 public sealed class Segmented : Grid
@@ -89,7 +89,7 @@ public sealed class Segmented : Grid
             var content = Ui.Row(4, label);
             if (option.Count is { } count)
             {
-                content.Children.Add(Ui.Mono(count.ToString()!, 12, color: Tokens.Brush("Fg3")));
+                content.Children.Add(Ui.Mono(count.ToString(), 12, color: Tokens.Brush("Fg3")));
             }
 
             var button = new Button
@@ -119,7 +119,7 @@ public sealed class Segmented : Grid
         Restyle();
     }
 
-    /// <summary>The selected label carries --fg, unselected --fg2 (T3).</summary>
+    /// <summary>The selected label carries Fg, unselected Fg2.</summary>
     private void Restyle()
     {
         foreach (var (option, _, label) in _segments)

@@ -58,8 +58,8 @@ public Shelf(string title)
                 XYFocusKeyboardNavigation = XYFocusKeyboardNavigationMode.Enabled,
             };
 
-            prev = Arrow("\uE76B", "Scroll back", -1, HorizontalAlignment.Left);
-            next = Arrow("\uE76C", "Scroll forward", 1, HorizontalAlignment.Right);
+            prev = Arrow(Ui.Glyph.Back, "Scroll back", -1, HorizontalAlignment.Left);
+            next = Arrow(Ui.Glyph.Forward, "Scroll forward", 1, HorizontalAlignment.Right);
 
             // All three children share the grid's single cell, so the arrows, added later, lie
             // over the scroller.
@@ -122,21 +122,21 @@ public Shelf(string title)
 
         Button Arrow(string glyph, string label, int direction, HorizontalAlignment side)
         {
-            Button Arrow = Ui.Button(Ui.Icon(glyph, 13, Tokens.Brush("Fg")), "BaseButton", () => Page(direction), label);
-            Arrow.Width = Arrow.Height = ArrowSize;
-            Arrow.CornerRadius = new CornerRadius(ArrowSize / 2);
-            Arrow.Padding = new(0);
-            Arrow.Background = Tokens.Brush("Frosted");
-            Arrow.BorderBrush = Tokens.Brush("Line");
-            Arrow.BorderThickness = new(1);
-            Arrow.HorizontalAlignment = side;
-            Arrow.VerticalAlignment = VerticalAlignment.Top;
-            Arrow.Margin = new(8, 0, 8, 0);
-            Arrow.IsTabStop = false;
+            Button button = Ui.Button(Ui.Icon(glyph, 13, Tokens.Brush("Fg")), "BaseButton", () => Page(direction), label);
+            button.Width = button.Height = ArrowSize;
+            button.CornerRadius = new CornerRadius(ArrowSize / 2);
+            button.Padding = new(0);
+            button.Background = Tokens.Brush("Frosted");
+            button.BorderBrush = Tokens.Brush("Line");
+            button.BorderThickness = new(1);
+            button.HorizontalAlignment = side;
+            button.VerticalAlignment = VerticalAlignment.Top;
+            button.Margin = new(8, 0, 8, 0);
+            button.IsTabStop = false;
             // Arrows start hidden and not hit-testable; Set turns both on and off together.
-            Arrow.Opacity = 0;
-            Arrow.IsHitTestVisible = false;
-            return Arrow;
+            button.Opacity = 0;
+            button.IsHitTestVisible = false;
+            return button;
         }
 
         void PlaceArrows()
@@ -181,7 +181,7 @@ public Shelf(string title)
         void Page(int direction)
         {
             scroller.ChangeView(ShelfPaging.PageTarget(Metrics(), direction), null, null,
-                Motion.Reduced ? true : false);
+                Motion.Reduced);
         }
 
         void OnPressed(object sender, PointerRoutedEventArgs e)

@@ -1,9 +1,6 @@
 /*
  * Being a positional record, it gets value equality, printing and deconstruction from C# itself.
  */
-using System.Net.Http;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Core;
 
 namespace Gardanor.Screens;
 

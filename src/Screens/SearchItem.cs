@@ -4,19 +4,8 @@
  * playback fields, so the record alone can draw a card and start a title. Ref and Key are computed
  * again from the stored fields on every read.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.UI;
-using Microsoft.UI.Input;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.Windows.AppLifecycle;
 using Gardanor.Api;
 using Gardanor.Play;
-using Windows.Graphics;
-using Windows.System;
 
 namespace Gardanor.Screens;
 

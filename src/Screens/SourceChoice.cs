@@ -185,14 +185,14 @@ public sealed class SourceChoice : StackPanel
         var save = Ui.Button("Save", "SecondaryButton", submit);
         save.IsEnabled = !busy;
 
-        var row2 = new Grid { ColumnSpacing = 8 };
+        var pasteRow = new Grid { ColumnSpacing = 8 };
         // The star column gives the field all leftover width and the Auto column sizes to the
         // button.
-        row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        row2.Children.Add(field);
+        pasteRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        pasteRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        pasteRow.Children.Add(field);
         Grid.SetColumn(save, 1);
-        row2.Children.Add(save);
+        pasteRow.Children.Add(save);
 
         Children.Add(
             Ui.Column(
@@ -204,7 +204,7 @@ public sealed class SourceChoice : StackPanel
                     "Meta",
                     Tokens.Brush("Fg2")
                 ),
-                row2
+                pasteRow
             )
         );
 

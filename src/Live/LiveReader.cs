@@ -115,7 +115,7 @@ public static partial class LiveReader
                 var playlist = LivePlaylistParser.ParseM3u(source.Content ?? "");
                 // With no entered guide and none named in the file, the result is Guide.None,
                 // which Checked reports as no guide. File and link sources never carry an expiry.
-                return Finish(playlist.Entries, (guideUrl ?? playlist.GuideUrl) is { } town ? new Guide.Xmltv(town) : new Guide.None(), null);
+                return Finish(playlist.Entries, (guideUrl ?? playlist.GuideUrl) is { } url ? new Guide.Xmltv(url) : new Guide.None(), null);
             }
             default:
             {
@@ -123,7 +123,7 @@ public static partial class LiveReader
                 // unreachable.
                 if (!Uri.TryCreate(source.Url ?? "", UriKind.Absolute, out var uri)) throw Problem.Unreachable;
                 var playlist = LivePlaylistParser.ParseM3u(await TextAsync(uri.ToString()));
-                return Finish(playlist.Entries, (guideUrl ?? playlist.GuideUrl) is { } town ? new Guide.Xmltv(town) : new Guide.None(), null);
+                return Finish(playlist.Entries, (guideUrl ?? playlist.GuideUrl) is { } url ? new Guide.Xmltv(url) : new Guide.None(), null);
             }
         }
     }

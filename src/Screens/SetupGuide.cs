@@ -553,7 +553,7 @@ public sealed class SetupGuide : Grid
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // A null service gets a generic plate of the same 36 by 36 size, so rows line up either
         // way.
-        row.Children.Add(service is { } value ? (UIElement)ServiceMark(value) : new Border
+        row.Children.Add(service is { } value ? ServiceMark(value) : new Border
         {
             Width = 36, Height = 36, CornerRadius = new CornerRadius(8),
             Background = Tokens.Brush("Surface3"),

@@ -15,7 +15,7 @@ using Gardanor.Data;
 
 namespace Gardanor.Screens;
 
-/// The ⌘K overlay model: the little magic spell. No query shows recent
+/// The Ctrl+K overlay model: the little magic spell. No query shows recent
 /// searches and trending; two or more letters hit the catalog across every
 /// section at once. The most confident match rides in a section of its own up
 /// at the top; the rest are grouped under their own headers — Movies, Series,

@@ -131,13 +131,13 @@ public sealed partial class DetailView
         var watchLater = library.IsInWatchLater(new LaterTarget(model.Ref.Category, model.Ref.TmdbId, null, null));
         // The casts rely on the content built in the constructor: an icon for the heart and a row
         // for Watch later.
-        var filled = (FontIcon)heart.Content;
+        var heartIcon = (FontIcon)heart.Content;
         var row = (StackPanel)later.Content;
 
         // Pop on the transition, not on every refresh.
-        if (filled.Glyph != (favorite ? "\uEB52" : "\uEB51"))
-            Pop(filled);
-        filled.Glyph = favorite ? "\uEB52" : "\uEB51";
+        if (heartIcon.Glyph != (favorite ? "\uEB52" : "\uEB51"))
+            Pop(heartIcon);
+        heartIcon.Glyph = favorite ? "\uEB52" : "\uEB51";
         // Tag holds the last watch-later state shown. It is null before the first showing, so that
         // first icon appears without a pop.
         if (row.Tag as bool? != watchLater)

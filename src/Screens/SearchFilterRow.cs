@@ -427,15 +427,15 @@ public sealed partial class SearchFilterRow : Grid
     /// A Filters change rebuilds the whole row. A Browsed change only rewrites the done button's
     /// text.
     /// </summary>
-    private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs event_)
+    private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (event_.PropertyName == nameof(SearchModel.Filters))
+        if (e.PropertyName == nameof(SearchModel.Filters))
         {
             Render();
         }
         // The done button is taken to be the last child of the flyout's StackPanel content. If the
         // content or the last child has another type, nothing is updated.
-        if (event_.PropertyName == nameof(SearchModel.Browsed) &&
+        if (e.PropertyName == nameof(SearchModel.Browsed) &&
             openFlyout?.Content is StackPanel stack &&
             stack.Children[^1] is Button done)
         {

@@ -350,7 +350,7 @@ public sealed partial class SearchFilterRow : Grid
     {
         // Both sliders range from earliest to the current year, and a null bound starts its slider
         // at the matching end.
-        const int earliest = 1920;
+        const int earliest = SearchFilters.FirstYear;
         int now = SearchFilters.ThisYear;
         var label = Ui.Mono(SearchFilters.YearLabel(F.YearFrom, F.YearTo) ?? "Any year", 13, false, Tokens.Brush("Fg"));
 

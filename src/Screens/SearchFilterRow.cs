@@ -78,7 +78,7 @@ public sealed partial class SearchFilterRow : Grid
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(-12, 0, -12, 0),
         });
-        ((FrameworkElement)Children[^1]).SetValue(ColumnSpanProperty, 2);
+        Children[^1].SetValue(ColumnSpanProperty, 2);
 
         // The handler is attached before the first Render, so later Filters changes rebuild the
         // row.

@@ -78,7 +78,7 @@ public sealed partial class SearchFilterRow : Grid
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(-12, 0, -12, 0),
         });
-        ((FrameworkElement)Children[^1]).SetValue(ColumnSpanProperty, 2);
+        Children[^1].SetValue(ColumnSpanProperty, 2);
 
         // The handler is attached before the first Render, so later Filters changes rebuild the
         // row.
@@ -350,7 +350,7 @@ public sealed partial class SearchFilterRow : Grid
     {
         // Both sliders range from earliest to the current year, and a null bound starts its slider
         // at the matching end.
-        const int earliest = 1920;
+        const int earliest = SearchFilters.FirstYear;
         int now = SearchFilters.ThisYear;
         var label = Ui.Mono(SearchFilters.YearLabel(F.YearFrom, F.YearTo) ?? "Any year", 13, false, Tokens.Brush("Fg"));
 
@@ -427,15 +427,15 @@ public sealed partial class SearchFilterRow : Grid
     /// A Filters change rebuilds the whole row. A Browsed change only rewrites the done button's
     /// text.
     /// </summary>
-    private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs event_)
+    private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (event_.PropertyName == nameof(SearchModel.Filters))
+        if (e.PropertyName == nameof(SearchModel.Filters))
         {
             Render();
         }
         // The done button is taken to be the last child of the flyout's StackPanel content. If the
         // content or the last child has another type, nothing is updated.
-        if (event_.PropertyName == nameof(SearchModel.Browsed) &&
+        if (e.PropertyName == nameof(SearchModel.Browsed) &&
             openFlyout?.Content is StackPanel stack &&
             stack.Children[^1] is Button done)
         {

@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>A title's page, over whatever is showing. The poster morphs from where it was (§7.5).</summary>
+    /// <summary>A title's page, over whatever is showing. The poster morphs from where it was.</summary>
     private void Push(TitleRef title)
     {
         // The dropdown should not be open behind the page.
@@ -540,7 +540,7 @@ public sealed partial class MainWindow : Window
             tab.Focus(FocusState.Pointer);
     }
 
-    /// <summary>Hairline under the top bar while a page scrolls beneath it (§4.8, .frost-line).</summary>
+    /// <summary>Hairline under the top bar while a page scrolls beneath it.</summary>
     public void SetScrolled(bool value)
     {
         // Repeated same-value calls return early, so a page that keeps reporting its scroll state
@@ -665,7 +665,7 @@ public sealed partial class MainWindow : Window
         // "settings" opens the sheet whether or not the flag is on. Any other place needs both the
         // page and the flag.
         if (place == "settings") { adultSheet?.Open(); return; }
-        if (adultPage is null || Graph.Current.Adult.On != true) return;           // no flag, no page (§21.8)
+        if (adultPage is null || Graph.Current.Adult.On != true) return;           // no flag, no page
         ShowSection(adultPage);
         // A place of "1" only switches to the section; anything else is passed on to the page's
         // Show.
@@ -727,7 +727,7 @@ public sealed partial class MainWindow : Window
             AccountMenu.Items.Add(folder);
         }
 
-        // The 18+ area's own on/off: in reach without being in the way (§21.8).
+        // The 18+ area's own on/off: in reach without being in the way.
         if (user.Adult.Available)
         {
             var over = new MenuFlyoutItem { Text = "18+: " + (user.Adult.On ? "On" : "Off") + "…" };

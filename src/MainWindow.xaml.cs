@@ -649,9 +649,9 @@ public sealed partial class MainWindow : Window
         DownloadsBadge.Visibility = DownloadsMeter.Visibility = active > 0 ? Visibility.Visible : Visibility.Collapsed;
         DownloadsCount.Text = active.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // A null overall progress switches the meter to indeterminate, with its value held at 0.
-        var fraction = DownloadRows.OverallProgress(rows);
-        DownloadsMeter.IsIndeterminate = fraction is null;
-        DownloadsMeter.Value = fraction ?? 0;
+        var progress = DownloadRows.OverallProgress(rows);
+        DownloadsMeter.IsIndeterminate = progress is null;
+        DownloadsMeter.Value = progress ?? 0;
         // The accessible name carries the active count, for example "Downloads, 2 on the way".
         AutomationProperties.SetName(DownloadsButton, active > 0 ? $"Downloads, {active} on the way" : "Downloads");
     }

@@ -730,9 +730,9 @@ public sealed partial class MainWindow : Window
         // The 18+ area's own on/off: in reach without being in the way.
         if (user.Adult.Available)
         {
-            var over = new MenuFlyoutItem { Text = "18+: " + (user.Adult.On ? "On" : "Off") + "…" };
-            over.Click += (_, _) => adultSheet?.Open();
-            AccountMenu.Items.Add(over);
+            var adultItem = new MenuFlyoutItem { Text = "18+: " + (user.Adult.On ? "On" : "Off") + "…" };
+            adultItem.Click += (_, _) => adultSheet?.Open();
+            AccountMenu.Items.Add(adultItem);
         }
 
         var quality = new MenuFlyoutSubItem { Text = "Highest quality" };
@@ -754,9 +754,9 @@ public sealed partial class MainWindow : Window
         // The update item appears only once the check has reported a newer version.
         if (update.Latest is { } newer)
         {
-            var get = new MenuFlyoutItem { Text = "Update to Gardanor " + newer + "…" };
-            get.Click += (_, _) => update.Open();
-            AccountMenu.Items.Add(get);
+            var updateItem = new MenuFlyoutItem { Text = "Update to Gardanor " + newer + "…" };
+            updateItem.Click += (_, _) => update.Open();
+            AccountMenu.Items.Add(updateItem);
         }
         AccountMenu.Items.Add(new MenuFlyoutSeparator());
         var aboutItem = new MenuFlyoutItem { Text = "About…" };

@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         titleBar.ButtonInactiveBackgroundColor = Microsoft.UI.Colors.Transparent;
         // Colours are picked from Root's ActualTheme, so they are reapplied on every theme change;
         // any theme other than Light gets the dark set.
-        void Buttons()
+        void PaintCaptionButtons()
         {
             var dark = Root.ActualTheme != ElementTheme.Light;
             titleBar.ButtonForegroundColor = dark ? ColorHelper.FromArgb(255, 236, 236, 238) : ColorHelper.FromArgb(255, 18, 19, 22);
@@ -143,8 +143,8 @@ public sealed partial class MainWindow : Window
         // The top bar keeps clear of the caption buttons on its right edge.
         void ReserveCaptionButtons() =>
             CaptionInset.Width = new GridLength(Math.Max(CaptionButtonsWidth, titleBar.RightInset / Scale));
-        Root.ActualThemeChanged += (_, _) => Buttons();
-        Buttons();
+        Root.ActualThemeChanged += (_, _) => PaintCaptionButtons();
+        PaintCaptionButtons();
         AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Gardanor.ico"));
 
         // Before the content is laid out XamlRoot is null, so the monitor DPI over 96 is used

@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The free stretch of the top bar, the window's title bar while signed in.</summary>
     private readonly Border DragArea = new() { Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
     /// <summary>Keeps the top bar's buttons clear of the caption buttons.</summary>
-    private readonly ColumnDefinition CaptionInset = new() { Width = new GridLength(144) };
+    private readonly ColumnDefinition CaptionInset = new() { Width = new GridLength(CaptionButtonsWidth) };
     private readonly Button HomeButton = new() { Padding = new Thickness(8, 0, 8, 0), Height = 36 };
     private readonly Button SearchButton = new() { Height = 32, Padding = new Thickness(10, 0, 12, 0), Margin = new Thickness(8, 0, 8, 0) };
     private readonly StackPanel Tabs = new() { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };

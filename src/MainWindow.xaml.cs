@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         titleBar.ButtonInactiveBackgroundColor = Microsoft.UI.Colors.Transparent;
         // Colours are picked from Root's ActualTheme, so they are reapplied on every theme change;
         // any theme other than Light gets the dark set.
-        void Buttons()
+        void PaintCaptionButtons()
         {
             var dark = Root.ActualTheme != ElementTheme.Light;
             titleBar.ButtonForegroundColor = dark ? ColorHelper.FromArgb(255, 236, 236, 238) : ColorHelper.FromArgb(255, 18, 19, 22);
@@ -143,8 +143,8 @@ public sealed partial class MainWindow : Window
         // The top bar keeps clear of the caption buttons on its right edge.
         void ReserveCaptionButtons() =>
             CaptionInset.Width = new GridLength(Math.Max(CaptionButtonsWidth, titleBar.RightInset / Scale));
-        Root.ActualThemeChanged += (_, _) => Buttons();
-        Buttons();
+        Root.ActualThemeChanged += (_, _) => PaintCaptionButtons();
+        PaintCaptionButtons();
         AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Gardanor.ico"));
 
         // Before the content is laid out XamlRoot is null, so the monitor DPI over 96 is used
@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>A title's page, over whatever is showing. The poster morphs from where it was (§7.5).</summary>
+    /// <summary>A title's page, over whatever is showing. The poster morphs from where it was.</summary>
     private void Push(TitleRef title)
     {
         // The dropdown should not be open behind the page.
@@ -540,7 +540,7 @@ public sealed partial class MainWindow : Window
             tab.Focus(FocusState.Pointer);
     }
 
-    /// <summary>Hairline under the top bar while a page scrolls beneath it (§4.8, .frost-line).</summary>
+    /// <summary>Hairline under the top bar while a page scrolls beneath it.</summary>
     public void SetScrolled(bool value)
     {
         // Repeated same-value calls return early, so a page that keeps reporting its scroll state
@@ -649,9 +649,9 @@ public sealed partial class MainWindow : Window
         DownloadsBadge.Visibility = DownloadsMeter.Visibility = active > 0 ? Visibility.Visible : Visibility.Collapsed;
         DownloadsCount.Text = active.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // A null overall progress switches the meter to indeterminate, with its value held at 0.
-        var fraction = DownloadRows.OverallProgress(rows);
-        DownloadsMeter.IsIndeterminate = fraction is null;
-        DownloadsMeter.Value = fraction ?? 0;
+        var progress = DownloadRows.OverallProgress(rows);
+        DownloadsMeter.IsIndeterminate = progress is null;
+        DownloadsMeter.Value = progress ?? 0;
         // The accessible name carries the active count, for example "Downloads, 2 on the way".
         AutomationProperties.SetName(DownloadsButton, active > 0 ? $"Downloads, {active} on the way" : "Downloads");
     }
@@ -665,7 +665,7 @@ public sealed partial class MainWindow : Window
         // "settings" opens the sheet whether or not the flag is on. Any other place needs both the
         // page and the flag.
         if (place == "settings") { adultSheet?.Open(); return; }
-        if (adultPage is null || Graph.Current.Adult.On != true) return;           // no flag, no page (§21.8)
+        if (adultPage is null || Graph.Current.Adult.On != true) return;           // no flag, no page
         ShowSection(adultPage);
         // A place of "1" only switches to the section; anything else is passed on to the page's
         // Show.
@@ -727,12 +727,12 @@ public sealed partial class MainWindow : Window
             AccountMenu.Items.Add(folder);
         }
 
-        // The 18+ area's own on/off: in reach without being in the way (§21.8).
+        // The 18+ area's own on/off: in reach without being in the way.
         if (user.Adult.Available)
         {
-            var over = new MenuFlyoutItem { Text = "18+: " + (user.Adult.On ? "On" : "Off") + "…" };
-            over.Click += (_, _) => adultSheet?.Open();
-            AccountMenu.Items.Add(over);
+            var adultItem = new MenuFlyoutItem { Text = "18+: " + (user.Adult.On ? "On" : "Off") + "…" };
+            adultItem.Click += (_, _) => adultSheet?.Open();
+            AccountMenu.Items.Add(adultItem);
         }
 
         var quality = new MenuFlyoutSubItem { Text = "Highest quality" };
@@ -754,9 +754,9 @@ public sealed partial class MainWindow : Window
         // The update item appears only once the check has reported a newer version.
         if (update.Latest is { } newer)
         {
-            var get = new MenuFlyoutItem { Text = "Update to Gardanor " + newer + "…" };
-            get.Click += (_, _) => update.Open();
-            AccountMenu.Items.Add(get);
+            var updateItem = new MenuFlyoutItem { Text = "Update to Gardanor " + newer + "…" };
+            updateItem.Click += (_, _) => update.Open();
+            AccountMenu.Items.Add(updateItem);
         }
         AccountMenu.Items.Add(new MenuFlyoutSeparator());
         var aboutItem = new MenuFlyoutItem { Text = "About…" };

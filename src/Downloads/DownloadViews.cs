@@ -100,7 +100,7 @@ public static class DownloadViews
         var content = item == null
             ? Row(6, Icon(DownloadGlyph, 13, White(1)), Sans("Download", 15, 500, White(1)))
             : item.State == DownloadItem.States.Done
-                ? Row(6, Icon("\uE73E", 13, Tokens.Brush("Instant")), Sans("Downloaded", 15, 500, White(1)))
+                ? Row(6, Icon(Glyph.Check, 13, Tokens.Brush("Instant")), Sans("Downloaded", 15, 500, White(1)))
                 : Row(6, Ring(item, 14), Sans(Label(item), 15, 500, White(1)));
         var body = new Grid();
         content.VerticalAlignment = VerticalAlignment.Center;
@@ -149,7 +149,7 @@ public static class DownloadViews
         FrameworkElement glyph = item switch
         {
             null => Icon(DownloadGlyph, 11, White(1)),
-            { State: DownloadItem.States.Done } => Icon("\uE73E", 11, Tokens.Brush("Instant")),
+            { State: DownloadItem.States.Done } => Icon(Glyph.Check, 11, Tokens.Brush("Instant")),
             { State: DownloadItem.States.Failed } => Sans("!", 12, 700, Tokens.Brush("Danger")),
             _ => Ring(item, 14),
         };
@@ -218,7 +218,7 @@ public static class DownloadViews
         // All saved takes precedence over in flight. The ring treats the current episode as half
         // done: 2 done and 2 in flight give (2 + 0.5) / 4 = 62.5% and "Downloading 3 of 4".
         if (aired.Count > 0 && done == aired.Count)
-            content = Row(6, Icon("\uE73E", 12, Tokens.Brush("Instant")), Sans("Season downloaded", 13, 500));
+            content = Row(6, Icon(Glyph.Check, 12, Tokens.Brush("Instant")), Sans("Season downloaded", 13, 500));
         else if (inFlight > 0)
             content = Row(6,
                 new ProgressRing { Width = 14, Height = 14, IsActive = true, IsIndeterminate = false,

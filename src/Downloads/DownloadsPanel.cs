@@ -50,7 +50,7 @@ public sealed class DownloadsPanel : Grid
         var title = Ui.Sans("Downloads", 15, 600);
         title.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(title);
-        var closeButton = Ui.Button(Ui.Icon("\uE711", 11, Tokens.Brush("Fg2")),
+        var closeButton = Ui.Button(Ui.Icon(Ui.Glyph.Close, 11, Tokens.Brush("Fg2")),
             "IconButton", close, "Close");
         closeButton.Width = closeButton.Height = 28;
         closeButton.HorizontalAlignment = HorizontalAlignment.Right;
@@ -209,8 +209,8 @@ public sealed class DownloadsPanel : Grid
         // DismissAsync shows.
         var dismiss = Ui.Button(
             ok
-                ? Ui.Icon("\uE73E", 12, Tokens.Brush("Instant"))
-                : Ui.Icon("\uE711", 10, Tokens.Brush("Fg2")),
+                ? Ui.Icon(Ui.Glyph.Check, 12, Tokens.Brush("Instant"))
+                : Ui.Icon(Ui.Glyph.Close, 10, Tokens.Brush("Fg2")),
             "IconButton", () => _ = list.DismissAsync(row), tip);
         dismiss.Width = dismiss.Height = 28;
         dismiss.VerticalAlignment = VerticalAlignment.Center;

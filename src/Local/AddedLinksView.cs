@@ -221,7 +221,7 @@ public sealed class AddedLinksView : StackPanel
             {
                 Width = 24, Height = 24, CornerRadius = new Microsoft.UI.Xaml.CornerRadius(12),
                 Background = Tokens.Brush("Surface3"),
-                Child = Ui.Icon("\uF5B0", 9, Tokens.Brush("Fg")),
+                Child = Ui.Icon(Ui.Glyph.Play, 9, Tokens.Brush("Fg")),
             };
             var nameText = Ui.Sans(name, 14, 500);
             nameText.TextTrimming = TextTrimming.CharacterEllipsis;

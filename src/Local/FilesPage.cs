@@ -436,7 +436,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 		node.Children.Add(PlaceButton(grid, target, active, new Thickness(34, 6, 8, 6)));
 		// Remove returns false when the key is absent, in which case it is added, so one click
 		// flips the state. Only the rail redraws.
-		var disclosure = Components.Ui.Button(Components.Ui.Icon(shown ? "\uE70D" : "\uE76C", 10, Tokens.Brush("Fg3")), "BaseButton",
+		var disclosure = Components.Ui.Button(Components.Ui.Icon(shown ? Components.Ui.Glyph.Down : Components.Ui.Glyph.Forward, 10, Tokens.Brush("Fg3")), "BaseButton",
 			() => { if (!collapsed.Remove(key)) collapsed.Add(key); RenderRail(); },
 			shown ? $"Hide folders on {name}" : $"Show folders on {name}");
 		disclosure.Width = disclosure.Height = 24;
@@ -464,7 +464,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 		}
 		// Indented to 44 like the folder rows above it.
 		var add = Components.Ui.Button(Components.Ui.Row(8,
-			Components.Ui.Icon("\uE710", 11, Tokens.Brush("Fg3")),
+			Components.Ui.Icon(Components.Ui.Glyph.Add, 11, Tokens.Brush("Fg3")),
 			Components.Ui.Text("Add folder", "Meta", Tokens.Brush("Fg3"))),
 			"BaseButton", onAdd);
 		add.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -599,7 +599,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 		// the full trail.
 		if (compact) {
 			// The pane fills the screen, so back is how it's left.
-			var back = Components.Ui.Row(4, Components.Ui.Icon("\uE76B", 11, Tokens.Brush("Accent")),
+			var back = Components.Ui.Row(4, Components.Ui.Icon(Components.Ui.Glyph.Back, 11, Tokens.Brush("Accent")),
 				Components.Ui.Sans(up is null ? "Your files" : upName!, 13, 500, color: Tokens.Brush("Accent")));
 			row.Children.Add(Components.Ui.Button(back, "BaseButton", () => Show(up)));
 			pane.Children.Add(row);
@@ -661,7 +661,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 	/// </summary>
 	Button AddFolderButton(Action onAdd) {
 		var button = Components.Ui.Button(Components.Ui.Row(8,
-			Components.Ui.Icon("\uE710", 11), Components.Ui.Text("Add folder", "Body")), "SecondaryButton", onAdd);
+			Components.Ui.Icon(Components.Ui.Glyph.Add, 11), Components.Ui.Text("Add folder", "Body")), "SecondaryButton", onAdd);
 		button.IsEnabled = files.Matching == null;
 		return button;
 	}
@@ -771,7 +771,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 			var row = PlaceButton(TableRow(name, track,
 				Components.Ui.Mono($"{total}", 12, color: Tokens.Brush("Fg2")),
 				Components.Ui.Mono($"{titles.Count}", 12, color: Tokens.Brush("Fg2")),
-				Components.Ui.Icon("\uE76C", 10, Tokens.Brush("Fg3"))),
+				Components.Ui.Icon(Components.Ui.Glyph.Forward, 10, Tokens.Brush("Fg3"))),
 				folderPlace(folder.Id), false, new Thickness(12, 10, 12, 10));
 			// Square corners and a top-only border let the buttons read as table rows.
 			row.BorderBrush = Tokens.Brush("Line");
@@ -1056,7 +1056,7 @@ public sealed class FilesPage : Grid, IScrollReporter
 		// The files the recognizer couldn't place, behind a disclosure; naming them
 		// like "Movie (2020)" helps.
 		var head = Components.Ui.Row(8,
-			Components.Ui.Icon(unrecognizedOpen ? "\uE70D" : "\uE76C", 10, Tokens.Brush("Fg3")),
+			Components.Ui.Icon(unrecognizedOpen ? Components.Ui.Glyph.Down : Components.Ui.Glyph.Forward, 10, Tokens.Brush("Fg3")),
 			Components.Ui.Text("Not recognized", "SectionTitle"),
 			Chip($"{unrecognized.Count}", "Warning"));
 		// The naming hint only fits in the wide layout. The line after it centers whichever

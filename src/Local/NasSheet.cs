@@ -361,7 +361,7 @@ public sealed class NasSheet : Sheet
         var head = Row(8);
         if (!atDrive)
         {
-            var back = Button(Icon("\uE76B", size: 12, brush: Tokens.Brush("Fg")), "IconButton", () =>
+            var back = Button(Icon(Glyph.Back, size: 12, brush: Tokens.Brush("Fg")), "IconButton", () =>
             {
                 // Leaving a folder made this visit drops it, along with everything made inside it.
                 if (made.Contains(path))

@@ -486,7 +486,7 @@ public sealed partial class DetailView
         var pill = new Grid { Width = 52, Height = 52 };
         var fill = new Ellipse { Fill = Tokens.Brush("Glass") };
         pill.Children.Add(fill);
-        var glyph = Ui.Icon("\uF5B0", 16, Ui.White(1));
+        var glyph = Ui.Icon(Ui.Glyph.Play, 16, Ui.White(1));
         // The glyph's three-pixel shift lives on the glyph: Center would pull it back to the middle
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
@@ -797,7 +797,7 @@ public sealed partial class DetailView
         if (completed)
         {
             // A check mark top-right on a watched episode
-            var mark = Ui.Icon("\uEC61", 16, Tokens.Brush("Instant"));
+            var mark = Ui.Icon(Ui.Glyph.CheckCircle, 16, Tokens.Brush("Instant"));
             mark.Margin = new Thickness(12);
             mark.HorizontalAlignment = HorizontalAlignment.Right;
             mark.VerticalAlignment = VerticalAlignment.Top;
@@ -918,7 +918,7 @@ public sealed partial class DetailView
     {
         // Filled by hover, when the ring and glyph invert.
         var ring = new Ellipse { Stroke = Tokens.Brush("Line"), StrokeThickness = 1.5 };
-        var glyph = Ui.Icon("\uF5B0", 9, Tokens.Brush("Fg2"));
+        var glyph = Ui.Icon(Ui.Glyph.Play, 9, Tokens.Brush("Fg2"));
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         var button = new Grid { Width = 24, Height = 24, VerticalAlignment = VerticalAlignment.Center,

@@ -179,7 +179,7 @@ public sealed partial class DetailView : Grid, IScrollReporter, IDisposable
 
         play = new Button { Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["PrimaryButton"] };
         var playRow = Ui.Row(8,
-            Ui.Icon("\uF5B0", 12, Tokens.Brush("InvertFg")),
+            Ui.Icon(Ui.Glyph.Play, 12, Tokens.Brush("InvertFg")),
             playVerb,
             new Border { Child = playVersion, Opacity = 0.6 });
         playRow.VerticalAlignment = VerticalAlignment.Center;
@@ -218,7 +218,7 @@ public sealed partial class DetailView : Grid, IScrollReporter, IDisposable
         overview.HorizontalAlignment = HorizontalAlignment.Left;
 
         // Calls the back action passed to the constructor.
-        var backButton = Ui.Button(Ui.Row(6, Ui.Icon("\uE76B", 11, Tokens.Brush("Fg")), Ui.Sans("Back", 13)),
+        var backButton = Ui.Button(Ui.Row(6, Ui.Icon(Ui.Glyph.Back, 11, Tokens.Brush("Fg")), Ui.Sans("Back", 13)),
             "BaseButton", back, "Back (Alt+Left)");
         backButton.Height = 30;
         backButton.Padding = new Thickness(12, 0, 12, 0);

@@ -296,7 +296,7 @@ public sealed class HomeView : Grid, IScrollReporter
             image, () => Graph.Open(new TitleRef(item.Category, item.TmdbId, item.Title)));
         // Picking up the night is the thing: a play button on the still, out of the
         // title link's hit target.
-        var play = Ui.Button(Ui.Icon("\uF5B0", 13, Ui.Black()), "IconButton", () =>
+        var play = Ui.Button(Ui.Icon(Ui.Glyph.Play, 13, Ui.Black()), "IconButton", () =>
             Graph.Current.Player.PlayBest(new PlayTarget(item.Category, item.TmdbId, item.Title,
                 item.Season, item.Episode, item.EpisodeName, null, item.ImageUrl, false, null),
                 directPlay: true), "Play");

@@ -137,7 +137,7 @@ public sealed partial class SearchFilterRow : Grid
             Content = Ui.Row(4,
                 Ui.Text("Sort", "Meta", Tokens.Brush("Fg3")),
                 Ui.Text(SearchFilters.SortLabel(F.Sort), "Meta", Tokens.Brush("Fg")),
-                Ui.Icon("\uE70D", 9, Tokens.Brush("Fg3"))),
+                Ui.Icon(Ui.Glyph.Down, 9, Tokens.Brush("Fg3"))),
             Style = (Style)Application.Current.Resources["BaseButton"],
             Padding = new Thickness(8, 4, 8, 4),
             CornerRadius = new CornerRadius(6),
@@ -169,7 +169,7 @@ public sealed partial class SearchFilterRow : Grid
         {
             Content = Ui.Row(4,
                 Ui.Text(set ? $"{label} {value}" : label, "Meta", Tokens.Brush(set ? "Accent" : "Fg2")),
-                Ui.Icon("\uE70D", 9, Tokens.Brush(set ? "Accent" : "Fg3"))),
+                Ui.Icon(Ui.Glyph.Down, 9, Tokens.Brush(set ? "Accent" : "Fg3"))),
             Style = (Style)Application.Current.Resources["BaseButton"],
             Padding = new Thickness(10, 4, set ? 4 : 10, 4),
             Background = new SolidColorBrush(Colors.Transparent),
@@ -188,7 +188,7 @@ public sealed partial class SearchFilterRow : Grid
         if (set)
         {
             inner.Children.Add(Ui.Button(
-                Ui.Icon("\uE711", 9, Tokens.Brush("Accent")), "BaseButton",
+                Ui.Icon(Ui.Glyph.Close, 9, Tokens.Brush("Accent")), "BaseButton",
                 clear, $"Clear {label}"));
             ((Button)inner.Children[1]).Padding = new Thickness(4, 4, 10, 4);
             ((Button)inner.Children[1]).Background = new SolidColorBrush(Colors.Transparent);
@@ -308,7 +308,7 @@ public sealed partial class SearchFilterRow : Grid
             inner.Children.Add(Ui.Text(label, "Body", Tokens.Brush(active ? "Fg" : "Fg2")));
             if (active)
             {
-                var check = Ui.Icon("\uE73E", 12, Tokens.Brush("Accent"));
+                var check = Ui.Icon(Ui.Glyph.Check, 12, Tokens.Brush("Accent"));
                 check.HorizontalAlignment = HorizontalAlignment.Right;
                 inner.Children.Add(check);
             }

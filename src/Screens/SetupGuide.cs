@@ -74,9 +74,9 @@ public sealed class SetupGuide : Grid
         Children.Add(scrim);
         // The Back click goes to model.Back; whether the button shows is decided per step in
         // Render from CanGoBack.
-        back = Components.Ui.Button(Components.Ui.Icon("\uE76B", 12, Tokens.Brush("Fg2")), "IconButton", model.Back, "Back");
+        back = Components.Ui.Button(Components.Ui.Icon(Components.Ui.Glyph.Back, 12, Tokens.Brush("Fg2")), "IconButton", model.Back, "Back");
         back.Width = back.Height = 28;
-        Button close = Components.Ui.Button(Components.Ui.Icon("\uE711", 12, Tokens.Brush("Fg2")), "IconButton", model.Close, "Close (Esc)");
+        Button close = Components.Ui.Button(Components.Ui.Icon(Components.Ui.Glyph.Close, 12, Tokens.Brush("Fg2")), "IconButton", model.Close, "Close (Esc)");
         close.Width = close.Height = 28;
         close.CornerRadius = new CornerRadius(14);
         close.Background = Tokens.Brush("Surface2");
@@ -436,9 +436,9 @@ public sealed class SetupGuide : Grid
             // order A, B, C, row C offers only Move(C, -1).
             if (order.Count > 1)
             {
-                Button up = Components.Ui.Button(Components.Ui.Icon("\uE70E", 12, Tokens.Brush("Fg2")), "IconButton", () => model.Move(service, -1), "Move up");
+                Button up = Components.Ui.Button(Components.Ui.Icon(Components.Ui.Glyph.Up, 12, Tokens.Brush("Fg2")), "IconButton", () => model.Move(service, -1), "Move up");
                 up.IsEnabled = i > 0;
-                Button down = Components.Ui.Button(Components.Ui.Icon("\uE70D", 12, Tokens.Brush("Fg2")), "IconButton", () => model.Move(service, 1), "Move down");
+                Button down = Components.Ui.Button(Components.Ui.Icon(Components.Ui.Glyph.Down, 12, Tokens.Brush("Fg2")), "IconButton", () => model.Move(service, 1), "Move down");
                 down.IsEnabled = i < order.Count - 1;
                 actions.Children.Add(up);
                 actions.Children.Add(down);
@@ -474,7 +474,7 @@ public sealed class SetupGuide : Grid
         // The banner appears only when the step carries the service that was just linked.
         if (justLinked is { } service)
         {
-            StackPanel linked = Row(8, Components.Ui.Icon("\uEC61", 14, Tokens.Brush("Instant")),
+            StackPanel linked = Row(8, Components.Ui.Icon(Components.Ui.Glyph.CheckCircle, 14, Tokens.Brush("Instant")),
                 Components.Ui.Text($"{Versions.ServiceName(service)} is connected", "Meta", Tokens.Brush("Instant")));
             body.Children.Add(linked);
         }
@@ -557,7 +557,7 @@ public sealed class SetupGuide : Grid
         {
             Width = 36, Height = 36, CornerRadius = new CornerRadius(8),
             Background = Tokens.Brush("Surface3"),
-            Child = Components.Ui.Icon("\uE710", 14, Tokens.Brush("Fg2"))
+            Child = Components.Ui.Icon(Components.Ui.Glyph.Add, 14, Tokens.Brush("Fg2"))
         });
         // An explicit title wins, then the service name, and an empty string when both are null.
         StackPanel heading = Row(8, Sans(title ?? (service is { } s ? Versions.ServiceName(s) : ""), 15, 500));
@@ -569,7 +569,7 @@ public sealed class SetupGuide : Grid
         Grid.SetColumn(info, 1);
         row.Children.Add(info);
         // One glyph for links that leave the app and another for steps inside the sheet.
-        FontIcon aside = Components.Ui.Icon(external ? "\uE8A7" : "\uE76C", 12, Tokens.Brush("Fg3"));
+        FontIcon aside = Components.Ui.Icon(external ? Components.Ui.Glyph.External : Components.Ui.Glyph.Forward, 12, Tokens.Brush("Fg3"));
         Grid.SetColumn(aside, 2);
         row.Children.Add(aside);
 

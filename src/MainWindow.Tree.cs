@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
         LibraryButton.Style = Keyed("IconButton");
         AutomationProperties.SetName(LibraryButton, "Library");
         ToolTipService.SetToolTip(LibraryButton, "Library (Ctrl+L)");
-        DownloadsButton.Content = Badged(Ui.Icon("\uE896", 16), DownloadsBadge, DownloadsCount, DownloadsMeter);
+        DownloadsButton.Content = Badged(Ui.Icon(Downloads.DownloadViews.DownloadGlyph, 16), DownloadsBadge, DownloadsCount, DownloadsMeter);
         DownloadsButton.Style = Keyed("IconButton");
         AutomationProperties.SetName(DownloadsButton, "Downloads");
 
